@@ -1,0 +1,20 @@
+namespace Tabula.PWGClient;
+
+using Avalonia.Controls;
+using Avalonia.Input;
+using Tabula.Client;
+using Avalonia.Markup.Xaml;
+
+public partial class MessageBox : Window
+{
+		public MessageBox()
+		{
+				this.InitializeComponent();
+		}
+
+		private void InitializeComponent()
+		{
+		    AvaloniaXamlLoader.Load(this);
+		}
+
+}

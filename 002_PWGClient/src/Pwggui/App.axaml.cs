@@ -1,0 +1,77 @@
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Data;
+using Avalonia.Data.Converters;
+using Avalonia.Layout;
+
+
+namespace Tabula.PWGClient;
+
+public partial class App : Application
+{
+    private IValueConverter? FindConverter(string key)
+    {
+        return this.FindResource(key) as IValueConverter;
+    }
+
+    private Grid CreatePropertyRow(Control editor)
+    {
+        var grid = new Grid
+        {
+            ColumnDefinitions = new ColumnDefinitions
+            {
+                new ColumnDefinition(new GridLength(70d, GridUnitType.Pixel)),
+                new ColumnDefinition(new GridLength(1d, GridUnitType.Star))
+            }
+        };
+
+        var label = new TextBlock();
+        Grid.SetColumn(label, 0);
+        label.Classes.Add("property");
+        label.Bind(ToolTip.TipProperty, new Binding("tooltip"));
+        label.Bind(TextBlock.TextProperty, new Binding("Label") { Converter = FindConverter("LabelConverter") });
+        label.VerticalAlignment = VerticalAlignment.Center;
+        grid.Children.Add(label);
+
+        Grid.SetColumn(editor, 1);
+        grid.Children.Add(editor);
+
+        return grid;
+    }
+
+    internal Control BuildBoolFieldRow()
+    {
+        return CreatePropertyRow(new BoolCardsField());
+    }
+
+    internal Control BuildTextFieldRow()
+    {
+        var textBox = new TextBox();
+        textBox.Classes.Add("property");
+        textBox.Bind(TextBox.TextProperty, new Binding("value"));
+        textBox.VerticalAlignment = VerticalAlignment.Center;
+
+        return CreatePropertyRow(textBox);
+    }
+
+    internal Control BuildColorFieldRow()
+    {
+        var colorPicker = new ColorPicker
+        {
+            Margin = new Thickness(10d, 10d, 10d, 10d),
+            VerticalAlignment = VerticalAlignment.Center,
+            IsHexInputVisible = false,
+            ColorModel = ColorModel.Hsva,
+            ColorSpectrumShape = ColorSpectrumShape.Box,
+            IsComponentSliderVisible = false,
+            IsColorPaletteVisible = false,
+            IsColorComponentsVisible = false,
+            IsColorModelVisible = false,
+            IsAccentColorsVisible = false,
+            IsColorSpectrumVisible = false
+        };
+        colorPicker.Bind(ColorView.ColorProperty, new Binding("value") { Converter = FindConverter("HexColorConverterRGBA") });
+
+        return CreatePropertyRow(colorPicker);
+    }
+}

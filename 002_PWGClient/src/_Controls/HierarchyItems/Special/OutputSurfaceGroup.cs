@@ -1,0 +1,7 @@
+using Avalonia.Controls;
+using Avalonia.Media;
+
+namespace Tabula.PWGClient;
+
+public class OutputSurfaceGroup : HierarchyItem {
+}
