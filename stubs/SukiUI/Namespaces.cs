@@ -1,0 +1,15 @@
+// Stand-in for SukiUI's namespaces SukiUI.Controls and SukiUI.Toasts (not served here): the editor names them in
+// using lines but uses none of their types, so each holds only this marker to exist.
+namespace SukiUI.Controls
+{
+    public static class SukiControls
+    {
+    }
+}
+
+namespace SukiUI.Toasts
+{
+    public static class SukiToasts
+    {
+    }
+}
