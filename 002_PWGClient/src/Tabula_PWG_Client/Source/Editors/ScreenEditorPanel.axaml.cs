@@ -49,7 +49,7 @@ namespace Tabula.PWGClient
             MainWindowUI.Instance.ProjectionSetupMode = MainWindowUI.ProjectionSetupModes.Warp;
 
             MainWindowUI.Instance.InfoBox.IsVisible = true;
-            MainWindowUI.Instance.InfoBox.Icon = MaterialIconKind.Warpping;
+            MainWindowUI.Instance.InfoBox.Icon = MaterialIconKind.PerspectiveMore;
             MainWindowUI.Instance.InfoBox.Message = "Move the corners to create a rectangular projection zone.";
             MainWindowUI.Instance.InfoBox.ErrorMessage = null;
             MainWindowUI.Instance.InfoBox.IsActionButtonVisible = false;
@@ -96,7 +96,7 @@ namespace Tabula.PWGClient
             MainWindowUI.Instance.ProjectionSetupMode = MainWindowUI.ProjectionSetupModes.Region;
 
             MainWindowUI.Instance.InfoBox.IsVisible = true;
-            MainWindowUI.Instance.InfoBox.Icon = MaterialIconKind.Warpping;
+            MainWindowUI.Instance.InfoBox.Icon = MaterialIconKind.PerspectiveMore;
             MainWindowUI.Instance.InfoBox.Message = "If needed, resize the projection area until you see perfect circles and squares, even if not complete.";
             MainWindowUI.Instance.InfoBox.ErrorMessage = null;
             MainWindowUI.Instance.InfoBox.IsActionButtonVisible = false;
@@ -210,7 +210,7 @@ namespace Tabula.PWGClient
                 user_calibration_step = 0;
 
                 MainWindowUI.Instance.InfoBox.IsVisible = true;
-                MainWindowUI.Instance.InfoBox.Icon = MaterialIconKind.Warpping;
+                MainWindowUI.Instance.InfoBox.Icon = MaterialIconKind.PerspectiveMore;
                 MainWindowUI.Instance.InfoBox.Message = "Make sure all four calibration points are visible and positioned near the corner areas and on the the wall plane.\nThey should not overlap objects and be surrounded by enough white space.";
                 MainWindowUI.Instance.InfoBox.ErrorMessage = null;
                 MainWindowUI.Instance.InfoBox.IsActionButtonVisible = true;
@@ -417,7 +417,7 @@ namespace Tabula.PWGClient
                 if (markers_needs_manual_mode)
                 {
                     MainWindowUI.Instance.InfoBox.IsVisible = true;
-                    MainWindowUI.Instance.InfoBox.Icon = MaterialIconKind.Warpping;
+                    MainWindowUI.Instance.InfoBox.Icon = MaterialIconKind.PerspectiveMore;
                     MainWindowUI.Instance.InfoBox.Message = "Review the detected markers. There must be exactly 4 of them.";
                     MainWindowUI.Instance.InfoBox.ErrorMessage = null;
                     MainWindowUI.Instance.InfoBox.IsActionButtonVisible = true;
