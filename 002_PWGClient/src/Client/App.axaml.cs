@@ -155,11 +155,6 @@ namespace Tabula.PWGClient
             }
         }
 
-        public void OnModelAdded(SharedObjectMap.GuidObject o) {
-            Dispatcher.UIThread.Invoke(() => {
-            });
-        }
-
         public void OnModelRemoved(SharedObjectMap.GuidObject o) {
             Dispatcher.UIThread.Invoke(()=> {
                 // new: create visual entity using concrete PMView_<Entity>
@@ -409,7 +404,7 @@ namespace Tabula.PWGClient
             MainWindowUI.NotificationOpacity = 0;
         }
 
-        private async Task CheckForStoreUpdates()
+        internal async Task CheckForStoreUpdates()
         {
             try
             {

@@ -15,11 +15,6 @@ using Material.Icons.Avalonia;
 
 public partial class App : Avalonia.Application
 {
-    public override void Initialize()
-    {
-        AvaloniaXamlLoader.Load(this);
-    }
-
     private Control BuildBoundContent()
     {
         var content = new ContentControl();

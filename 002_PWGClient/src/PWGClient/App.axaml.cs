@@ -20,52 +20,6 @@ namespace Tabula.PWGClient;
 
 public partial class App : Application
 {
-    public override void Initialize()
-    {
-        AvaloniaXamlLoader.Load(this);
-    }
-
-    public override void OnFrameworkInitializationCompleted()
-    {
-        // Service registration
-        var strategy = new NoSelectionStrategy(true);
-        var collection = new ServiceCollection();
-
-        collection.AddSingleton<ILoggerService, LoggerService>();
-        collection.AddSingleton(s => (LoggerService)s.GetRequiredService<ILoggerService>());
-
-        collection.AddSingleton<ISignalRService, SignalRService>();
-        collection.AddSingleton<IHardwareScannerService, HardwareScannerService>();
-
-        collection.AddSingleton<ISerialPortScannerService>(new SerialPortScannerService(strategy));
-        collection.AddSingleton(s => (SerialPortScannerService)s.GetRequiredService<ISerialPortScannerService>());
-        collection.AddSingleton(strategy);
-
-        var vidcollection = new List<string>() { "1A86", "0403", "1E03", "239A", "0CE9", "04B8" };
-        collection.AddSingleton<IUsbScannerService>(new UsbScannerService(true, vidcollection));
-        collection.AddSingleton(s => (UsbScannerService)s.GetRequiredService<IUsbScannerService>());
-
-        collection.AddSingleton<INetworkScannerService, NetworkScannerService>();
-        collection.AddSingleton<INetworkPrinterService, NetworkPrinterService>();
-        collection.AddSingleton<ISettingsService, SettingsService>();
-        collection.AddSingleton<ICashDrawerService, CashDrawerService>();
-        collection.AddSingleton<ILicenseActivatorService, LicenseActivatorService>();
-        collection.AddSingleton<IPrintingService, PrintingService>();
-        collection.AddSingleton<ITemplateStorageService, TemplateStorageService>();
-        collection.AddSingleton<IWindowService, WindowService>();
-
-        Ioc.Default.ConfigureServices(collection.BuildServiceProvider());
-
-        if (ApplicationLifetime is IClassicDesktopStyleApplicationLifetime desktop)
-        {
-            IWindowService windowService = Ioc.Default.GetRequiredService<IWindowService>();
-
-            _ = windowService.ShowAsync();
-        }
-
-        base.OnFrameworkInitializationCompleted();
-    }
-
     private IValueConverter? FindConverter(string key)
     {
         return this.FindResource(key) as IValueConverter;

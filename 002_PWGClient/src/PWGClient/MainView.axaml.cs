@@ -31,7 +31,7 @@ using SkiaSharp;
 
 namespace Tabula.PWGClient
 {
-    public class MainView : UserControl
+    public partial class MainView : UserControl
     {
         public static MainView Instance;
         public static bool KeyboardPanPressed = false;
@@ -40,19 +40,6 @@ namespace Tabula.PWGClient
         private string _last_folder = null;
         private int current_background_index = -1;
         private int scene_index = 0;
-
-        internal TreeView hierarchy;
-        internal TabControl maintab;
-        internal TabItem tab_dashboard;
-        internal DashboardPage page_dashboard;
-        internal TabItem tab_projection;
-        internal ProjectionPage page_projection;
-        internal TabItem tab_level_design;
-        internal LevelDesignPage page_level_design;
-        internal TabItem tab_game_settings;
-        internal GameSettings page_game_settings;
-        internal ScrollViewer inspector;
-        internal ContentControl inspector_content;
 
         [DllImport("user32.dll")]
         private static extern bool SetForegroundWindow(nint hWnd);
@@ -309,7 +296,7 @@ namespace Tabula.PWGClient
                 else
                 {
                     var choice = await ProgressDialog.ShowChoicesAsync("Disconnect ?", new string[] { "Yes", "No" }, "dialog");
-                    if(choice == ProgressDialog.Choice.Choice2 || choice == ProgressDialog.Choice.Cancel)
+                    if(choice == ProgressDialog.Choice.Choice2 || choice == ProgressDialog.Choice.None)
                         return;
 
                     MainWindowUI.Instance.IsInspectorVisible = false;
@@ -350,7 +337,7 @@ namespace Tabula.PWGClient
         private async void bt_stop_module_Click(object sender, RoutedEventArgs args)
         {
             var choice = await ProgressDialog.ShowChoicesAsync("Stop the application?\nMake sure you saved your changes.", new string[] { "Yes", "No" }, "dialog");
-            if (choice == ProgressDialog.Choice.Choice2 || choice == ProgressDialog.Choice.Cancel)
+            if (choice == ProgressDialog.Choice.Choice2 || choice == ProgressDialog.Choice.None)
                 return;
             await App.Instance.DisconnectAndStopModule();
         }
@@ -358,7 +345,7 @@ namespace Tabula.PWGClient
         private async void bt_reset_module_Click(object sender, RoutedEventArgs args)
         {
             var choice = await ProgressDialog.ShowChoicesAsync("Reset the game?", new string[] { "Yes", "No" }, "dialog");
-            if (choice == ProgressDialog.Choice.Choice2 || choice == ProgressDialog.Choice.Cancel)
+            if (choice == ProgressDialog.Choice.Choice2 || choice == ProgressDialog.Choice.None)
                 return;
             App.Client?.View?.CallMethod("ResetGame");
         }
@@ -402,7 +389,7 @@ namespace Tabula.PWGClient
                 if (_struct.HasItems)
                 {
                     _struct.IsExpanded = !_struct.IsExpanded;
-                    MainWindowUI.Instance.ForceMainSelectedItem();
+                    MainWindowUI.Instance.ForceMainSelectedItem(MainWindowUI.Instance.MainSelectedItem);
                     return;
                 }
             }
@@ -413,7 +400,7 @@ namespace Tabula.PWGClient
                 if(ev.HasItems)
                 {
                     ev.IsExpanded = !ev.IsExpanded;
-                    MainWindowUI.Instance.ForceMainSelectedItem();
+                    MainWindowUI.Instance.ForceMainSelectedItem(MainWindowUI.Instance.MainSelectedItem);
                     return;
                 }
             }
@@ -522,26 +509,6 @@ namespace Tabula.PWGClient
             if (visible_control == null) return;
 
             visible_control.HandleKey(is_down, args);
-        }
-
-        public void InitializeComponent(bool loadXaml = true)
-        {
-            if (loadXaml)
-            {
-                AvaloniaXamlLoader.Load(this);
-            }
-            this.hierarchy = this.FindControl<global::Avalonia.Controls.TreeView>("hierarchy");
-            this.maintab = this.FindControl<global::Avalonia.Controls.TabControl>("maintab");
-            this.tab_dashboard = this.FindControl<global::Avalonia.Controls.TabItem>("tab_dashboard");
-            this.page_dashboard = this.FindControl<global::Tabula.PWGClient.DashboardPage>("page_dashboard");
-            this.tab_projection = this.FindControl<global::Avalonia.Controls.TabItem>("tab_projection");
-            this.page_projection = this.FindControl<global::Tabula.PWGClient.ProjectionPage>("page_projection");
-            this.tab_level_design = this.FindControl<global::Avalonia.Controls.TabItem>("tab_level_design");
-            this.page_level_design = this.FindControl<global::Tabula.PWGClient.LevelDesignPage>("page_level_design");
-            this.tab_game_settings = this.FindControl<global::Avalonia.Controls.TabItem>("tab_game_settings");
-            this.page_game_settings = this.FindControl<global::Tabula.PWGClient.GameSettings>("page_game_settings");
-            this.inspector = this.FindControl<global::Avalonia.Controls.ScrollViewer>("inspector");
-            this.inspector_content = this.FindControl<global::Avalonia.Controls.ContentControl>("inspector_content");
         }
     }
 }

@@ -9,11 +9,6 @@ namespace Tabula.PWGClient;
 
 public partial class App : Application
 {
-    private IValueConverter? FindConverter(string key)
-    {
-        return this.FindResource(key) as IValueConverter;
-    }
-
     private Grid CreatePropertyRow(Control editor)
     {
         var grid = new Grid

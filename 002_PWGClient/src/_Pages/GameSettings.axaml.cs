@@ -11,11 +11,6 @@ namespace Tabula.PWGClient;
 
 public partial class GameSettings : UserControl
 {
-    public GameSettings()
-    {
-        InitializeComponent();
-    }
-
     private Control BuildBoolSettingRow()
     {
         var editor = new CheckBox();

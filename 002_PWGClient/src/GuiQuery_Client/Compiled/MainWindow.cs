@@ -30,7 +30,7 @@ using Tabula.PWGClient;
 
 namespace Tabula.PWGClient
 {
-    public class MainWindow : Window
+    public partial class MainWindow : Window
     {
         public static MainWindow Instance;
 
@@ -38,6 +38,7 @@ namespace Tabula.PWGClient
         {
             Instance = this;
             InitializeComponent(true, true);
+            DataContext = MainWindowUI.Instance;
 
             this.GetObservable(ClientSizeProperty).Subscribe(OnWindowResized);
 

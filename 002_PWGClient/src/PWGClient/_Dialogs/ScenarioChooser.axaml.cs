@@ -49,7 +49,7 @@ namespace Tabula.PWGClient
         {
             ScenarioEntry s = (sender as Control).DataContext as ScenarioEntry;
             ProgressDialog.Choice c = await ProgressDialog.ShowChoicesAsync("Remove the Scenario?", new string[] { "Yes", "No" }, dialog_identifier);
-            if ((c == ProgressDialog.Choice.Choice2)||(c==ProgressDialog.Choice.Close)) return;
+            if ((c == ProgressDialog.Choice.Choice2)||(c==ProgressDialog.Choice.None)) return;
             try
             {
                 s.Delete();

@@ -24,14 +24,6 @@ namespace Tabula.PWGClient
     public partial class GameSettings : UserControl
     {
         /// <summary>
-        /// game settings content
-        /// </summary>
-        public GameSettings()
-        {
-           InitializeComponent();
-        }
-
-        /// <summary>
         /// row for an integer rule: label with tooltip icon, editable value and info text
         /// </summary>
         private Control BuildIntRuleView()

@@ -6,7 +6,7 @@ using System.Collections.ObjectModel;
 namespace Tabula.PWGClient;
 
 
-public class PointerTestPage : UserControl
+public partial class PointerTestPage : UserControl
 {
     public PointerTestPage()
     {

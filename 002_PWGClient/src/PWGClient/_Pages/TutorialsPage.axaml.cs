@@ -10,7 +10,7 @@ using Avalonia.Media.Imaging;
 
 namespace Tabula.PWGClient
 {
-    public class TutorialsPage : UserControl
+    public partial class TutorialsPage : UserControl
     {
         public TutorialsPage()
         {
@@ -33,14 +33,6 @@ namespace Tabula.PWGClient
             catch
             {
                 /* pass */
-            }
-        }
-
-        public void InitializeComponent(bool loadXaml = true)
-        {
-            if (loadXaml)
-            {
-                AvaloniaXamlLoader.Load(this);
             }
         }
     }

@@ -37,6 +37,7 @@ using Tabula.PWG.SARGAME;
 using NetSparkleUpdater.Events;
 using Avalonia.Controls.Primitives;
 using Dispatcher = Avalonia.Threading.Dispatcher;
+using ReactiveUI;
 
 namespace Tabula.PWGClient
 {
@@ -92,6 +93,8 @@ namespace Tabula.PWGClient
             }
             Instance = this;
             AvaloniaXamlLoader.Load(this);
+            AddAppResources();
+            RegisterDataTemplates();
         }
         internal int InitializeLocalAppAndLicense()
         {
@@ -521,7 +524,7 @@ namespace Tabula.PWGClient
             Dispatcher.UIThread.Invoke(() =>
             {
                 PWGClient.MainWindowUI.Instance.NotificationText = message;
-                MainWindowUI.NotificationVisible = true;
+                _ = ShowNotification();
             });
         }
 
@@ -653,7 +656,7 @@ namespace Tabula.PWGClient
             {
                 if (IsConnected)
                     await Instance.DisconnectFromServer();
-                await Instance.StopModule(timer_seconds: 10);
+                await Instance.StopModule(wait_seconds: 10);
             }
         }
 

@@ -24,13 +24,14 @@ using Avalonia.Markup.Xaml;
 using Avalonia.Threading;
 using LicensingNET;
 using WPFUtils;
+using Dispatcher = Avalonia.Threading.Dispatcher;
 
 namespace Tabula.PWGClient;
 
 public partial class App : Application
 {
 
-    private async Task StartApp_Async()
+    public async Task OnStartup()
     {
         Logger.DefaultLog.WriteLine("Editor Started");
 
@@ -57,23 +58,22 @@ public partial class App : Application
 
         App.Client.OnConnectionChanged = (result) =>
         {
+            OnConnectionChanged(result);
         };
 
-        SharedObjectMap.notifyObjectAdded = OnModelAdded;
-        SharedObjectMap.notifyObjectRemoved = OnModelRemoved;
+        SharedObjectMap.SharedObjectMap.notifyObjectAdded = OnModelAdded;
+        SharedObjectMap.SharedObjectMap.notifyObjectRemoved = OnModelRemoved;
 
         _check_task_cts = new();
         Task t = Task.Run(async () =>
         {
-            while (!_check_task_cts.IsCancellationRequested)
-            {
-            }
+            await CheckTask(_check_task_cts.Token);
         });
 
         Dispatcher.UIThread.Invoke(async () =>
         {
             var f = App.MainWindow as MainWindow;
-            f.Model_Connect();
+            await MainView.Instance.AskLicenseActivation(true);
         });
     }
 

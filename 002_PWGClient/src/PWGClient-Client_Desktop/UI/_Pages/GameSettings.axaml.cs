@@ -19,8 +19,6 @@ public partial class GameSettings : UserControl {
 
     private const MaterialIconKind SettingTooltipIconKind = (MaterialIconKind)3946;
 
-    private IValueConverter? FindConverter(string key) => this.FindResource(key) as IValueConverter;
-
     // One row of a decimal setting: label with tooltip icon on the left, value editor and description on the right.
     private Control BuildFloatSettingRow() {
         var grid = new Grid {

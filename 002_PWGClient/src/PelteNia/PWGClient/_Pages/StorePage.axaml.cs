@@ -19,7 +19,7 @@ namespace Tabula.PWGClient
 
         async void bt_download_Click(object sender, RoutedEventArgs args)
         {
-            bool has_license = await MainView.Instance.AskLicenseActivation(shouldShowNoLicenseWarning: false);
+            bool has_license = await MainView.Instance.AskLicenseActivation(app_startup: false);
             if (!has_license)
                 return;
 

@@ -25,16 +25,9 @@ namespace Tabula.PWGClient
     /// </summary>
     public partial class ScreenEditorPanel : UserControl
     {
-        internal ScreenEditor screen_editor;
-
         public ScreenEditorPanel()
         {
             this.InitializeComponent();
-        }
-
-        private void InitializeComponent()
-        {
-            AvaloniaXamlLoader.Load(this);
         }
 
         public void Warp()
@@ -156,7 +149,7 @@ namespace Tabula.PWGClient
 
                 if(!App.CalibrationEnabled)
                 {
-                    await ProgressDialog.ShowMessageAsync("Calibration is not available yet", "OK", dialog_name: "dialog");
+                    await ProgressDialog.ShowMessageAsync("Calibration is not available yet", "OK", identifier: "dialog");
                     return;
                 }
 
@@ -165,13 +158,13 @@ namespace Tabula.PWGClient
 
                 if (MainWindowUI.Instance.View.ProjectName != "calibrator")
                 {
-                    await ProgressDialog.ShowMessageAsync("Calibration can only be used with the Calibrator module", "OK", dialog_name: "dialog");
+                    await ProgressDialog.ShowMessageAsync("Calibration can only be used with the Calibrator module", "OK", identifier: "dialog");
                     Warp();
                     return;
                 }
 
                 var choice = await ProgressDialog.ShowChoicesAsync("You are about to start a new calibration, discarding the current one.",
-                                                                   new string[] { "Continue", "Cancel" }, dialog_name: "dialog");
+                                                                   new string[] { "Continue", "Cancel" }, identifier: "dialog");
                 if (choice == ProgressDialog.Choice.Choice2 || choice == ProgressDialog.Choice.None)
                 {
                     Warp();
@@ -181,7 +174,7 @@ namespace Tabula.PWGClient
                 var scenario = App.Instance.GetCurrentScenario();
                 if (scenario == null)
                 {
-                    await ProgressDialog.ShowMessageAsync("ERROR: Scenario cannot be found", "OK", dialog_name: "dialog");
+                    await ProgressDialog.ShowMessageAsync("ERROR: Scenario cannot be found", "OK", identifier: "dialog");
                     return;
                 }
 
@@ -274,7 +267,7 @@ namespace Tabula.PWGClient
                     if (markers_are_well_positioned)
                         break;
 
-                    await ProgressDialog.ShowMessageAsync("Position markers in the projection.\nThey must be near the corners, not overlapping objects and inside the yellow area.", "OK", dialog_name: "dialog");
+                    await ProgressDialog.ShowMessageAsync("Position markers in the projection.\nThey must be near the corners, not overlapping objects and inside the yellow area.", "OK", identifier: "dialog");
                     user_calibration_step = 0;
                 }
 
@@ -435,7 +428,7 @@ namespace Tabula.PWGClient
                     _show_image_markers(true);
                     ScreenEditor.Instance.Refresh();
 
-                    await ProgressDialog.ShowMessageAsync("Review the detected markers.\nThere must be exactly 4 of them.", "OK", dialog_name: "dialog");
+                    await ProgressDialog.ShowMessageAsync("Review the detected markers.\nThere must be exactly 4 of them.", "OK", identifier: "dialog");
 
                     while (true)
                     {
@@ -455,7 +448,7 @@ namespace Tabula.PWGClient
                         if (App.Client.View.Screen.image_markers.Where(i=>i.enabled).Count() == 4)
                             break;
 
-                        await ProgressDialog.ShowMessageAsync("There must be exactly 4 detected markers.", "OK", dialog_name: "dialog");
+                        await ProgressDialog.ShowMessageAsync("There must be exactly 4 detected markers.", "OK", identifier: "dialog");
                         user_calibration_step = 1;
                     }
                 }
@@ -500,7 +493,7 @@ namespace Tabula.PWGClient
 
                     progress_dialog = ProgressDialog.ShowMessage("Creating shapes...", "Cancel", cts.Token, () => {
                         cts.Cancel();
-                    }, dialog_name: "dialog");
+                    }, identifier: "dialog");
 
                     Task done = Task.Run(async () =>
                     { 
@@ -516,7 +509,7 @@ namespace Tabula.PWGClient
                     progress_dialog = null;
                 }
 
-                await ProgressDialog.ShowMessageAsync("The calibration succeeded!", "OK", dialog_name: "dialog");
+                await ProgressDialog.ShowMessageAsync("The calibration succeeded!", "OK", identifier: "dialog");
                 return;
 
                 async Task cleanup()
@@ -547,7 +540,7 @@ namespace Tabula.PWGClient
 
                     if (!string.IsNullOrEmpty(error_msg))
                     {
-                        await ProgressDialog.ShowMessageAsync(error_msg, "OK", dialog_name: "dialog");
+                        await ProgressDialog.ShowMessageAsync(error_msg, "OK", identifier: "dialog");
                     }
 
                     Warp();
@@ -592,13 +585,6 @@ namespace Tabula.PWGClient
                 pmview.Visual.IsEnabled = toggle;
                 pmview.Visual.IsHitTestVisible = toggle;
             }
-        }
-
-        public void InitializeComponent([System.Diagnostics.CodeAnalysis.SuppressMessage("Style", "IDE0060:Remove unused parameter", Justification = "<Pending>")] bool loadXaml = true)
-        {
-            if (loadXaml)
-                AvaloniaXamlLoader.Load(this);
-            screen_editor = this.FindNameScope()?.Find<ScreenEditor>("screen_editor");
         }
 
         internal static string RandomDigits(int length)

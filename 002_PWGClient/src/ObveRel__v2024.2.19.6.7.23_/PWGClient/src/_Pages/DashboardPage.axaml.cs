@@ -26,7 +26,7 @@ public partial class DashboardPage : UserControl
         }
         else if (args.AddedItems[0] == this.tab_store)
         {
-            App.Instance?.CheckStoreUpdates();
+            App.Instance?.CheckForStoreUpdates();
         }
     }
 
