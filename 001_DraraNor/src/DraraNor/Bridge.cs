@@ -15,7 +15,7 @@ namespace DraraNor
 		public bool isRelay;
 		public PaddedBuffer outgoingBufferIPv4 = new PaddedBuffer(new ArraySegment<byte>(new byte[4096]), 4);
 		public PaddedBuffer outgoingBufferIPv6 = new PaddedBuffer(new ArraySegment<byte>(new byte[4096]), 4);
-		public Controller stunController;
+		public Stun.Controller stunController;
 		public CandidatePair candidatePair;
 
 		protected virtual void Dispose(bool disposing)

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
-using System.Security.Authentication.ExtendedProtection.Configuration;
 using DraraNor.Ice;
 using DraraNor.Turn;
 using DraraNor.Stun;

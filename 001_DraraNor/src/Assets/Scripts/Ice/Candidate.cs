@@ -18,14 +18,14 @@ namespace DraraNor.Ice
         {
         {CandidateType.HOST, 126},
         {CandidateType.SERVER_REFLEXIVE, 100},
-        {CandidateType.PREDICTED, 105},
+        {CandidateType.SERVER_REFLEXIVE_EXCLUSIVE, 105},
         {CandidateType.PEER_REFLEXIVE, 110},
         {CandidateType.RELAYED, 0},
     };
 
         public CandidateType candidateType;
         public Candidate baseCandidate;
-        Controller _stunController;
+        Stun.Controller _stunController;
         public IPEndPoint relatedEndPoint;
         public IPEndPoint transportEndPoint = null;
         public IPEndPoint transportEndPointDualStack = null;
@@ -87,7 +87,7 @@ namespace DraraNor.Ice
             }
         }
 
-        public Controller stunController
+        public Stun.Controller stunController
         {
             get
             {
@@ -102,12 +102,12 @@ namespace DraraNor.Ice
                          + 256 - 2;
         }
 
-        public static Candidate CreateHostCandidate(Controller stunController)
+        public static Candidate CreateHostCandidate(Stun.Controller stunController)
         {
             return new Candidate(CandidateType.HOST, stunController, stunController.localEndPoint);
         }
 
-        public static Candidate CreateRelayedCandidate(Controller stunController, IPEndPoint transportEndPoint, IPEndPoint relatedEndPoint)
+        public static Candidate CreateRelayedCandidate(Stun.Controller stunController, IPEndPoint transportEndPoint, IPEndPoint relatedEndPoint)
         {
             return new Candidate(CandidateType.RELAYED, stunController, transportEndPoint, relatedEndPoint);
         }
@@ -124,7 +124,7 @@ namespace DraraNor.Ice
             return result;
         }
 
-        public static Candidate CreatePeerReflexiveCandidateFromRequest(Controller stunController, IPEndPoint transportEndPoint, uint priority)
+        public static Candidate CreatePeerReflexiveCandidateFromRequest(Stun.Controller stunController, IPEndPoint transportEndPoint, uint priority)
         {
             var random = new Random();
             var ar = new byte[16];
@@ -147,7 +147,7 @@ namespace DraraNor.Ice
             }
         }
 
-        public Candidate(CandidateType candidateType, Controller stunController, IPEndPoint transportEndPoint, IPEndPoint relatedEndPoint = null, byte[] foundation = null)
+        public Candidate(CandidateType candidateType, Stun.Controller stunController, IPEndPoint transportEndPoint, IPEndPoint relatedEndPoint = null, byte[] foundation = null)
         {
             _stunController = stunController;
 
