@@ -1,0 +1,194 @@
+using System.Diagnostics;
+using System.Net;
+using System.Net.Sockets;
+using Tabula;
+using Tabula.PWG.SARGAME;
+using Tabula.Unity;
+using Xunit;
+
+// SARGAME, LocalAppConfig and the process-info file are process-wide: the tests must not run side by side
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace PWGClient.Tests
+{
+    public class SargameTests : IDisposable
+    {
+        static readonly string Repo = FindRepo();
+        static readonly string SamplePackages = Path.Combine(Repo, "stubs", "packages");
+        static readonly string StoreFolder = Path.Combine(Repo, "stubs", "store");
+        static readonly Version Editor = new Version(1, 0);
+
+        readonly string company = "sargame-test-" + Guid.NewGuid().ToString("N");
+        readonly LocalAppConfig app = new LocalAppConfig();
+        readonly SARGAME sargame = new SARGAME();
+        HttpListener store;
+
+        public SargameTests()
+        {
+            app.Create(company, "Editor");
+            ProcessInfo.FilePath = Path.Combine(app.RootFolder, "process_info.json");
+            sargame.settings.packages_folder = SamplePackages;
+        }
+
+        public void Dispose()
+        {
+            store?.Close();
+            Directory.Delete(Path.GetDirectoryName(app.RootFolder), true);
+        }
+
+        static string FindRepo()
+        {
+            var d = new DirectoryInfo(AppContext.BaseDirectory);
+            while (!File.Exists(Path.Combine(d.FullName, "Program.sln")))
+                d = d.Parent;
+            return d.FullName;
+        }
+
+        // serves stubs/store on a free 127.0.0.1 port; store.xml is passed through 'edit'
+        void ServeStore(Func<string, string> edit)
+        {
+            var l = new TcpListener(IPAddress.Loopback, 0);
+            l.Start();
+            int port = ((IPEndPoint)l.LocalEndpoint).Port;
+            l.Stop();
+            store = new HttpListener();
+            store.Prefixes.Add($"http://127.0.0.1:{port}/");
+            store.Start();
+            _ = Task.Run(async () =>
+            {
+                while (store.IsListening)
+                {
+                    var ctx = await store.GetContextAsync();
+                    var path = Path.Combine(StoreFolder, ctx.Request.Url.AbsolutePath.TrimStart('/'));
+                    if (File.Exists(path))
+                    {
+                        var data = File.ReadAllBytes(path);
+                        if (path.EndsWith("store.xml"))
+                            data = System.Text.Encoding.UTF8.GetBytes(edit(File.ReadAllText(path)));
+                        await ctx.Response.OutputStream.WriteAsync(data);
+                    }
+                    else ctx.Response.StatusCode = 404;
+                    ctx.Response.Close();
+                }
+            });
+            sargame.settings.store_url = $"http://127.0.0.1:{port}/";
+        }
+
+        [Fact]
+        public void Load_finds_the_sample_package_and_its_module()
+        {
+            Assert.Equal(1, sargame.Load());
+            var module = sargame.GetModule("sample_game");
+            Assert.NotNull(module);
+            Assert.Equal("sample", module.Package.id);
+            Assert.Equal(10, module.Package.protocol);
+            Assert.True(module.IsInstalled);
+            Assert.True(File.Exists(module.GuideHtmlPath));
+            Assert.True(Tabula.PWG.SARGAME.Utils.VersionChecker.IsCompatibleVersion(Editor, module.Package.StorePackage.Version));
+            Assert.Single(sargame.Packages, p => p.Package.id == "sample");
+        }
+
+        [Fact]
+        public async Task Starting_the_module_runs_its_process_and_stopping_ends_it()
+        {
+            sargame.Load();
+            sargame.CreateScenario("test");
+            var module = sargame.GetModule("sample_game");
+            module.SelectedScenario = sargame.Scenarios[0];
+
+            var since = DateTime.Now;
+            int status = 0;
+            _ = Task.Run(() => module.Start(true, new Display() { index = 0, system_width = 800, system_height = 600 }, false, false, s => status = s));
+            var sw = Stopwatch.StartNew();
+            while (status == 0 && sw.ElapsedMilliseconds < 10000)
+                await Task.Delay(20);
+            Assert.Equal(1, status);
+            Assert.True(File.Exists(Path.Combine(sargame.Scenarios[0].Folder, "sample_game.json")));
+
+            var pi = await module.WaitProcessInfo(since, 30000);
+            Assert.NotNull(pi);
+            var (ts, read) = sargame.ReadProcessInfo();
+            Assert.Equal("sample_game", read.module_name);
+            Assert.Same(module, sargame.GetRunningModule());
+
+            var process = module.GetProcess();
+            process.Kill();
+            Assert.True(process.WaitForExit(10000));
+            Assert.False(read.IsProcessAlive());
+            Assert.Null(sargame.GetRunningModule());
+        }
+
+        [Fact]
+        public void A_scenario_created_is_listed_and_deleted()
+        {
+            sargame.Load();
+            sargame.CreateScenario("<new>");
+            sargame.SaveScenariosIfNeeded();
+            sargame.LoadScenarios();
+            var s = Assert.Single(sargame.Scenarios);
+            Assert.Equal("<new>", s.ToString());
+            Assert.Same(s, sargame.GetScenario(s.id));
+
+            s.Delete();
+            sargame.LoadScenarios();
+            Assert.Empty(sargame.Scenarios);
+            Assert.False(Directory.Exists(s.Folder));
+        }
+
+        [Fact]
+        public async Task A_package_downloaded_from_the_store_installs_and_a_priced_one_is_refused()
+        {
+            sargame.settings.packages_folder = Directory.CreateDirectory(Path.Combine(app.RootFolder, "packages")).FullName;
+            ServeStore(xml => xml);
+            sargame.Load();
+            Assert.Equal(1, await sargame.GetStore());
+            var module = sargame.Modules.Single(m => m.id == "sample_game");
+            Assert.False(module.IsInstalled);
+
+            var sample = sargame.CurrentStore.packages.Single(p => p.id == "sample");
+            var (result, path) = await sargame.DownloadPackageFromStore(sample, Editor, null, CancellationToken.None);
+            Assert.Equal(SARGAME.StoreOperationResult.Success, result);
+            Assert.Equal(1, await sargame.InstallPackage(path));
+            Assert.True(sample.IsInstalled);
+
+            Assert.Equal(1, sargame.Load());
+            Assert.True(sargame.GetModule("sample_game").IsInstalled);
+            Assert.True(File.Exists(sargame.GetModule("sample_game").ThumbnailPath));
+
+            var priced = sargame.CurrentStore.packages.Single(p => p.price > 0);
+            Assert.Equal(SARGAME.StoreOperationResult.Error, (await sargame.DownloadPackageFromStore(priced, Editor, null, CancellationToken.None)).Item1);
+        }
+
+        [Fact]
+        public async Task The_store_lists_its_packages_and_a_newer_version_is_an_update()
+        {
+            ServeStore(xml => xml.Replace("id=\"sample\" name=\"Sample Package\" version=\"1.0.0\"", "id=\"sample\" name=\"Sample Package\" version=\"1.1.0\""));
+            sargame.Load();
+            Assert.Equal(1, await sargame.GetStore());
+            Assert.Equal(new[] { "sample", "premium_pack" }, sargame.CurrentStore.packages.Select(p => p.id));
+            Assert.True(sargame.CurrentStore.packages[0].IsUpdateAvailable);
+
+            var (update, result) = await sargame.Packages.Single().Package.StorePackage.CheckForStoreUpdatesUsingXML(Editor, true);
+            Assert.Equal("1.1.0", update.Version);
+        }
+
+        [Fact]
+        public async Task A_missing_packages_folder_and_an_unreachable_store_are_reported()
+        {
+            sargame.settings.packages_folder = Path.Combine(app.RootFolder, "missing");
+            Assert.Equal(1, sargame.Load());
+            Assert.Equal(-1, sargame.LoadInstalledPackagesAndModules());
+            Assert.Empty(sargame.Modules);
+
+            var l = new TcpListener(IPAddress.Loopback, 0);
+            l.Start();
+            sargame.settings.store_url = $"http://127.0.0.1:{((IPEndPoint)l.LocalEndpoint).Port}/";
+            l.Stop();
+            Assert.Equal(-1, await sargame.GetStore());
+            Assert.Empty(sargame.CurrentStore.packages);
+            var (update, result) = await new StorePackage() { id = "sample", Version = "1.0.0" }.CheckForStoreUpdatesUsingXML(Editor, true);
+            Assert.Null(update);
+            Assert.Equal(SARGAME.StoreOperationResult.Error, result);
+        }
+    }
+}
