@@ -16,3 +16,6 @@ namespace Tabula.PWGClient.Behaviors { internal static class NamespaceMarker { }
 namespace LicensingNET { internal static class NamespaceMarker { } }
 namespace WPFUtils { internal static class NamespaceMarker { } }
 namespace LicenseActivatorLib_Net_Standard { internal static class NamespaceMarker { } }
+
+// imported with `using static` (a type is needed there, and it must be public to be imported from this assembly)
+namespace Tabula.PWGClient { public static class CoreServiceSupport { } }
