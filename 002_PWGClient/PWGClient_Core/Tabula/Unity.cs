@@ -6,7 +6,7 @@ namespace Tabula.Unity
     public class UnityToolData
     {
         public SystemInfo systeminfo;
-        public List<Display> displays = new List<Display>();
+        public List<Display> displays { get; set; } = new List<Display>();   // a property: the monitor chooser binds to it
     }
 
     public class SystemInfo
