@@ -2,6 +2,7 @@ using Avalonia.Controls;
 using Avalonia.Interactivity;
 using Avalonia.Markup.Xaml;
 using Tabula.PWG.SARGAME;
+using SARGAME = Tabula.PWG.SARGAME;
 using System;
 using System.Linq;
 using System.Threading.Tasks;
