@@ -34,7 +34,7 @@ namespace Tabula.PWG.SARGAME
         public const int LicenseErrorExitCode = 3;
 
         public string id;
-        public string name;
+        public string name { get; set; }
         public string executable;           // relative to the package folder; a .dll is run by dotnet
         public string project_template;     // relative to the package folder: copied as the module's project in each scenario
 

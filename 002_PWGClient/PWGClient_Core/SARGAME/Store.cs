@@ -11,7 +11,7 @@ namespace Tabula.PWG.SARGAME
     // <store><package id name version protocol price file><module id name/>...</package>...</store>
     public class Store
     {
-        public List<StorePackage> packages = new List<StorePackage>();
+        public List<StorePackage> packages { get; set; } = new List<StorePackage>();
     }
 
     public class StorePackage
@@ -96,7 +96,7 @@ namespace Tabula.PWG.SARGAME
     // <store_url>/tutorials.xml: <tutorials><tutorial title thumbnail url/>...</tutorials>, paths relative to the store
     public class TutorialEntry
     {
-        public string title;
+        public string title { get; set; }
         public string tutorial_url;
         public string ThumbnailPath { get; set; }     // downloaded into <app folder>/tutorials
 
