@@ -219,8 +219,6 @@ namespace Tabula.SKRenderGraph
                 Refresh();
             }
 
-            var prev_mouse = ToScene(_last_native);
-
             for (int b = 0; b < 3; b++)
             {
                 bool pressed = MousePressed[b];
@@ -230,6 +228,8 @@ namespace Tabula.SKRenderGraph
                     _mouse_up(b, native);
                 _was_pressed[b] = pressed;
             }
+
+            var prev_mouse = ToScene(_last_native);
 
             if (_panning)
             {
@@ -260,6 +260,7 @@ namespace Tabula.SKRenderGraph
         void _mouse_down(int button, SKPoint native)
         {
             _press_position[button] = native;
+            _last_native = native;      // drags and pans start where the button went down
 
             if (button != 0 || KeyboardPanPressed)
             {
