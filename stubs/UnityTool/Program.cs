@@ -30,6 +30,10 @@ class Program
             foreach (Match m in Regex.Matches(Run("xdpyinfo", ""), @"^screen #(\d+):\s*\n\s*dimensions:\s+(\d+)x(\d+) pixels", RegexOptions.Multiline))
                 displays.Add(Display(int.Parse(m.Groups[1].Value), "screen " + m.Groups[1].Value, int.Parse(m.Groups[2].Value), int.Parse(m.Groups[3].Value), m.Groups[1].Value == "0"));
 
+        // with no primary output set, the desktop is on the first one
+        if (displays.Count > 0 && !displays.Exists(d => (bool)d["primary"]))
+            displays[0]["primary"] = true;
+
         string machine_id = File.Exists("/etc/machine-id") ? File.ReadAllText("/etc/machine-id").Trim() : Environment.MachineName;
         string device_id = Convert.ToHexString(SHA1.HashData(Encoding.UTF8.GetBytes(machine_id))).ToLowerInvariant();
 
