@@ -225,7 +225,7 @@ namespace DraraNor.Ice
 
 					TurnExtension turnExt = cp.localCandidate.stunController.GetExtension<TurnExtension>();
 					IPEndPoint remote = cp.remoteCandidate.transportEndPoint;
-					turnExt.SendChannelBindRequest(remote, null, m => OnChannelBindFailedForCandidatePair(m, cp));
+					turnExt?.SendChannelBindRequest(remote, null, m => OnChannelBindFailedForCandidatePair(m, cp));
 
 					Thread.Sleep(40);
 
@@ -238,7 +238,7 @@ namespace DraraNor.Ice
 					if (cp.remoteCandidate.IsDualStack)
 					{
 						remote = cp.remoteCandidate.transportEndPointDualStack;
-						turnExt.SendChannelBindRequest(remote, null, m => OnChannelBindFailedForCandidatePair(m, cp));
+						turnExt?.SendChannelBindRequest(remote, null, m => OnChannelBindFailedForCandidatePair(m, cp));
 	
 						Thread.Sleep(40);
 					}

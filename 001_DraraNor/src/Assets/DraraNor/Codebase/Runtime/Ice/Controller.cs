@@ -499,7 +499,7 @@ namespace DraraNor.Ice
 					{
 						isPrivacyTurnedOn = unicastAddresses.Any(ai => ai.Address.AddressFamily == AddressFamily.InterNetworkV6 && ai.SuffixOrigin == SuffixOrigin.Random);
 					}
-					catch (NotImplementedException)
+					catch (Exception)
 					{
 						// Means this is running on mono. We'll just have to ignore
 					}
@@ -510,18 +510,18 @@ namespace DraraNor.Ice
 						{
 							if (address.DuplicateAddressDetectionState != DuplicateAddressDetectionState.Preferred)
 								continue;
+
+							if (address.IsTransient) // Transients have a "lifetime" on Win and Mac and last for "seconds." not good enough
+								continue;
+
+							// IPv6 Privacy Extensions are supported, but we want the network device to be managing its IP, not individual apps
+							if (isPrivacyTurnedOn && IsGlobalIPv6(address.Address) && address.SuffixOrigin != SuffixOrigin.Random)
+								continue;
 						}
-						catch (NotImplementedException)
+						catch (Exception)
 						{
 							// Means this is running on mono. We'll just have to ignore
 						}
-
-						if (address.IsTransient) // Transients have a "lifetime" on Win and Mac and last for "seconds." not good enough
-							continue;
-
-						// IPv6 Privacy Extensions are supported, but we want the network device to be managing its IP, not individual apps
-						if (isPrivacyTurnedOn && IsGlobalIPv6(address.Address) && address.SuffixOrigin != SuffixOrigin.Random)
-							continue;
 
 						if (address.Address.AddressFamily == AddressFamily.InterNetwork)
 						{
