@@ -272,6 +272,17 @@ namespace Tabula.GameModule
                         case "SaveModel":
                             SaveModel();
                             return true;
+                        case "AddStructuresFromCalibration":
+                            if ((bool)args[1])
+                                _apply(new Message() { op = "list_clear", guid = Model.__guid, name = "Structures" }, null);
+                            foreach (var shape in args[0])
+                            {
+                                var points = shape.Select(p => new Vector2f((float)p[0], (float)p[1])).ToList();
+                                if (points.Count < 3) continue;
+                                var center = new Vector2f(points.Average(p => p.x), points.Average(p => p.y));
+                                _create_structure(new Structure() { position = center, vertices = points.Select(p => new Vector2f(p.x - center.x, p.y - center.y)).ToList() });
+                            }
+                            return true;
                         case "SetEditingPolygon":
                             _apply(new Message() { op = "list_clear", guid = Model.Polygon.__guid, name = "vertices" }, null);
                             return true;

@@ -3,6 +3,7 @@
 //   GameModule [--port N] [--model PATH] [--module-name NAME]   (other arguments are accepted and ignored)
 using System;
 using System.IO;
+using System.Runtime.InteropServices;
 using System.Threading;
 using Tabula.PWG.SARGAME;
 using Tabula.SharedObjectMap;
@@ -30,8 +31,8 @@ namespace Tabula.GameModule
             int exit_code = 0;
             var quit = new ManualResetEventSlim();
             server.OnQuit = (code) => { exit_code = code; quit.Set(); };
-            Console.CancelKeyPress += (s, e) => { e.Cancel = true; quit.Set(); };
-            AppDomain.CurrentDomain.ProcessExit += (s, e) => ProcessInfo.Remove();
+            using var on_term = PosixSignalRegistration.Create(PosixSignal.SIGTERM, (c) => { c.Cancel = true; quit.Set(); });
+            using var on_int = PosixSignalRegistration.Create(PosixSignal.SIGINT, (c) => { c.Cancel = true; quit.Set(); });
 
             server.Start(port);
             ProcessInfo.Write(module_name);

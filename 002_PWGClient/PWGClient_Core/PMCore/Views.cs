@@ -7,6 +7,7 @@ using Avalonia;
 using Avalonia.Media;
 using SkiaSharp;
 using Tabula.SharedObjectMap;
+using Tabula.WebServices.Arguments;
 using MenuItem = Avalonia.Controls.MenuItem;
 
 namespace Tabula.PMCore
@@ -41,6 +42,12 @@ namespace Tabula.PMCore
         public async Task SaveModel() { await CallMethod(nameof(SaveModel)); }
 
         public void RemoveEntity(EntityView entity) { entity.Remove(); }
+
+        // the module turns the calibration's shapes (each a list of [x, y] screen points) into structures
+        public async Task AddStructuresFromCalibration(ImageData image_data, bool clear_structures)
+        {
+            await CallMethod(nameof(AddStructuresFromCalibration), image_data.Shapes, clear_structures);
+        }
     }
 
     public class ScreenView : GuidObjectSyncView<Screen>
