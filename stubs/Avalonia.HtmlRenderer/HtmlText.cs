@@ -15,7 +15,7 @@ namespace Avalonia.HtmlRenderer
             string text = Regex.Replace(html, @"<(head|script|style)\b.*?</\1\s*>|<!--.*?-->", "", RegexOptions.Singleline | RegexOptions.IgnoreCase);
             text = Regex.Replace(text, @"\s+", " ");
             text = Regex.Replace(text, @"<li\b[^>]*>", "\n• ", RegexOptions.IgnoreCase);
-            text = Regex.Replace(text, @"<(br|/?p|/?div|/?h[1-6]|/?ul|/?ol|/li|/?tr|/?table|hr)\b[^>]*>", "\n", RegexOptions.IgnoreCase);
+            text = Regex.Replace(text, @"<(br|/?p|/?div|/?h[1-6]|/?ul|/?ol|/?tr|/?table|hr)\b[^>]*>", "\n", RegexOptions.IgnoreCase);
             text = Regex.Replace(text, @"<[^>]*>", "");
             text = WebUtility.HtmlDecode(text);
             text = Regex.Replace(text, @" *\n *", "\n");
