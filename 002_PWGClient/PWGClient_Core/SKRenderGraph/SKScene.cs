@@ -100,8 +100,16 @@ namespace Tabula.SKRenderGraph
             if (parent != null)
                 parent.Children.Add(obj);
             else
-                Objects.Add(obj);
+                lock (Objects)
+                    Objects.Add(obj);
             Refresh();
+        }
+
+        // the objects are drawn on the render thread while the UI thread adds and removes them
+        List<SKObject> _objects()
+        {
+            lock (Objects)
+                return Objects.ToList();
         }
 
         void _set_scene(SKObject obj)
@@ -118,7 +126,8 @@ namespace Tabula.SKRenderGraph
             if (obj.Parent != null)
                 obj.Parent.Children.Remove(obj);
             else
-                Objects.Remove(obj);
+                lock (Objects)
+                    Objects.Remove(obj);
             obj.IsSelected = false;
             if (_dragged == obj || _dragged?.Parent == obj)
                 _dragged = null;
@@ -130,7 +139,7 @@ namespace Tabula.SKRenderGraph
         {
             if (obj == null || !obj.IsSelectable)
                 return;
-            foreach (var o in Objects)
+            foreach (var o in _objects())
                 if (o != obj)
                     o.IsSelected = false;
             obj.IsSelected = true;
@@ -140,7 +149,7 @@ namespace Tabula.SKRenderGraph
 
         public void UnSelectAllObjects(bool notify = false)
         {
-            foreach (var o in Objects)
+            foreach (var o in _objects())
                 o.IsSelected = false;
             Refresh();
             if (notify)
@@ -151,7 +160,8 @@ namespace Tabula.SKRenderGraph
         // topmost enabled, hit-test visible object under a scene point
         public SKObject HitTest(SKPoint p)
         {
-            foreach (var o in Objects.OrderByDescending(o => o.Layer).ThenByDescending(o => Objects.IndexOf(o)))
+            var objects = _objects();
+            foreach (var o in Enumerable.Range(0, objects.Count).Reverse().OrderByDescending(i => objects[i].Layer).Select(i => objects[i]))
             {
                 var hit = o.HitTest(p);
                 if (hit != null)
@@ -176,7 +186,7 @@ namespace Tabula.SKRenderGraph
         public void CenterAndFit()
         {
             var bounds = SKRect.Empty;
-            foreach (var o in Objects.Where(o => o.IsEnabled))
+            foreach (var o in _objects().Where(o => o.IsEnabled))
             {
                 var b = o.GetBounds();
                 if (b.IsEmpty)
@@ -313,7 +323,7 @@ namespace Tabula.SKRenderGraph
                 default: return;
             }
 
-            foreach (var o in Objects.Where(o => o.IsSelected && o.IsEnabled && o.IsDraggable).ToList())
+            foreach (var o in _objects().Where(o => o.IsSelected && o.IsEnabled && o.IsDraggable))
             {
                 o.Move(delta);
                 o.OnMove?.Invoke(o);
@@ -335,7 +345,8 @@ namespace Tabula.SKRenderGraph
             BeforeDraw?.Invoke();
 
             // by layer, then in the order they were added
-            foreach (var o in Objects.Select((o, i) => (o, i)).OrderBy(t => t.o.Layer).ThenBy(t => t.i).Select(t => t.o).ToList())
+            var objects = _objects();
+            foreach (var o in Enumerable.Range(0, objects.Count).OrderBy(i => objects[i].Layer).Select(i => objects[i]))
                 if (o.IsEnabled)
                     o.Draw(Canvas);
 
