@@ -2,6 +2,9 @@ using System;
 using Avalonia;
 using Avalonia.ReactiveUI;
 
+// PropertyChanged.Fody weaves only the view model asking for it (Avalonia's controls raise their own changes)
+[assembly: PropertyChanged.FilterType("Tabula.PWGClient.ProgressDialogView")]
+
 namespace Tabula.PWGClient
 {
     internal static class Program

@@ -29,7 +29,6 @@ namespace Tabula.PWGClient
             DataTemplates.Add(new FuncDataTemplate<BoolCardsFieldView>((_, _) => BuildBoolFieldRow()));
             DataTemplates.Add(new FuncDataTemplate<BoolFieldView>((_, _) => BuildBooleanPropertyTemplate()));
             DataTemplates.Add(new FuncDataTemplate<StringFieldView>((_, _) => BuildTextFieldRow()));
-            DataTemplates.Add(new FuncDataTemplate<ColorFieldView>((_, _) => BuildColorFieldRow()));
             DataTemplates.Add(new FuncDataTemplate<ChoiceFieldView>((_, _) => BuildChoicePropertyRow()));
         }
 

@@ -11,6 +11,7 @@ using Material.Icons;
 using Material.Icons.Avalonia;
 using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia;
+using Avalonia.Input;
 using Avalonia.Data;
 using Avalonia.Data.Converters;
 using Avalonia.Xaml.Interactivity;
