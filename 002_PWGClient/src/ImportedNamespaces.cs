@@ -7,4 +7,3 @@ namespace PWGClient_Core.Content.Enemy { }
 namespace PWGClient_Core.Content.Event { }
 namespace PWGClient_Core.Content.Item { }
 namespace PWGClient_Core.Content.Rule { }
-namespace Tabula.PWGClient { static class CoreServiceSupport { } }
