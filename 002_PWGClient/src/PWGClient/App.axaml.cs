@@ -49,7 +49,7 @@ public partial class App : Application
         textBox.Classes.Add("property");
 
         var behavior = new LostFocusUpdateBindingBehavior();
-        behavior.Bind(LostFocusUpdateBindingBehavior.TextProperty, new Binding("value") { Converter = FindConverter(converterKey) });
+        behavior.Bind(LostFocusUpdateBindingBehavior.TextProperty, new Binding("DataContext.value") { Source = textBox, Converter = FindConverter(converterKey) });
         Interaction.GetBehaviors(textBox).Add(behavior);
 
         return grid;

@@ -61,7 +61,7 @@ public partial class SKSceneUserControl : UserControl
       Focus();
     };
 
-    Scene = new SKScene (canvas: null, surface: null);
+    Scene = this is LevelEditor ? new Tabula.PMCore.Level (null, null) : new SKScene (canvas: null, surface: null);
     Scene.OnGetMouseState += () => 
     { Scene.NativeMousePosition = new SKPoint ((float) NativeMousePosition.X, (float) NativeMousePosition.Y);
       Scene.MousePressed[0]     = MouseProperties.IsLeftButtonPressed;
