@@ -1,0 +1,170 @@
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Headless;
+using Avalonia.Headless.XUnit;
+using Avalonia.Input;
+using Avalonia.Interactivity;
+using Avalonia.LogicalTree;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
+using SkiaSharp;
+using Tabula.GameModule;
+using Tabula.PMCore;
+using Tabula.PWG.SARGAME;
+using Tabula.PWGClient;
+using Tabula.SharedObjectMap;
+using Xunit;
+using Dispatcher = Avalonia.Threading.Dispatcher;
+
+namespace PWGClient.Tests
+{
+    // The editor connected to the module stand-in (in-process, on a free 127.0.0.1 port), driven through its controls
+    public class ModuleJobTests : IDisposable
+    {
+        static readonly string Repo = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../.."));
+
+        GameModuleServer module;
+        MainWindow window;
+        MainView view;
+        string model_path;
+        static MainWindowUI UI => MainWindowUI.Instance;
+
+        // a fresh data folder (sample packages, the module's process-info), the module, the editor, connected
+        void Connect()
+        {
+            var home = Path.Combine(Path.GetTempPath(), "sargame-jobs-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(Path.Combine(home, "sargame", "Editor", "settings"));
+            File.WriteAllText(Path.Combine(home, "sargame", "Editor", "settings", "sargame.json"),
+                Newtonsoft.Json.JsonConvert.SerializeObject(new { packages_folder = Path.Combine(Repo, "stubs", "packages") }));
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", home);
+
+            model_path = Path.Combine(home, "model.json");
+            File.Copy(Path.Combine(AppContext.BaseDirectory, "model.json"), model_path);
+            module = new GameModuleServer(model_path);
+            module.Start(0);
+            ConnectionInfo.DefaultRpcPort = module.Port;
+            ProcessInfo.FilePath = Path.Combine(home, "process_info.json");
+            ProcessInfo.Write("sample_game");
+
+            window = new MainWindow();
+            window.Show();
+            view = window.GetVisualDescendants().OfType<MainView>().Single();
+            Answer("OK");   // no licence
+            RunUntil(() => UI.IsModuleProcessRunningAndNotConnected && UI.RunningModule != null);
+            Click(view, "Connect");
+            RunUntil(() => UI.IsConnected && view.tab_level_design.IsSelected && UI.Hierarchy?.Count > 0);
+            Assert.True(UI.IsConnected);
+        }
+
+        public void Dispose()
+        {
+            window?.Close();
+            module?.Stop();
+        }
+
+        static bool RunUntil(Func<bool> done, int seconds = 10)
+        {
+            var until = DateTime.Now.AddSeconds(seconds);
+            while (!done() && DateTime.Now < until)
+            {
+                Dispatcher.UIThread.RunJobs();
+                Thread.Sleep(10);
+            }
+            Dispatcher.UIThread.RunJobs();
+            return done();
+        }
+
+        // waits until the module's own model shows it
+        bool ModuleHas(Func<Model, bool> f) => RunUntil(() => { try { return f(module.Model); } catch (InvalidOperationException) { return false; } });
+
+        static void Click(Control button) => button.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+
+        // the visible button whose tooltip or text is the given one
+        static void Click(Control root, string text)
+        {
+            Button b = null;
+            RunUntil(() => (b = root.GetVisualDescendants().OfType<Button>().FirstOrDefault(x => x.IsEffectivelyVisible &&
+                (ToolTip.GetTip(x) as string == text || x.Content as string == text || (x.Content as TextBlock)?.Text == text))) != null);
+            Assert.NotNull(b);
+            Click(b);
+            Dispatcher.UIThread.RunJobs();
+        }
+
+        // the open message/choice dialog, answered with the given button
+        ProgressDialog Answer(string text)
+        {
+            ProgressDialog d = null;
+            RunUntil(() => (d = window.GetVisualDescendants().OfType<ProgressDialog>().FirstOrDefault(x => x.View.CancelText == text
+                || new[] { x.View.Choice1Text, x.View.Choice2Text }.Contains(text))) != null);
+            Assert.NotNull(d);
+            var tag = d.View.Choice1Text == text ? "1" : d.View.Choice2Text == text ? "2" : null;
+            Click(d.GetLogicalDescendants().OfType<Button>().First(b => b.Tag as string == tag));
+            return d;
+        }
+
+        // what the scene control would do each frame: size the surface, read the mouse, draw
+        static void Pump(SKSceneUserControl c)
+        {
+            c.Scene.CreateSurfaceIfNeeded((int)c.Bounds.Width, (int)c.Bounds.Height, false);
+            c.Scene.Update();
+            c.Scene.Draw();
+        }
+
+        Point At(SKSceneUserControl c, SKPoint scene_point)
+        {
+            var native = c.Scene.ToNative(scene_point);
+            return c.TranslatePoint(new Point(native.X, native.Y), window).Value;
+        }
+
+        void SceneClick(SKSceneUserControl c, SKPoint p, MouseButton button = MouseButton.Left) => SceneDrag(c, p, p, button);
+
+        void SceneDrag(SKSceneUserControl c, SKPoint from, SKPoint to, MouseButton button = MouseButton.Left)
+        {
+            Pump(c);
+            window.MouseMove(At(c, from));
+            Pump(c);
+            window.MouseDown(At(c, from), button);
+            Pump(c);
+            window.MouseMove(At(c, to));
+            Pump(c);
+            window.MouseUp(At(c, to), button);
+            Pump(c);
+            Dispatcher.UIThread.RunJobs();
+        }
+
+        [AvaloniaFact]
+        public void Shell_resets_saves_selects_from_the_hierarchy_and_zooms_with_the_keyboard()
+        {
+            Connect();
+            Assert.True(view.tab_game_settings.IsVisible && view.tab_projection.IsVisible);
+
+            // J08 reset
+            Click(view, "Reset game");
+            Answer("Yes");
+            Assert.True(RunUntil(() => module.ResetCount == 1));
+
+            // J10 the hierarchy's entity goes to the inspector
+            var ball = UI.View.Entities.First(e => e.name == "Ball 1");
+            view.hierarchy.SelectedItem = ball;
+            Assert.True(RunUntil(() => UI.SelectedItemForInspector == ball));
+
+            // J09 a move, then save: the module writes it into its file
+            ball.position.x = 111;
+            Click(view, "Save Project");
+            Assert.True(RunUntil(() => File.ReadAllText(model_path).Contains("\"x\": 111.0")));
+
+            // J12 Ctrl+Up zooms the visible scene
+            var scene = LevelEditor.Instance.Scene;
+            Pump(LevelEditor.Instance);
+            var scale = scene.CanvasScale;
+            window.KeyPress(Key.Up, RawInputModifiers.Control, PhysicalKey.ArrowUp, null);
+            Pump(LevelEditor.Instance);
+            Assert.True(scene.CanvasScale > scale);
+
+            // J11 the module settings tab
+            view.tab_game_settings.IsSelected = true;
+            Assert.True(RunUntil(() => view.page_game_settings.IsEffectivelyVisible));
+            Assert.False(UI.IsInspectorVisible);
+        }
+    }
+}
