@@ -76,7 +76,8 @@ namespace Tabula.PWGClient
     }
 
     // binds a TextBox's text to a value that is written back only when the box loses the focus
-    public class LostFocusUpdateBindingBehavior : Behavior<TextBox>
+    // (a styled element, so that its binding takes the TextBox's data context even when bound before it is attached)
+    public class LostFocusUpdateBindingBehavior : StyledElement, IBehavior
     {
         public static readonly StyledProperty<string> TextProperty = AvaloniaProperty.Register<LostFocusUpdateBindingBehavior, string>(nameof(Text), defaultBindingMode: BindingMode.TwoWay);
 
@@ -86,25 +87,31 @@ namespace Tabula.PWGClient
             set => SetValue(TextProperty, value);
         }
 
+        public AvaloniaObject AssociatedObject { get; private set; }
+
+        TextBox TextBox => AssociatedObject as TextBox;
+
         static LostFocusUpdateBindingBehavior()
         {
-            TextProperty.Changed.AddClassHandler<LostFocusUpdateBindingBehavior>((b, e) => { if (b.AssociatedObject != null) b.AssociatedObject.Text = b.Text; });
+            TextProperty.Changed.AddClassHandler<LostFocusUpdateBindingBehavior>((b, e) => { if (b.TextBox != null) b.TextBox.Text = b.Text; });
         }
 
-        protected override void OnAttached()
+        public void Attach(AvaloniaObject associatedObject)
         {
-            base.OnAttached();
-            AssociatedObject.Text = Text;
-            AssociatedObject.LostFocus += OnLostFocus;
+            AssociatedObject = associatedObject;
+            Bind(DataContextProperty, TextBox.GetObservable(DataContextProperty));
+            TextBox.Text = Text;
+            TextBox.LostFocus += OnLostFocus;
         }
 
-        protected override void OnDetaching()
+        public void Detach()
         {
-            AssociatedObject.LostFocus -= OnLostFocus;
-            base.OnDetaching();
+            if (TextBox != null)
+                TextBox.LostFocus -= OnLostFocus;
+            AssociatedObject = null;
         }
 
-        void OnLostFocus(object sender, RoutedEventArgs e) => Text = AssociatedObject.Text;
+        void OnLostFocus(object sender, RoutedEventArgs e) => Text = TextBox.Text;
     }
 
     // a choice field shown as a drop-down of its Choices (Key/Value), selecting its value
