@@ -303,6 +303,9 @@ namespace Tabula.GameModule
                                 _apply(new Message() { op = "set", guid = v.__guid, name = "x", value = value }, null);
                                 _apply(new Message() { op = "set", guid = v.__guid, name = "y", value = value }, null);
                             }
+                            // and the region (the part of the screen the output shows) is the whole screen again
+                            foreach (var (name_, value) in new[] { ("x", 0f), ("y", 0f), ("width", 1f), ("height", 1f) })
+                                _apply(new Message() { op = "set", guid = s.__guid, name = name_, value = value }, null);
                             return true;
                     }
                     break;

@@ -166,5 +166,41 @@ namespace PWGClient.Tests
             Assert.True(RunUntil(() => view.page_game_settings.IsEffectivelyVisible));
             Assert.False(UI.IsInspectorVisible);
         }
+
+        [AvaloniaFact]
+        public void Projection_warp_and_region_drags_reach_the_module_and_resets_undo_them()
+        {
+            Connect();
+            view.tab_projection.IsSelected = true;
+            var editor = ScreenEditor.Instance;
+            Assert.True(ModuleHas(m => module.CalibratorConfig.SequenceEqual(new[] { false, true, false, true, false })));
+
+            // J31 the warp's top-left corner dragged to 10% of the screen
+            SceneDrag(editor, new SKPoint(0, 0), new SKPoint(192, 108));
+            Assert.True(ModuleHas(m => Math.Abs(m.OutputSurfaces[0].vertices[0].x - 0.1f) < 0.01f && Math.Abs(m.OutputSurfaces[0].vertices[0].y - 0.1f) < 0.01f));
+            Click(view, "Reset projection warp");
+            Answer("Yes");
+            Assert.True(ModuleHas(m => m.OutputSurfaces[0].vertices[0].x == 0 && m.OutputSurfaces[0].vertices[0].y == 0));
+            Assert.True(RunUntil(() => UI.View.OutputSurfaces[0].vertices[0].x == 0));
+
+            // J32 the region's bottom-right corner dragged in: the region shrinks, the reset gives it back
+            Click(view, "Region");
+            Assert.True(ModuleHas(m => module.CalibratorConfig.SequenceEqual(new[] { true, false, false, false, false })));
+            SceneDrag(editor, new SKPoint(1920, 1080), new SKPoint(960, 540));
+            Assert.True(ModuleHas(m => Math.Abs(m.OutputSurfaces[0].width - 0.5f) < 0.01f && Math.Abs(m.OutputSurfaces[0].height - 0.5f) < 0.01f));
+            Assert.Equal("The region may be too small for playing", RunUntil(() => UI.InfoBox.ErrorMessage != null) ? UI.InfoBox.ErrorMessage : null);
+            Click(view, "Reset projection warp");
+            Answer("Yes");
+            Assert.True(ModuleHas(m => m.OutputSurfaces[0].width == 1 && m.OutputSurfaces[0].height == 1));
+
+            // J35 zoom in, fit
+            var scale = editor.Scene.CanvasScale;
+            Click(view, "Zoom in");
+            Pump(editor);
+            Assert.NotEqual(scale, editor.Scene.CanvasScale);
+            Click(view, "Fit into view");
+            Pump(editor);
+            Assert.Equal(scale, editor.Scene.CanvasScale, 3);
+        }
     }
 }
