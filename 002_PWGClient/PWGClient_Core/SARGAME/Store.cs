@@ -17,8 +17,8 @@ namespace Tabula.PWG.SARGAME
     public class StorePackage
     {
         public string id;
-        public string name;
-        public string Version;
+        public string name { get; set; }
+        public string Version { get; set; }
         public int protocol;
         public decimal price;
         public string file;         // the package's zip, relative to the store

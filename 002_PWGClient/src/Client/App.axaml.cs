@@ -338,7 +338,7 @@ namespace Tabula.PWGClient
                 // Close
                 process_module.CloseMainWindow();                
             }
-            else if (OperatingSystem.IsMacOS())
+            else if (OperatingSystem.IsMacOS() || OperatingSystem.IsLinux())
             {
                 SARGAME.App.log($"StopModule(): (Mac) killing process {process_module.Id}");
                 process_module.Kill();

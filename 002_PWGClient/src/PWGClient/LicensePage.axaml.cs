@@ -158,6 +158,7 @@ public partial class LicensePage : UserControl
         else
         {
             SARGAME.App.logError($"Error activating trial license, activate_ret={activate_ret}");
+            await ProgressDialog.ShowMessageAsync($"Error activating trial license.\n\nCode: {activate_ret}", "OK", false, "dialog");
             MainWindowUI.Instance.IsBusy = false;
         }
     }

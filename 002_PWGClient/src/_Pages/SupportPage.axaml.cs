@@ -31,7 +31,7 @@ namespace Tabula.PWGClient
 
         private async void bt_send_request(object sender, RoutedEventArgs args)
         {
-            if (!System.Text.RegularExpressions.Regex.IsMatch(MainWindowUI.Instance.SupportRequestEmail, @"\A(?:[a-z0-9!#$%&'*+/=?^_`{|}~-]+(?:\.[a-z0-9!#$%&'*+/=?^_`{|}~-]+)*@(?:[a-z0-9](?:[a-z0-9-]*[a-z0-9])?\.)+[a-z0-9](?:[a-z0-9-]*[a-z0-9])?)\Z", System.Text.RegularExpressions.RegexOptions.IgnoreCase))
+            if (!System.Text.RegularExpressions.Regex.IsMatch(MainWindowUI.Instance.SupportRequestEmail ?? "", @"\A(?:[a-z0-9!#$%&'*+/=?^_`{|}~-]+(?:\.[a-z0-9!#$%&'*+/=?^_`{|}~-]+)*@(?:[a-z0-9](?:[a-z0-9-]*[a-z0-9])?\.)+[a-z0-9](?:[a-z0-9-]*[a-z0-9])?)\Z", System.Text.RegularExpressions.RegexOptions.IgnoreCase))
             {
                 await ProgressDialog.ShowMessageAsync("Please enter a valid email", "OK", false, "dialog");
                 return;

@@ -131,6 +131,7 @@ namespace Tabula.PWGClient
             #region SARGAME
             SARGAME = new PWG.SARGAME.SARGAME();
             var val = SARGAME.Load();
+            Dispatcher.UIThread.Post(() => PWGClient.MainWindowUI.Instance.RaisePropertyChanged("SARGAME"));
             if (val != 1)
             {
                 Sentry.SentrySdk.CaptureMessage($"SARGAME.Load() ret={val}", Sentry.SentryLevel.Error);

@@ -19,7 +19,7 @@ namespace Tabula.PWGClient
         public static MainWindowUI Instance;
 
         public ModelView View { get { return PWG.SARGAME.SARGAME.View; } }
-        internal PWG.SARGAME.SARGAME SARGAME { get { return App.SARGAME; } }
+        public PWG.SARGAME.SARGAME SARGAME { get { return App.SARGAME; } }
 
         public LevelEditor LevelEditor { get { return LevelEditor.Instance; } }
 
