@@ -30,7 +30,7 @@ namespace PWGClient.Tests
         static MainWindowUI UI => MainWindowUI.Instance;
 
         // a fresh data folder (sample packages, the module's process-info), the module, the editor, connected
-        void Connect()
+        void Connect(Action before_connect = null)
         {
             var home = Path.Combine(Path.GetTempPath(), "sargame-jobs-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(Path.Combine(home, "sargame", "Editor", "settings"));
@@ -51,6 +51,7 @@ namespace PWGClient.Tests
             view = window.GetVisualDescendants().OfType<MainView>().Single();
             Answer("OK");   // no licence
             RunUntil(() => UI.IsModuleProcessRunningAndNotConnected && UI.RunningModule != null);
+            before_connect?.Invoke();
             Click(view, "Connect");
             RunUntil(() => UI.IsConnected && view.tab_level_design.IsSelected && UI.Hierarchy?.Count > 0);
             Assert.True(UI.IsConnected);
@@ -201,6 +202,33 @@ namespace PWGClient.Tests
             Click(view, "Fit into view");
             Pump(editor);
             Assert.Equal(scale, editor.Scene.CanvasScale, 3);
+        }
+
+        [AvaloniaFact]
+        public void Calibration_stops_at_the_licence_and_the_calibrations_shapes_become_structures()
+        {
+            Connect(() =>
+            {
+                App.SARGAME.CreateScenario("Room");
+                module.Model.ScenarioId = App.SARGAME.Scenarios.Last().id;
+                module.Model.ProjectName = "calibrator";
+            });
+            view.tab_projection.IsSelected = true;
+
+            // J33 the markers step, then the licence gate
+            Click(view, "Calibration");
+            Answer("Continue");
+            Assert.True(ModuleHas(m => module.CalibratorConfig.SequenceEqual(new[] { false, false, true, false, true })));
+            RunUntil(() => false, 1);   // the markers' placement is checked every 0.5 s
+            Click(view, "Start Calibration");
+            Assert.Equal("Not licensed!", Answer("OK").View.Message);
+            Assert.True(RunUntil(() => UI.ProjectionSetupMode == MainWindowUI.ProjectionSetupModes.Warp));
+
+            // what follows the gate: the shapes found in the photo become the module's structures
+            var image_data = new Tabula.WebServices.Arguments.ImageData() { Shapes = new List<List<object>>() { new() { new[] { 100f, 100f }, new[] { 300f, 100f }, new[] { 200f, 300f } } } };
+            UI.View.AddStructuresFromCalibration(image_data, true).Wait(5000);
+            Assert.True(ModuleHas(m => m.Structures.Count == 1 && m.Structures[0].vertices.Count == 3));
+            Assert.True(RunUntil(() => UI.View.Structures.Count == 1 && PMViewExt.GetPMViewsOfType<PMStructureView>().Count == 1));
         }
     }
 }
