@@ -30,7 +30,7 @@ namespace PWGClient.Tests
         static MainWindowUI UI => MainWindowUI.Instance;
 
         // a fresh data folder (sample packages, the module's process-info), the module, the editor, connected
-        void Connect(Action before_connect = null)
+        void Connect(Action before_connect = null, Func<string, string> edit_model = null)
         {
             var home = Path.Combine(Path.GetTempPath(), "sargame-jobs-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(Path.Combine(home, "sargame", "Editor", "settings"));
@@ -39,7 +39,8 @@ namespace PWGClient.Tests
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", home);
 
             model_path = Path.Combine(home, "model.json");
-            File.Copy(Path.Combine(AppContext.BaseDirectory, "model.json"), model_path);
+            var json = File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "model.json"));
+            File.WriteAllText(model_path, edit_model?.Invoke(json) ?? json);
             module = new GameModuleServer(model_path);
             module.Start(0);
             ConnectionInfo.DefaultRpcPort = module.Port;
@@ -57,10 +58,12 @@ namespace PWGClient.Tests
             Assert.True(UI.IsConnected);
         }
 
+        // the module goes away: the editor sees the connection lost
         public void Dispose()
         {
-            window?.Close();
             module?.Stop();
+            RunUntil(() => !UI.IsConnected);
+            window?.Close();
         }
 
         static bool RunUntil(Func<bool> done, int seconds = 10)
@@ -229,6 +232,80 @@ namespace PWGClient.Tests
             UI.View.AddStructuresFromCalibration(image_data, true).Wait(5000);
             Assert.True(ModuleHas(m => m.Structures.Count == 1 && m.Structures[0].vertices.Count == 3));
             Assert.True(RunUntil(() => UI.View.Structures.Count == 1 && PMViewExt.GetPMViewsOfType<PMStructureView>().Count == 1));
+        }
+
+        // the create dialog's tile of the given type, chosen
+        void ChooseToCreate(string type)
+        {
+            EntityCreateDialog dialog = null;
+            Assert.True(RunUntil(() => (dialog = window.GetVisualDescendants().OfType<EntityCreateDialog>().FirstOrDefault()) != null));
+            var tab = dialog.GetLogicalDescendants().OfType<TabItem>().First(t => t.GetLogicalDescendants().OfType<ItemsControl>().Any(i => i.Items.OfType<EntityCreate>().Any(e => e.type == type)));
+            tab.IsSelected = true;
+            Button tile = null;
+            RunUntil(() => (tile = dialog.GetVisualDescendants().OfType<Button>().FirstOrDefault(b => (b.DataContext as EntityCreate)?.type == type)) != null);
+            Click(tile);
+        }
+
+        [AvaloniaFact]
+        public void Design_creates_draws_deletes_locks_and_opens_the_object_menu()
+        {
+            // one more template the module offers, behind a licence feature
+            Connect(edit_model: j => j.Replace("\"entities_to_create\": [", "\"entities_to_create\": [ { \"type\": \"fireworks\", \"category\": \"objects\", \"show_editor\": true, \"has_visual\": true, \"license_feature\": \"business\", \"fields\": [] },"));
+            var level = LevelEditor.Instance;
+            int entities = module.Model.Entities.Count;
+
+            // J36 a visual entity placed by a click, a non-visual one at once, a licensed one refused
+            Click(view, "Create Object or Effect");
+            ChooseToCreate("ball");
+            SceneClick(level, new SKPoint(500, 300));
+            Assert.True(ModuleHas(m => m.Entities.Count == entities + 1 && m.Entities.Last().position.x == 500));
+            Assert.True(RunUntil(() => UI.Hierarchy.OfType<EntityView>().Count(e => e.type == "ball") == 2));
+            Click(view, "Create Object or Effect");
+            ChooseToCreate("stars");
+            Assert.True(ModuleHas(m => m.Entities.Any(e => e.type == "stars")));
+            Click(view, "Create Object or Effect");
+            ChooseToCreate("fireworks");
+            Assert.Equal("Your license does not support this feature", Answer("OK").View.Message);
+            Assert.DoesNotContain(module.Model.Entities, e => e.type == "fireworks");
+
+            // J37 a 4-point polygon closed on its first point becomes a structure; a crossing one is refused
+            void Draw(params (float x, float y)[] points)
+            {
+                Click(view, "Draw Structure");
+                foreach (var p in points)
+                {
+                    int n = UI.View.Polygon.vertices.Count;
+                    SceneClick(level, new SKPoint(p.x, p.y));
+                    RunUntil(() => UI.View.Polygon.vertices.Count == n + 1 || !UI.IsDrawingStructure);
+                }
+            }
+            Draw((100, 100), (300, 100), (300, 250), (100, 250), (102, 101));
+            Assert.True(ModuleHas(m => m.Structures.Count == 3 && m.Structures[2].position.x == 200 && m.Structures[2].vertices.Count == 4));
+            StructureView drawn = null;     // the drawn structure ends selected
+            Assert.True(RunUntil(() => UI.View.Structures.Count == 3 && UI.SelectedItem == (drawn = UI.View.Structures[2])));
+            Draw((1000, 800), (1200, 1000), (1200, 800), (1000, 1000));
+            Click(view, "Draw Structure");
+            RunUntil(() => false, 1);
+            Assert.Equal(3, module.Model.Structures.Count);
+
+            // J38 the Delete key removes the selected structure
+            window.KeyPress(Key.Delete, RawInputModifiers.None, PhysicalKey.Delete, null);
+            Answer("Yes");
+            Assert.True(ModuleHas(m => m.Structures.Count == 2));
+
+            // J39/J40 locked structures do not move, unlocked ones are dragged
+            Click(view, "Lock/Unlock Structures");
+            SceneDrag(level, new SKPoint(600, 500), new SKPoint(650, 500));
+            Click(view, "Lock/Unlock Structures");
+            SceneDrag(level, new SKPoint(600, 520), new SKPoint(600, 560));
+            Assert.True(ModuleHas(m => m.Structures[0].position.x == 600 && Math.Abs(m.Structures[0].position.y - 540) < 0.5f));
+
+            // J40 a right click on an entity opens its menu; its item runs the action on the module
+            SceneClick(level, new SKPoint(960, 540), MouseButton.Right);
+            MenuItem item = null;
+            Assert.True(RunUntil(() => (item = LevelDesignPage.Instance.canvas.Children.Count > 0 ? UI.View.Entities.First(e => e.name == "Ball 1").MenuItems.FirstOrDefault() : null) != null));
+            item.RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
+            Assert.True(RunUntil(() => module.ActionsRun.Contains("Ball 1.ResetPosition")));
         }
     }
 }

@@ -55,6 +55,8 @@ namespace Tabula.PWGClient
             PointerEntered += (s, e) => { MousePosition = e.GetPosition(this); };
             PointerMoved += (s, e) => { MousePosition = e.GetPosition(this); };
             PointerExited += (s, e) => { MousePosition = new Point(-1, -1); };
+            // a right click on an object opens its menu
+            PointerReleased += (s, e) => { if (e.InitialPressMouseButton == MouseButton.Right && Scene.HitTest(Scene.MousePosition).GetPMViewFromVisual() is PMEntityView v) MainWindowUI.Instance.OpenObjectMenu(v); };
 
             base.OnInitialized();
         }
