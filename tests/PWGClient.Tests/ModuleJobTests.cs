@@ -81,7 +81,7 @@ namespace PWGClient.Tests
         // waits until the module's own model shows it
         bool ModuleHas(Func<Model, bool> f) => RunUntil(() => { try { return f(module.Model); } catch (InvalidOperationException) { return false; } });
 
-        static void Click(Control button) => button.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        static void Click(Control button) => button.RaiseEvent(new RoutedEventArgs(button is MenuItem ? MenuItem.ClickEvent : Button.ClickEvent));
 
         // the visible button whose tooltip or text is the given one
         static void Click(Control root, string text)
@@ -304,8 +304,84 @@ namespace PWGClient.Tests
             SceneClick(level, new SKPoint(960, 540), MouseButton.Right);
             MenuItem item = null;
             Assert.True(RunUntil(() => (item = LevelDesignPage.Instance.canvas.Children.Count > 0 ? UI.View.Entities.First(e => e.name == "Ball 1").MenuItems.FirstOrDefault() : null) != null));
-            item.RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
+            Click(item);
             Assert.True(RunUntil(() => module.ActionsRun.Contains("Ball 1.ResetPosition")));
+        }
+
+        // a mouse press and release in the middle of a control
+        void Press(Control c)
+        {
+            var p = c.TranslatePoint(new Point(c.Bounds.Width / 2, c.Bounds.Height / 2), window).Value;
+            window.MouseDown(p, MouseButton.Left);
+            window.MouseUp(p, MouseButton.Left);
+            Dispatcher.UIThread.RunJobs();
+        }
+
+        static T Find<T>(Control root, Func<T, bool> which) where T : Control
+        {
+            T found = null;
+            RunUntil(() => (found = root.GetVisualDescendants().OfType<T>().FirstOrDefault(which)) != null);
+            Assert.NotNull(found);
+            return found;
+        }
+
+        static object FieldOnModule(Model m, string entity, string field) => m.Entities.First(e => e.name == entity).fields.First(f => f.name == field).value;
+
+        [AvaloniaFact]
+        public void Inspector_edits_fields_runs_actions_locks_and_adds_then_removes_a_structure_effect()
+        {
+            // an int field on the ball
+            Connect(edit_model: j => new System.Text.RegularExpressions.Regex("\"fields\": \\[\\s*\\{\\s*\"name\": \"radius\"").Replace(j, "\"fields\": [ { \"name\": \"score\", \"type\": \"int\", \"value\": 5 }, { \"name\": \"radius\"", 1));
+            var ball = UI.View.Entities.First(e => e.name == "Ball 1");
+            view.hierarchy.SelectedItem = ball;
+            Assert.True(RunUntil(() => UI.SelectedItemForInspector == ball));
+
+            // J41 an int field: text that is not a number changes nothing, a number reaches the module
+            var score = Find<TextBox>(view.inspector, t => (t.DataContext as FieldView)?.name == "score");
+            score.Text = "abc";
+            score.RaiseEvent(new RoutedEventArgs(InputElement.LostFocusEvent));
+            Assert.Equal(5L, Convert.ToInt64(ball.fields.First(f => f.name == "score").value));
+            score.Text = "7";
+            score.RaiseEvent(new RoutedEventArgs(InputElement.LostFocusEvent));
+            Assert.True(ModuleHas(m => Convert.ToInt64(FieldOnModule(m, "Ball 1", "score")) == 7));
+            // bool cards
+            Click(view.inspector, "Still");
+            Assert.True(ModuleHas(m => FieldOnModule(m, "Ball 1", "bouncy") is false));
+
+            // J42 the action button runs on the module; J43 the header's lock
+            Click(view.inspector, "Reset position");
+            Assert.True(RunUntil(() => module.ActionsRun.Contains("Ball 1.ResetPosition")));
+            Press(Find<Viewbox>(view.inspector, v => v.Tag as string == "lock"));
+            Assert.True(ModuleHas(m => m.Entities.First(e => e.name == "Ball 1").is_locked));
+
+            // J45 a structure's flag
+            var wall = UI.View.Structures[0];
+            view.hierarchy.SelectedItem = wall;
+            Assert.True(RunUntil(() => UI.SelectedItemForInspector == wall));
+            var mask = Find<TextBlock>(view.inspector, t => t.Text == "Is Mask").GetVisualParent().GetVisualDescendants().OfType<CheckBox>().First();
+            mask.IsChecked = true;
+            Assert.True(ModuleHas(m => m.Structures[0].is_mask));
+
+            // J46/J47 an effect added from the dialog, expanded, removed: the module's structure is as before
+            string before = Newtonsoft.Json.JsonConvert.SerializeObject(module.Model.Structures[0]);
+            Press(Find<Border>(view.inspector, b => b.Child is Material.Icons.Avalonia.MaterialIcon { Kind: (Material.Icons.MaterialIconKind)5238 }));
+            Click(Find<Button>(window, b => (b.DataContext as EntityCreate)?.type == "glow"));
+            Assert.True(ModuleHas(m => m.Structures[0].effects.Count == 1 && m.Structures[0].effects[0].type == "glow"));
+            Assert.True(RunUntil(() => wall.effects.Count == 1 && wall.effects[0].IsExpanded));
+            var header = Find<TextBlock>(view.inspector, t => t.DataContext == wall.effects[0] && t.Text == wall.effects[0].Name);
+            Press(header);
+            Assert.False(wall.effects[0].IsExpanded);
+            Press(Find<Material.Icons.Avalonia.MaterialIcon>(view.inspector, i => i.Kind == Material.Icons.MaterialIconKind.Delete));
+            Assert.True(ModuleHas(m => m.Structures[0].effects.Count == 0));
+            Assert.Equal(before, Newtonsoft.Json.JsonConvert.SerializeObject(module.Model.Structures[0]));
+
+            // J48 the Structures group's menu clears them all
+            var group = Find<TextBlock>(view.hierarchy, t => t.Text == "Structures");
+            group.ContextMenu.Open(group);
+            Click(group.ContextMenu.Items.OfType<MenuItem>().Single(i => i.Header as string == "Remove All"));
+            Answer("Yes");
+            Assert.True(ModuleHas(m => m.Structures.Count == 0));
+            Assert.True(RunUntil(() => UI.View.Structures.Count == 0 && PMViewExt.GetPMViewsOfType<PMStructureView>().Count == 0));
         }
     }
 }

@@ -337,7 +337,12 @@ namespace Tabula.PMCore
     {
         public override string __Name => Model.name;
 
-        public object value { get => Model.value; set => Set(ref Model.value, value); }
+        // the fields of an entity with sync_fields off (rules being edited) stay local; with it on a set reaches the module even when equal (a preset applied)
+        public object value
+        {
+            get => Model.value;
+            set { if (__Parent is EntityView e && !e.sync_fields) { Model.value = value; RaisePropertyChanged(nameof(value)); OnChanged(nameof(value)); } else if (!Set(ref Model.value, value)) SharedObjectMap.SharedObjectMap.Client?.SendSet(__Guid, nameof(value), value); }
+        }
         public string name => Model.name;
         public string Label => string.IsNullOrEmpty(Model.name_desc) ? Model.name : Model.name_desc;
         public string tooltip => Model.tooltip;
