@@ -7,6 +7,7 @@ using Avalonia.Interactivity;
 using Avalonia.LogicalTree;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
+using TheArtOfDev.HtmlRenderer.Avalonia;
 using SkiaSharp;
 using Tabula.GameModule;
 using Tabula.PMCore;
@@ -382,6 +383,61 @@ namespace PWGClient.Tests
             Answer("Yes");
             Assert.True(ModuleHas(m => m.Structures.Count == 0));
             Assert.True(RunUntil(() => UI.View.Structures.Count == 0 && PMViewExt.GetPMViewsOfType<PMStructureView>().Count == 0));
+        }
+
+        [AvaloniaFact]
+        public void Module_settings_show_the_guide_edit_settings_and_pick_apply_and_copy_presets()
+        {
+            Connect();
+            view.tab_game_settings.IsSelected = true;
+            var page = view.page_game_settings;
+            Entity Rules(Model m) => m.Entities.First(e => e.name == "#RulesSettings");
+
+            // J49 the module's guide; J50 a general setting; J51 a visual setting
+            Assert.True(RunUntil(() => page.FindControl<HtmlPanel>("html_panel").Text?.Contains("A sample module") == true));
+            page.FindControl<TabItem>("tab_settings").IsSelected = true;
+            Find<CheckBox>(page, c => (c.DataContext as FieldView)?.name == "detect_input_focus").IsChecked = false;
+            Assert.True(ModuleHas(m => FieldOnModule(m, "#GeneralSettings", "detect_input_focus") is false));
+            page.FindControl<TabItem>("tab_visual").IsSelected = true;
+            Find<ComboBox>(page, c => (c.DataContext as FieldView)?.name == "theme").SelectedValue = "neon";
+            Assert.True(ModuleHas(m => FieldOnModule(m, "#VisualSettings", "theme") as string == "neon"));
+
+            // J52 picking a preset loads its values into the rules, locally
+            page.FindControl<TabItem>("tab_rules").IsSelected = true;
+            Find<ComboBox>(page, c => c.Items.Contains("Custom 1")).SelectedItem = "Custom 1";
+            Assert.True(RunUntil(() => Convert.ToInt64(UI.RulesSettingsEntity.fields.First(f => f.name == "lives").value) == 5));
+            RunUntil(() => false, 1);
+            Assert.Equal(3L, Convert.ToInt64(FieldOnModule(module.Model, "#RulesSettings", "lives")));
+
+            // J53 applying it sends the rules to the module
+            Click(page, "Apply");
+            Assert.True(ModuleHas(m => Rules(m).preset == "Custom 1" && Convert.ToInt64(FieldOnModule(m, "#RulesSettings", "lives")) == 5
+                && Convert.ToDouble(FieldOnModule(m, "#RulesSettings", "speed")) == 1.5));
+
+            // J54 copied into the second custom preset
+            Click(page, "Copy");
+            var popup = page.FindControl<Avalonia.Controls.Primitives.Popup>("preset_copy_popup");
+            Assert.True(RunUntil(() => popup.IsOpen));
+            ((Control)popup.Child).GetVisualDescendants().OfType<ComboBox>().Single().SelectedItem = "Custom 2";
+            Click(((Control)popup.Child).GetVisualDescendants().OfType<Button>().First(b => b.Content as string == "Copy"));
+            Assert.True(ModuleHas(m => Rules(m).presets.First(p => p.name == "Custom 2").fields.TryGetValue("lives", out var v) && Convert.ToInt64(v) == 5));
+            Assert.True(RunUntil(() => UI.RulesSettingsEntity.SelectedPreset == "Custom 2" && !popup.IsOpen));
+        }
+
+        [AvaloniaFact]
+        public void Pointer_test_page_lists_events_and_the_room_calibration_window_opens_from_the_toolbar()
+        {
+            Connect();
+            view.tab_dashboard.IsSelected = true;
+            view.page_dashboard.FindControl<TabItem>("tab_pointer_test").IsSelected = true;
+            var page = Find<PointerTestPage>(view, _ => true);
+            page.event_list.PointerPressed = true;
+            Press(page);
+            Assert.Contains(page.event_list.events, e => e.Contains("PointerPressed"));
+
+            Click(view, "Room Calibration");
+            Assert.True(RunUntil(() => window.OwnedWindows.OfType<RoomCalibrationWindow>().Any()));
+            window.OwnedWindows.OfType<RoomCalibrationWindow>().Single().Close();
         }
     }
 }

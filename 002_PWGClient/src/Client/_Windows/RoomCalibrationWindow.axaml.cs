@@ -24,6 +24,7 @@ public partial class RoomCalibrationWindow : Window
 		private async void bt_calibrate(object sender, RoutedEventArgs args)
 		{
 				List<SKPoint> pts = this.FindControl<ImageCalibrationEditor>("image_calibration").GetCalibrationPoints();
+				if (pts.Count < 4) return;	// no calibration photo in this scenario
 
 				App.Client.View.Screen.CommitBegin();
 				for (int i = 0; i < 4; i++)

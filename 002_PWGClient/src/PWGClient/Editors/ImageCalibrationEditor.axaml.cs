@@ -59,7 +59,8 @@ namespace Tabula.PWGClient
         //---------------------------------------------------------------------------------------
         public override async Task ConfigureScene()
         {
-            SKImage calib_image = null;
+            var calib_image_path = App.Instance.GetCurrentScenario()?.CalibrationImagePath;
+            SKImage calib_image = calib_image_path != null && FileSystem.Exists(calib_image_path) ? SKImage.FromEncodedData(FileSystem.ReadAllBytes(calib_image_path)) : null;
 
             if (calib_image == null) return;
 
