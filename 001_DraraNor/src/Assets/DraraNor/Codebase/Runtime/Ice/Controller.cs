@@ -540,6 +540,9 @@ namespace DraraNor.Ice
 							continue;
 						}
 
+						if (iceConfig.useLoopbackOnly && !IPAddress.IsLoopback(address.Address))
+							continue;
+
 						AddHostCandidate(address.Address);
 					}
 				}
