@@ -34,6 +34,7 @@ namespace PWGClient.Tests
         {
             store?.Close();
             Directory.Delete(Path.GetDirectoryName(app.RootFolder), true);
+            new LocalAppConfig();   // the process-wide log no longer points into the deleted folder (the editor tests log through it)
         }
 
         static string FindRepo()
