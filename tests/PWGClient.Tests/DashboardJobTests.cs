@@ -57,7 +57,7 @@ namespace PWGClient.Tests
         }
 
         // the editor on a fresh local data folder whose settings name the packages folder and the store; the start
-        // ends asking for a licence ("No license found."), answered OK
+        // ends asking for a licence ("No license found.", answered OK) on the License tab
         void StartEditor(string packages = null, Func<string, string> store_xml = null)
         {
             Directory.CreateDirectory(Path.Combine(home, "sargame", "Editor", "settings"));
@@ -65,11 +65,15 @@ namespace PWGClient.Tests
                 new { packages_folder = packages ?? Path.Combine(Repo, "stubs", "packages"), store_url = ServeStore(store_xml ?? (x => x)) }));
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", home);
             ProcessInfo.FilePath = Path.Combine(home, "process_info.json");
+            new Tabula.LocalAppConfig();   // until the editor makes its own, no log of another test's (maybe deleted) folder
             window = new MainWindow();
             App.MainWindow = window;
             window.Show();
             view = window.GetVisualDescendants().OfType<MainView>().Single();
-            Answer("No license found.", "OK");
+            RunUntil(() => HasText(window, "No license found.") || view.page_dashboard.tab_license.IsSelected);
+            if (HasText(window, "No license found."))
+                Answer("No license found.", "OK");
+            RunUntil(() => App.SARGAME?.PackagesFolder == (packages ?? Path.Combine(Repo, "stubs", "packages")) && view.page_dashboard.tab_license.IsSelected);
         }
 
         // a command of the given name, first in PATH, running 'script'
@@ -184,10 +188,12 @@ namespace PWGClient.Tests
             {
                 RunUntil(() => ButtonWithTip("Connect") != null);
                 Click(ButtonWithTip("Connect"));
-                RunUntil(() => MainWindowUI.Instance.IsConnected && MainWindowUI.Instance.AuthCode != null, 30);
+                RunUntil(() => MainWindowUI.Instance.IsConnected && view.tab_level_design.IsSelected && MainWindowUI.Instance.AuthCode != null, 30);
                 Assert.True(MainWindowUI.Instance.IsConnected);
                 Assert.True(view.tab_level_design.IsSelected);
                 Assert.True(HasText(view, MainWindowUI.Instance.AuthCode));
+                RunUntil(() => HasText(view, "connections:1"));
+                Assert.True(HasText(view, "playing:0"));
 
                 RunUntil(() => ButtonWithTip("Stop running module") != null);
                 Click(ButtonWithTip("Stop running module"));
@@ -196,6 +202,7 @@ namespace PWGClient.Tests
                 Assert.True(process.HasExited);
                 Assert.False(MainWindowUI.Instance.IsConnected);
                 Assert.True(view.tab_dashboard.IsSelected);
+                Assert.Equal(0, view.hierarchy.ItemCount);
             }
             finally
             {

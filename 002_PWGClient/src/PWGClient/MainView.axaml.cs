@@ -425,6 +425,8 @@ namespace Tabula.PWGClient
             FlyoutBase.ShowAttachedFlyout(item);
         }
 
+        private void bt_about_Click(object sender, RoutedEventArgs args) => App.Instance.AboutMenuItem_OnClick(sender, args);
+
         private async void bt_calibrate_Click(object sender, RoutedEventArgs args)
         {
             var window = new RoomCalibrationWindow();

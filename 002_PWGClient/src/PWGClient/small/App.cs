@@ -689,6 +689,7 @@ namespace Tabula.PWGClient
                 MainView.Instance.tab_dashboard.IsSelected = true;
                 PWGClient.MainWindowUI.Instance.IsInspectorVisible = false;
                 PWGClient.MainWindowUI.Instance.ResetRecentObjects();
+                PWGClient.MainWindowUI.Instance.RaiseAllPropertyChanged();
             }
         }
 
