@@ -228,6 +228,12 @@ namespace PWGClient.Tests
             Assert.Equal("Not licensed!", Answer("OK").View.Message);
             Assert.True(RunUntil(() => UI.ProjectionSetupMode == MainWindowUI.ProjectionSetupModes.Warp));
 
+            // J34 a marker clicked while reviewing goes to the inspector, whose "Disable" disables it on the module
+            UI.ProjectionSetupMode = MainWindowUI.ProjectionSetupModes.CalibrateImageMarkers;
+            ScreenEditor.Instance.Scene.SelectObject(PMViewExt.GetPMViewsOfType<PMImageMarkerView>()[0].Visual);
+            Click(view.inspector, "Disable");
+            Assert.True(ModuleHas(m => !m.Screen.image_markers[0].enabled));
+
             // what follows the gate: the shapes found in the photo become the module's structures
             var image_data = new Tabula.WebServices.Arguments.ImageData() { Shapes = new List<List<object>>() { new() { new[] { 100f, 100f }, new[] { 300f, 100f }, new[] { 200f, 300f } } } };
             UI.View.AddStructuresFromCalibration(image_data, true).Wait(5000);
@@ -348,12 +354,29 @@ namespace PWGClient.Tests
             // bool cards
             Click(view.inspector, "Still");
             Assert.True(ModuleHas(m => FieldOnModule(m, "Ball 1", "bouncy") is false));
+            // colour, choice, file (the picker closed without a file clears it); J44 the "Look" group folds
+            Find<ColorPicker>(view.inspector, _ => true).Color = Avalonia.Media.Colors.Lime;
+            Assert.True(ModuleHas(m => FieldOnModule(m, "Ball 1", "tint") as string == "#00FF00FF"));
+            var trail = Find<ComboBox>(view.inspector, c => (c.DataContext as FieldView)?.name == "trail");
+            trail.SelectedIndex = 2;
+            Assert.True(ModuleHas(m => FieldOnModule(m, "Ball 1", "trail") as string == "smoke"));
+            Click(Find<Button>(view.inspector, b => b.DataContext is FileFieldView));
+            Assert.True(ModuleHas(m => FieldOnModule(m, "Ball 1", "sprite") as string == ""));
+            Press(Find<TextBlock>(view.inspector, t => t.Text == "Look"));
+            Assert.True(RunUntil(() => !trail.IsEffectivelyVisible));
 
             // J42 the action button runs on the module; J43 the header's lock
             Click(view.inspector, "Reset position");
             Assert.True(RunUntil(() => module.ActionsRun.Contains("Ball 1.ResetPosition")));
             Press(Find<Viewbox>(view.inspector, v => v.Tag as string == "lock"));
             Assert.True(ModuleHas(m => m.Entities.First(e => e.name == "Ball 1").is_locked));
+
+            // the cursor, from the hierarchy: its X reaches the module
+            view.hierarchy.SelectedItem = UI.View.Cursor;
+            var cursor_x = Find<TextBox>(view.inspector, t => t.DataContext == UI.View.Cursor);
+            cursor_x.Text = "100";
+            cursor_x.RaiseEvent(new RoutedEventArgs(InputElement.LostFocusEvent));
+            Assert.True(ModuleHas(m => m.Cursor.position.x == 100));
 
             // J45 a structure's flag
             var wall = UI.View.Structures[0];

@@ -171,7 +171,7 @@ namespace Tabula.PMCore
     {
         public string name;
         public string name_desc;
-        public string type;         // int, float, slider, slider_percentage, bool, bool_cards, string, choice, button, file
+        public string type;         // int, float, slider, slider_percentage, bool, bool_cards, string, choice, button, file, color
         public object value;
         public string tooltip;
         public string info;
@@ -199,7 +199,8 @@ namespace Tabula.PMCore
             ["string"] = typeof(StringFieldView),
             ["choice"] = typeof(ChoiceFieldView),
             ["button"] = typeof(ButtonFieldView),
-            ["file"] = typeof(FileFieldView)
+            ["file"] = typeof(FileFieldView),
+            ["color"] = typeof(ColorFieldView)
         };
 
         public override Type GetViewType()

@@ -147,6 +147,9 @@ namespace Tabula.PMCore
         public int type { get => Model.type; set => Set(ref Model.type, value); }
         public bool enabled { get => Model.enabled; set => Set(ref Model.enabled, value); }
         public Vector2fView position => Child<Vector2fView>(Model.position);
+
+        // the inspector's "Disable"
+        public void Delete() { enabled = false; }
     }
 
     public class ScreenMarkerView : GuidObjectSyncView<ScreenMarker>
@@ -372,6 +375,7 @@ namespace Tabula.PMCore
     public class BoolFieldView : FieldView { }
     public class StringFieldView : FieldView { }
     public class ChoiceFieldView : FieldView { }
+    public class ColorFieldView : FieldView { }
 
     public class ButtonFieldView : FieldView
     {

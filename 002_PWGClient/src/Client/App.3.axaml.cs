@@ -30,6 +30,8 @@ namespace Tabula.PWGClient
             DataTemplates.Add(new FuncDataTemplate<BoolFieldView>((_, _) => BuildBooleanPropertyTemplate()));
             DataTemplates.Add(new FuncDataTemplate<StringFieldView>((_, _) => BuildTextFieldRow()));
             DataTemplates.Add(new FuncDataTemplate<ChoiceFieldView>((_, _) => BuildChoicePropertyRow()));
+            DataTemplates.Add(new FuncDataTemplate<ColorFieldView>((_, _) => BuildColorFieldRow()));
+            DataTemplates.Add(new FuncDataTemplate<FileFieldView>((_, _) => BuildFileFieldRow()));
         }
 
         // what the XAML closures read the root object (this App) from

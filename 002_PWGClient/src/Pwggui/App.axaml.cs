@@ -69,4 +69,22 @@ public partial class App : Application
 
         return CreatePropertyRow(colorPicker);
     }
+
+    // the file's path, and a button opening the file picker
+    internal Control BuildFileFieldRow()
+    {
+        var button = new Button { Content = "...", HorizontalAlignment = HorizontalAlignment.Right };
+        button.Bind(ToolTip.TipProperty, new Binding("title"));
+        button.Click += bt_entity_file_field_button;
+
+        var path = new TextBlock { VerticalAlignment = VerticalAlignment.Center, TextTrimming = Avalonia.Media.TextTrimming.CharacterEllipsis };
+        path.Bind(TextBlock.TextProperty, new Binding("value"));
+
+        var panel = new DockPanel();
+        DockPanel.SetDock(button, Dock.Right);
+        panel.Children.Add(button);
+        panel.Children.Add(path);
+
+        return CreatePropertyRow(panel);
+    }
 }

@@ -66,7 +66,7 @@ namespace Tabula.PWGClient
                 var sel_pmview = sel.GetPMViewFromVisual();
                 if (sel_pmview != null && sel_pmview is PMImageMarkerView)
                 {
-                    var view = Dispatcher.UIThread.Invoke(() => MainWindowUI.Instance.MainSelectedItem = (PMImageMarkerView)sel_pmview);
+                    var view = Dispatcher.UIThread.Invoke(() => MainWindowUI.Instance.MainSelectedItem = sel_pmview.GetView());
                 }
             };
 

@@ -997,6 +997,7 @@ namespace Tabula.PWGClient
             var exp = structure_group != null ? structure_group.IsExpanded : false;
             structure_group = new StructureGroup() { Title = "Structures", Items = new ObservableCollection<object>(View.Structures), IsExpanded = exp };
             _hierarchy.Add(structure_group);
+            if (View.Cursor != null) _hierarchy.Add(View.Cursor);
 
             if (View.Entities != null)
             {
