@@ -372,7 +372,7 @@ namespace PWGClient.Tests
             Assert.True(ModuleHas(m => m.Entities.First(e => e.name == "Ball 1").is_locked));
 
             // the cursor, from the hierarchy: its X reaches the module
-            view.hierarchy.SelectedItem = UI.View.Cursor;
+            view.hierarchy.SelectedItem = UI.Hierarchy.OfType<CursorView>().Single();
             var cursor_x = Find<TextBox>(view.inspector, t => t.DataContext == UI.View.Cursor);
             cursor_x.Text = "100";
             cursor_x.RaiseEvent(new RoutedEventArgs(InputElement.LostFocusEvent));
