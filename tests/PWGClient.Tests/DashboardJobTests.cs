@@ -31,29 +31,10 @@ namespace PWGClient.Tests
             store?.Close();
         }
 
-        // serves stubs/store on a free 127.0.0.1 port, store.xml passed through 'edit'
         string ServeStore(Func<string, string> edit)
         {
-            var l = new TcpListener(IPAddress.Loopback, 0);
-            l.Start();
-            int port = ((IPEndPoint)l.LocalEndpoint).Port;
-            l.Stop();
-            store = new HttpListener();
-            store.Prefixes.Add($"http://127.0.0.1:{port}/");
-            store.Start();
-            _ = Task.Run(async () =>
-            {
-                while (store.IsListening)
-                {
-                    var ctx = await store.GetContextAsync();
-                    var path = Path.Combine(Repo, "stubs", "store", ctx.Request.Url.AbsolutePath.TrimStart('/'));
-                    if (File.Exists(path))
-                        await ctx.Response.OutputStream.WriteAsync(path.EndsWith("store.xml") ? System.Text.Encoding.UTF8.GetBytes(edit(File.ReadAllText(path))) : File.ReadAllBytes(path));
-                    else ctx.Response.StatusCode = 404;
-                    ctx.Response.Close();
-                }
-            });
-            return $"http://127.0.0.1:{port}/";
+            store = StoreServer.Serve(Path.Combine(Repo, "stubs", "store"), edit, out var url);
+            return url;
         }
 
         // the editor on a fresh local data folder whose settings name the packages folder and the store; the start

@@ -45,34 +45,10 @@ namespace PWGClient.Tests
             return d.FullName;
         }
 
-        // serves stubs/store on a free 127.0.0.1 port; store.xml is passed through 'edit'
         void ServeStore(Func<string, string> edit)
         {
-            var l = new TcpListener(IPAddress.Loopback, 0);
-            l.Start();
-            int port = ((IPEndPoint)l.LocalEndpoint).Port;
-            l.Stop();
-            store = new HttpListener();
-            store.Prefixes.Add($"http://127.0.0.1:{port}/");
-            store.Start();
-            _ = Task.Run(async () =>
-            {
-                while (store.IsListening)
-                {
-                    var ctx = await store.GetContextAsync();
-                    var path = Path.Combine(StoreFolder, ctx.Request.Url.AbsolutePath.TrimStart('/'));
-                    if (File.Exists(path))
-                    {
-                        var data = File.ReadAllBytes(path);
-                        if (path.EndsWith("store.xml"))
-                            data = System.Text.Encoding.UTF8.GetBytes(edit(File.ReadAllText(path)));
-                        await ctx.Response.OutputStream.WriteAsync(data);
-                    }
-                    else ctx.Response.StatusCode = 404;
-                    ctx.Response.Close();
-                }
-            });
-            sargame.settings.store_url = $"http://127.0.0.1:{port}/";
+            store = StoreServer.Serve(StoreFolder, edit, out var url);
+            sargame.settings.store_url = url;
         }
 
         [Fact]
