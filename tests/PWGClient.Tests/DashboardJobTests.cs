@@ -97,6 +97,18 @@ namespace PWGClient.Tests
         }
 
         [AvaloniaFact]
+        public void Editor_update_check_reads_the_appcast_it_is_given()
+        {
+            StartEditor();
+            var appcast = Path.Combine(home, "appcast.xml");
+            File.WriteAllText(appcast, "<rss xmlns:sparkle=\"http://www.andymatuschak.org/xml-namespaces/sparkle\"><channel><item><enclosure url=\"editor.zip\" sparkle:version=\"999.0\"/></item></channel></rss>");
+            typeof(App).GetField("AppCastUrl", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).SetValue(App.Instance, new Uri(appcast).ToString());
+            App.Instance.CheckEditorUpdates();
+            RunUntil(() => File.ReadAllText(SARGAME.App.LogFile).Contains("UpdateDetected, latest_version=999.0"));
+            Assert.Contains("UpdateDetected, latest_version=999.0", File.ReadAllText(SARGAME.App.LogFile));
+        }
+
+        [AvaloniaFact]
         public void Apps_tab_lists_the_sample_module_with_its_thumbnail_and_guide()
         {
             StartEditor();

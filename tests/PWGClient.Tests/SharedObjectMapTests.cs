@@ -85,8 +85,8 @@ public class SharedObjectMapTests : IDisposable
         var changed = new List<string>();
         marker.position.PropertyChanged += (s, e) => changed.Add(e.PropertyName);
         _module.SetField(module_marker.position, "x", 77f);
-        await Until(() => marker.position.x == 77f);
-        Assert.Contains("x", changed);
+        await Until(() => changed.Contains("x")); // raised after the value is set
+        Assert.Equal(77f, marker.position.x);
     }
 
     [Fact]
@@ -112,8 +112,8 @@ public class SharedObjectMapTests : IDisposable
 
         structure_view.Remove();
 
-        await Until(() => !_client.View.Structures.Contains(structure_view));
-        Assert.Contains(structure, _removed);
+        await Until(() => { lock (_removed) return _removed.Contains(structure); }); // raised after the view goes
+        Assert.DoesNotContain(structure_view, _client.View.Structures);
         Assert.Null(SOM.GetView(structure));
         Assert.DoesNotContain(_module.Model.Structures, s => s.__guid == structure.__guid);
     }

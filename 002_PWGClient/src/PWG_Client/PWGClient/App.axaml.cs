@@ -69,6 +69,7 @@ public partial class App : Application
         {
             await CheckTask(_check_task_cts.Token);
         });
+        CheckEditorUpdates();
 
         Dispatcher.UIThread.Invoke(async () =>
         {
