@@ -21,7 +21,7 @@ namespace Tabula.GameModule
     public class GameModuleServer
     {
         public readonly Model Model;
-        public readonly ObjectMap Map = new ObjectMap() { AssignGuids = true };
+        public readonly ObjectMap Map = new ObjectMap();
         public int Port { get; private set; }
         public Action<int> OnQuit;
 
@@ -143,8 +143,8 @@ namespace Tabula.GameModule
                             foreach (var s in m.value) s["op"] = "set";
                             _broadcast(m, c);
                             break;
-                        default:    // list_* and dict_*: every editor (the sender too) applies the module's result
-                            _apply(m, null);
+                        default:    // list_*: the sender has applied it; dict_*: every editor (the sender too) applies the module's result
+                            _apply(m, m.op.StartsWith("list_") ? c : null);
                             c.Reply(m, null);
                             break;
                     }

@@ -148,10 +148,12 @@ namespace PWGClient.Tests
             Answer("Yes");
             Assert.True(RunUntil(() => module.ResetCount == 1));
 
-            // J10 the hierarchy's entity goes to the inspector
+            // J10 the hierarchy's entity, picked on the Projection tab, is selected on Design and goes to the inspector
+            view.tab_projection.IsSelected = true;
             var ball = UI.View.Entities.First(e => e.name == "Ball 1");
             view.hierarchy.SelectedItem = ball;
-            Assert.True(RunUntil(() => UI.SelectedItemForInspector == ball));
+            RunUntil(() => false, 1);
+            Assert.True(view.tab_level_design.IsSelected && UI.SelectedItemForInspector == ball && ball.GetVisuals()[0].IsSelected);
 
             // J09 a move, then save: the module writes it into its file
             ball.position.x = 111;
@@ -294,11 +296,16 @@ namespace PWGClient.Tests
             Click(view, "Draw Structure");
             RunUntil(() => false, 1);
             Assert.Equal(3, module.Model.Structures.Count);
+            // a triangle closed with a right click on its last point keeps all three
+            Draw((1400, 250), (1700, 250));
+            SceneClick(level, new SKPoint(1550, 400), MouseButton.Right);
+            Assert.True(ModuleHas(m => m.Structures.Count == 4 && m.Structures[3].vertices.Count == 3));
+            Assert.True(RunUntil(() => UI.SelectedItem == UI.View.Structures[3]));
 
             // J38 the Delete key removes the selected structure
             window.KeyPress(Key.Delete, RawInputModifiers.None, PhysicalKey.Delete, null);
             Answer("Yes");
-            Assert.True(ModuleHas(m => m.Structures.Count == 2));
+            Assert.True(ModuleHas(m => m.Structures.Count == 3));
 
             // J39/J40 locked structures do not move, unlocked ones are dragged
             Click(view, "Lock/Unlock Structures");
@@ -337,8 +344,8 @@ namespace PWGClient.Tests
         [AvaloniaFact]
         public void Inspector_edits_fields_runs_actions_locks_and_adds_then_removes_a_structure_effect()
         {
-            // an int field on the ball
-            Connect(edit_model: j => new System.Text.RegularExpressions.Regex("\"fields\": \\[\\s*\\{\\s*\"name\": \"radius\"").Replace(j, "\"fields\": [ { \"name\": \"score\", \"type\": \"int\", \"value\": 5 }, { \"name\": \"radius\"", 1));
+            // an int and a slider field on the ball
+            Connect(edit_model: j => new System.Text.RegularExpressions.Regex("\"fields\": \\[\\s*\\{\\s*\"name\": \"radius\"").Replace(j, "\"fields\": [ { \"name\": \"score\", \"type\": \"int\", \"value\": 5 }, { \"name\": \"spin\", \"type\": \"slider\", \"value\": 0.5, \"max\": 1 }, { \"name\": \"radius\"", 1));
             var ball = UI.View.Entities.First(e => e.name == "Ball 1");
             view.hierarchy.SelectedItem = ball;
             Assert.True(RunUntil(() => UI.SelectedItemForInspector == ball));
@@ -351,6 +358,12 @@ namespace PWGClient.Tests
             score.Text = "7";
             score.RaiseEvent(new RoutedEventArgs(InputElement.LostFocusEvent));
             Assert.True(ModuleHas(m => Convert.ToInt64(FieldOnModule(m, "Ball 1", "score")) == 7));
+            // a slider field has the float row
+            var spin = Find<TextBox>(view.inspector, t => (t.DataContext as FieldView)?.name == "spin");
+            Assert.Equal("0.50", spin.Text);
+            spin.Text = "0.25";
+            spin.RaiseEvent(new RoutedEventArgs(InputElement.LostFocusEvent));
+            Assert.True(ModuleHas(m => Convert.ToDouble(FieldOnModule(m, "Ball 1", "spin")) == 0.25));
             // bool cards
             Click(view.inspector, "Still");
             Assert.True(ModuleHas(m => FieldOnModule(m, "Ball 1", "bouncy") is false));
@@ -424,6 +437,11 @@ namespace PWGClient.Tests
             page.FindControl<TabItem>("tab_visual").IsSelected = true;
             Find<ComboBox>(page, c => (c.DataContext as FieldView)?.name == "theme").SelectedValue = "neon";
             Assert.True(ModuleHas(m => FieldOnModule(m, "#VisualSettings", "theme") as string == "neon"));
+            var brightness = Find<TextBox>(page, t => (t.DataContext as FieldView)?.name == "brightness");
+            Assert.Equal("100 %", brightness.Text);
+            brightness.Text = "150";
+            brightness.RaiseEvent(new RoutedEventArgs(InputElement.LostFocusEvent));
+            Assert.True(ModuleHas(m => Convert.ToDouble(FieldOnModule(m, "#VisualSettings", "brightness")) == 1.5));
 
             // J52 picking a preset loads its values into the rules, locally
             page.FindControl<TabItem>("tab_rules").IsSelected = true;
@@ -445,6 +463,19 @@ namespace PWGClient.Tests
             Click(((Control)popup.Child).GetVisualDescendants().OfType<Button>().First(b => b.Content as string == "Copy"));
             Assert.True(ModuleHas(m => Rules(m).presets.First(p => p.name == "Custom 2").fields.TryGetValue("lives", out var v) && Convert.ToInt64(v) == 5));
             Assert.True(RunUntil(() => UI.RulesSettingsEntity.SelectedPreset == "Custom 2" && !popup.IsOpen));
+
+            // the module restarted and the editor reconnected: the module's presets stay as they were
+            module.Stop();
+            Assert.True(RunUntil(() => !UI.IsConnected));
+            module = new GameModuleServer(model_path);
+            module.Start(0);
+            ConnectionInfo.DefaultRpcPort = module.Port;
+            var presets = Newtonsoft.Json.JsonConvert.SerializeObject(Rules(module.Model).presets);
+            Click(view, "Connect");
+            Assert.True(RunUntil(() => UI.IsConnected && UI.RulesSettingsEntity != null));
+            view.tab_game_settings.IsSelected = true;
+            RunUntil(() => false, 2);
+            Assert.Equal(presets, Newtonsoft.Json.JsonConvert.SerializeObject(Rules(module.Model).presets));
         }
 
         [AvaloniaFact]

@@ -115,7 +115,7 @@ public class SharedObjectMapTests : IDisposable
         await Until(() => { lock (_removed) return _removed.Contains(structure); }); // raised after the view goes
         Assert.DoesNotContain(structure_view, _client.View.Structures);
         Assert.Null(SOM.GetView(structure));
-        Assert.DoesNotContain(_module.Model.Structures, s => s.__guid == structure.__guid);
+        await Until(() => !_module.Model.Structures.Any(s => s.__guid == structure.__guid));
     }
 
     [Fact]

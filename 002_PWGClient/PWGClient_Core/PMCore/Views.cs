@@ -340,10 +340,11 @@ namespace Tabula.PMCore
     {
         public override string __Name => Model.name;
 
-        // the fields of an entity with sync_fields off (rules being edited) stay local; with it on a set reaches the module even when equal (a preset applied)
+        // the fields of an entity with sync_fields off (rules being edited) stay local; with it on a set reaches the module even when equal (a preset applied).
+        // Float kinds read as float, whatever number the JSON gave
         public object value
         {
-            get => Model.value;
+            get => this is FloatFieldView && Model.value != null ? Convert.ToSingle(Model.value, System.Globalization.CultureInfo.InvariantCulture) : Model.value;
             set { if (__Parent is EntityView e && !e.sync_fields) { Model.value = value; RaisePropertyChanged(nameof(value)); OnChanged(nameof(value)); } else if (!Set(ref Model.value, value)) SharedObjectMap.SharedObjectMap.Client?.SendSet(__Guid, nameof(value), value); }
         }
         public string name => Model.name;
@@ -370,8 +371,8 @@ namespace Tabula.PMCore
 
     public class IntegerFieldView : FieldView { }
     public class FloatFieldView : FieldView { }
-    public class SliderFloatFieldView : FieldView { }
-    public class SliderFloatPercentageFieldView : FieldView { }
+    public class SliderFloatFieldView : FloatFieldView { }
+    public class SliderFloatPercentageFieldView : FloatFieldView { }
     public class BoolFieldView : FieldView { }
     public class StringFieldView : FieldView { }
     public class ChoiceFieldView : FieldView { }

@@ -158,7 +158,7 @@ namespace Tabula.SharedObjectMap
         }
 
         // per-list x_Add / x_Remove / x_Clear and per-dictionary x_AddAsync / x_ClearAsync of the views call these;
-        // the module applies them and sends them back to every editor
+        // a list change shows here when it returns, a dictionary change when the module sends it back
         protected void ListAdd(string name, GuidObject item) { _client().SendCollection("list_add", __Guid, name, value: item); }
         protected void ListRemove(string name, int index) { _client().SendCollection("list_remove", __Guid, name, index); }
         protected void ListClear(string name) { _client().SendCollection("list_clear", __Guid, name); }

@@ -10,11 +10,10 @@ using Tabula.RPC.Shared;
 namespace Tabula.SharedObjectMap
 {
     // guid -> object of one model graph, and the field / collection operations of the wire applied to it.
-    // Both ends use it: the module (AssignGuids, it gives the guids) and the editor (takes them from the module).
+    // Both ends use it: an object keeps the guid it comes with when that is free, else takes the next one.
     public class ObjectMap
     {
         public readonly ConcurrentDictionary<long, GuidObject> Objects = new ConcurrentDictionary<long, GuidObject>();
-        public bool AssignGuids;
         long _last_guid = 0;
 
         public GuidObject Get(long guid)
@@ -31,13 +30,10 @@ namespace Tabula.SharedObjectMap
         public void Register(GuidObject o, List<GuidObject> added = null)
         {
             if (o == null) return;
-            if (AssignGuids)
-            {
-                if (o.__guid <= 0 || (Objects.TryGetValue(o.__guid, out var other) && other != o))
-                    o.__guid = Interlocked.Increment(ref _last_guid);
-                else if (o.__guid > _last_guid)
-                    _last_guid = o.__guid;
-            }
+            if (o.__guid <= 0 || (Objects.TryGetValue(o.__guid, out var other) && other != o))
+                o.__guid = Interlocked.Increment(ref _last_guid);
+            else if (o.__guid > _last_guid)
+                _last_guid = o.__guid;
             Objects[o.__guid] = o;
             added?.Add(o);
             foreach (var child in Children(o))

@@ -168,9 +168,12 @@ namespace Tabula.SharedObjectMap
                 _send(new Message() { op = "batch", value = batch });
         }
 
+        // applied here at once (a new object takes its guids here, the module keeps them), then sent
         void ISyncClient.SendCollection(string op, long guid, string name, int index, string key, object value)
         {
-            _send(new Message() { op = op, guid = guid, name = name, index = index, key = key, value = value == null ? null : JToken.FromObject(value, Connection.Json) });
+            var m = new Message() { op = op, guid = guid, name = name, index = index, key = key, value = value == null ? null : JToken.FromObject(value, Connection.Json) };
+            _apply(m);
+            _send(m);
         }
 
         async Task ISyncClient.SendCollectionAsync(string op, long guid, string name, string key, object value, int timeout_ms)
@@ -243,10 +246,10 @@ namespace Tabula.SharedObjectMap
             if (SharedObjectMap.Client == this)
                 SharedObjectMap.Client = null;
             Client.Connection = null;
-            OnConnectionChanged?.Invoke(false);
             Model = null;
             View = null;
             SharedObjectMap.Reset();
+            OnConnectionChanged?.Invoke(false);
             OnModelCleared?.Invoke();
         }
     }

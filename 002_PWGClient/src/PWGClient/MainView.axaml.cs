@@ -405,6 +405,7 @@ namespace Tabula.PWGClient
                 }
             }
 
+            if (selected_object is StructureView || selected_object is EntityView) tab_level_design.IsSelected = true;
             MainWindowUI.Instance.MainSelectedItem = selected_object;
         }
 
@@ -447,7 +448,7 @@ namespace Tabula.PWGClient
             diag.AllowMultiple = false;
             diag.Title = title;
             diag.InitialFileName = filename;
-            diag.Directory = workdir == null ? System.Reflection.Assembly.GetExecutingAssembly().Location : workdir;
+            diag.Directory = workdir == null ? System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location) : workdir;
 
             var exts = new List<FileDialogFilter>();
             var json_filter = new FileDialogFilter();
@@ -472,7 +473,7 @@ namespace Tabula.PWGClient
             var diag = new SaveFileDialog();
             diag.Title = title;
             diag.InitialFileName = filename;
-            diag.Directory = workdir == null ? System.Reflection.Assembly.GetExecutingAssembly().Location : workdir;
+            diag.Directory = workdir == null ? System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location) : workdir;
 
             var exts = new List<FileDialogFilter>();
             var json_filter = new FileDialogFilter();
