@@ -132,13 +132,17 @@ namespace DraraNor.Tests
 		}
 
 		[Fact]
-		public void HostHandsBackItsRelayAndAnswersAnOffer()
+		public void TwoClientsConnectingAtOnceBothExchangeDataWithTheHost()
 		{
-			Peer host = NewPeer(Config());
-			IPEndPoint hostRelay = Host(host, Bind());
-			Assert.Equal(IPAddress.Loopback, hostRelay.Address);
+			Socket hostApp = Bind();
+			IPEndPoint hostRelay = Host(NewPeer(Config()), hostApp);
+			IPEndPoint[] bridges = new IPEndPoint[2];
+			NewPeer(Config()).InitializeClient(hostRelay, (v4, v6) => bridges[0] = v4);
+			NewPeer(Config()).InitializeClient(hostRelay, (v4, v6) => bridges[1] = v4);
+			Assert.True(Pump(() => bridges[0] != null && bridges[1] != null, 15000), "a client never became ready: " + fatalError);
 
-			Connect(NewPeer(Config()), hostRelay);
+			Exchange(bridges[0], hostApp);
+			Exchange(bridges[1], hostApp);
 		}
 
 		[Fact]

@@ -610,7 +610,7 @@ namespace DraraNor.Ice
 			{
 				foreach(Stun.Controller sc in iceController.candidateStunControllers)
 				{
-					sc.openTransactions.CancelAllTransactions();
+					sc.openTransactions.CancelTransaction(t => t.request.GetUsername()?.value == this.remoteUsernameFragment + ":" + this.localUsernameFragment);
 				}
 			}
 
@@ -673,7 +673,7 @@ namespace DraraNor.Ice
 			{
 				foreach(Stun.Controller sc in iceController.candidateStunControllers)
 				{
-					sc.openTransactions.CancelAllTransactions();
+					sc.openTransactions.CancelTransaction(t => t.request.GetUsername()?.value == this.remoteUsernameFragment + ":" + this.localUsernameFragment);
 				}
 			}
 
