@@ -224,11 +224,12 @@ namespace DraraNor.Tests
 			Socket silent = Bind(); // bound, never answers
 			IceConfig config = Config(port: ((IPEndPoint)silent.LocalEndPoint).Port);
 			config.RequestTimeout = 0.05f;
+			config.iceServerAddress = "auto.connect.relay.example"; // every region silent: the choice by latency ends after its 1 s ping
 			Peer host = NewPeer(config);
 
 			host.InitializeHosting(((IPEndPoint)Bind().LocalEndPoint).Port);
 
-			Assert.True(Pump(() => fatalError != null, 15000));
+			Assert.True(Pump(() => fatalError != null, 5000));
 			Assert.Equal("Failed to connect to relay server", fatalError);
 			Assert.True(silent.Available > 0); // the requests did arrive
 		}

@@ -8,7 +8,8 @@ using System.Threading;
 namespace DraraNor.Stun {
 
 	/* A request waiting for its response. Retransmits with a doubling timeout, then waits
-	 * finalRetransmissionTimeoutMultiplier times the first timeout after the last send and fails.
+	 * finalRetransmissionTimeoutMultiplier times the first timeout after the last send and fails
+	 * (with no retransmissions, the timeout itself).
 	 * https://tools.ietf.org/html/rfc5389#section-7.2.1
 	 */
 	public class Transaction<T> : IDisposable where T : IMessage {
@@ -60,7 +61,7 @@ namespace DraraNor.Stun {
 		public void StartTimeout() {
 			lock(stateLock) {
 				if(isComplete) return;
-				int wait = retransmissions < maxRetransmissions ? timeout.Timeout : initialTimeout * finalTimeoutMultiplier;
+				int wait = retransmissions < maxRetransmissions || maxRetransmissions == 0 ? timeout.Timeout : initialTimeout * finalTimeoutMultiplier;
 				if(timer == null) timer = new Timer(OnTimeout, null, wait, Timeout.Infinite);
 				else timer.Change(wait, Timeout.Infinite);
 			}
