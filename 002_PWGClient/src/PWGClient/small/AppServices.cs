@@ -1,5 +1,4 @@
 using System;
-using System.Threading.Tasks;
 using NetSparkleUpdater.Interfaces;
 
 namespace Tabula.PWGClient
@@ -27,27 +26,5 @@ namespace Tabula.PWGClient
     public static class LoadingScene
     {
         public static bool? IsHardware;
-    }
-}
-
-namespace Tabula.PWGClient.P2P
-{
-    // Reaching a module through the peer-to-peer relay (Config.UseP2P, off by default).
-    // The editor has no relay configured, so an attach request reports FAILED and the editor connects directly.
-    public static class P2P
-    {
-        public class ClientData
-        {
-            public enum State { ATTACHING, ATTACHED, FAILED }
-
-            public State status;
-            public string ip;
-            public int port;
-        }
-
-        public static void StartClient(string service_name, Func<ClientData, Task> on_status)
-        {
-            on_status(new ClientData { status = ClientData.State.FAILED });
-        }
     }
 }
