@@ -1,5 +1,6 @@
 // Stand-in for HomographySharp (not served here): Homography.Find solves the homography that maps 4 (or more)
-// source points onto destination points (h33 = 1, least squares beyond 4 pairs) with MathNet.Numerics.
+// source points onto destination points (h33 = 1, least squares beyond 4 pairs) with MathNet.Numerics; degenerate
+// points (coincident or collinear) are refused.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -11,11 +12,6 @@ namespace HomographySharp
 {
     public static class Homography
     {
-        public static HomographyMatrix<float> Find(IReadOnlyList<Vector2> srcPoints, IReadOnlyList<Vector2> dstPoints)
-        {
-            return Find(srcPoints.Select(p => new Point2<float>(p.X, p.Y)).ToList(), dstPoints.Select(p => new Point2<float>(p.X, p.Y)).ToList());
-        }
-
         public static HomographyMatrix<T> Find<T>(IReadOnlyList<Point2<T>> srcPoints, IReadOnlyList<Point2<T>> dstPoints) where T : struct, INumber<T>
         {
             if (srcPoints.Count < 4 || srcPoints.Count != dstPoints.Count)
@@ -36,6 +32,8 @@ namespace HomographySharp
                 b[2 * i + 1] = v;
             }
 
+            if (a.Rank() < 8)
+                throw new ArgumentException("the points are degenerate (coincident or collinear)");
             var h = a.QR().Solve(b);
             return new HomographyMatrix<T>(h.Append(1.0).ToArray());
         }
@@ -52,8 +50,6 @@ namespace HomographySharp
         public T X { get; }
 
         public T Y { get; }
-
-        public override string ToString() => $"({X}, {Y})";
     }
 
     public class HomographyMatrix<T> where T : struct, INumber<T>

@@ -5,6 +5,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using Avalonia;
 using Avalonia.Media;
+using HomographySharp;
 using SkiaSharp;
 using Tabula.SharedObjectMap;
 using Tabula.WebServices.Arguments;
@@ -56,14 +57,9 @@ namespace Tabula.PMCore
         public ObservableCollection<ImageMarkerView> image_markers => Views<ImageMarkerView>();
         public ObservableCollection<ScreenMarkerView> screen_markers => Views<ScreenMarkerView>();
 
-        // the perspective transform from the calibration photo (enabled image markers) to the screen (screen markers),
-        // an SKMatrix; null without 4 + 4 markers or when they are degenerate
-        public object CreateHomography()
-        {
-            var h = _homography();
-            if (h == null) return null;
-            return new SKMatrix((float)h[0], (float)h[1], (float)h[2], (float)h[3], (float)h[4], (float)h[5], (float)h[6], (float)h[7], 1f);
-        }
+        // the perspective transform from the calibration photo (enabled image markers) to the screen (screen markers);
+        // null without 4 + 4 markers or when they are degenerate
+        public object CreateHomography() => _homography();
 
         // the corners of a w x h photo placed on the screen by the homography (none when there is none)
         public void GetImageWarpedVertices(int w, int h, List<SKPoint> output)
@@ -73,60 +69,18 @@ namespace Tabula.PMCore
             if (hm == null) return;
             foreach (var p in new[] { new SKPoint(0, 0), new SKPoint(w, 0), new SKPoint(w, h), new SKPoint(0, h) })
             {
-                double d = hm[6] * p.X + hm[7] * p.Y + 1.0;
-                output.Add(new SKPoint((float)((hm[0] * p.X + hm[1] * p.Y + hm[2]) / d), (float)((hm[3] * p.X + hm[4] * p.Y + hm[5]) / d)));
+                var q = hm.Translate(p.X, p.Y);
+                output.Add(new SKPoint(q.X, q.Y));
             }
         }
 
-        double[] _homography()
+        HomographyMatrix<float> _homography()
         {
-            var src = Model.image_markers.Where(m => m.enabled).Take(4).Select(m => m.position).ToList();
-            var dst = Model.screen_markers.Take(4).Select(m => m.position).ToList();
+            var src = Model.image_markers.Where(m => m.enabled).Take(4).Select(m => new Point2<float>(m.position.x, m.position.y)).ToList();
+            var dst = Model.screen_markers.Take(4).Select(m => new Point2<float>(m.position.x, m.position.y)).ToList();
             if (src.Count < 4 || dst.Count < 4) return null;
-            return Homography.Solve(src.Select(p => (p.x, p.y)).ToArray(), dst.Select(p => (p.x, p.y)).ToArray());
-        }
-    }
-
-    public static class Homography
-    {
-        // h0..h7 of the 3x3 matrix (h8 = 1) mapping 4 source points onto 4 destination points; null if singular
-        public static double[] Solve((float x, float y)[] src, (float x, float y)[] dst)
-        {
-            var a = new double[8, 9];
-            for (int i = 0; i < 4; i++)
-            {
-                double x = src[i].x, y = src[i].y, u = dst[i].x, v = dst[i].y;
-                double[] r1 = { x, y, 1, 0, 0, 0, -u * x, -u * y, u };
-                double[] r2 = { 0, 0, 0, x, y, 1, -v * x, -v * y, v };
-                for (int j = 0; j < 9; j++)
-                {
-                    a[2 * i, j] = r1[j];
-                    a[2 * i + 1, j] = r2[j];
-                }
-            }
-
-            // Gauss-Jordan with partial pivoting
-            for (int c = 0; c < 8; c++)
-            {
-                int pivot = c;
-                for (int r = c + 1; r < 8; r++)
-                    if (Math.Abs(a[r, c]) > Math.Abs(a[pivot, c])) pivot = r;
-                if (Math.Abs(a[pivot, c]) < 1e-9) return null;
-                for (int j = 0; j < 9; j++)
-                    (a[c, j], a[pivot, j]) = (a[pivot, j], a[c, j]);
-                for (int r = 0; r < 8; r++)
-                {
-                    if (r == c) continue;
-                    double f = a[r, c] / a[c, c];
-                    for (int j = c; j < 9; j++)
-                        a[r, j] -= f * a[c, j];
-                }
-            }
-
-            var h = new double[8];
-            for (int i = 0; i < 8; i++)
-                h[i] = a[i, 8] / a[i, i];
-            return h;
+            try { return Homography.Find(src, dst); }
+            catch (ArgumentException) { return null; }
         }
     }
 
