@@ -6,15 +6,6 @@ namespace Material.Icons.Avalonia
 {
     public class MaterialIconExt : MarkupExtension
     {
-        public MaterialIconExt()
-        {
-        }
-
-        public MaterialIconExt(MaterialIconKind kind)
-        {
-            Kind = kind;
-        }
-
         public MaterialIconKind Kind { get; set; }
 
         public override object ProvideValue(IServiceProvider serviceProvider)

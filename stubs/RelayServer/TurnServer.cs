@@ -67,8 +67,6 @@ namespace RelayServer
 
 		public int PermissionCount { get { lock (gate) return allocationByClient.Values.Sum(a => a.permissions.Count); } }
 
-		public int ChannelCount { get { lock (gate) return allocationByClient.Values.Sum(a => a.peerByChannel.Count); } }
-
 		public int ChannelDataCount { get; private set; }
 
 		public bool HasAllocation(IPEndPoint relayed) { lock (gate) return allocationByRelay.ContainsKey(relayed); }

@@ -117,8 +117,8 @@ namespace PWGClient.Tests
 
         Point At(SKSceneUserControl c, SKPoint scene_point)
         {
-            var native = c.Scene.ToNative(scene_point);
-            return c.TranslatePoint(new Point(native.X, native.Y), window).Value;
+            var s = c.Scene;
+            return c.TranslatePoint(new Point(scene_point.X * s.CanvasScale + s.CanvasOffset.X, scene_point.Y * s.CanvasScale + s.CanvasOffset.Y), window).Value;
         }
 
         void SceneClick(SKSceneUserControl c, SKPoint p, MouseButton button = MouseButton.Left) => SceneDrag(c, p, p, button);

@@ -23,8 +23,7 @@ namespace Tabula.PWG.SARGAME
         public class Settings
         {
             public string packages_folder;                          // default: <sargame folder>/packages
-            public string store_url = "http://127.0.0.1:8765/";     // the package store (stubs/store)
-            public string unitytool_path;                           // default: UnityTool.dll beside the program
+            public string store_url = "http://127.0.0.1:8765/";     // the package store
         }
 
         public static SARGAME Instance { get; private set; }
@@ -277,10 +276,8 @@ namespace Tabula.PWG.SARGAME
         // runs the display helper; load_data: read what it reported; open_selector: it shows a number on each display
         public async Task<UnityToolData> UnityTool(bool load_data, bool open_selector)
         {
-            var tool = string.IsNullOrEmpty(settings.unitytool_path) ? Path.Combine(AppContext.BaseDirectory, "UnityTool.dll") : settings.unitytool_path;
-            var psi = new ProcessStartInfo(tool.EndsWith(".dll") ? "dotnet" : tool) { UseShellExecute = false };
-            if (tool.EndsWith(".dll"))
-                psi.ArgumentList.Add(tool);
+            var psi = new ProcessStartInfo("dotnet") { UseShellExecute = false };
+            psi.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "UnityTool.dll"));
             psi.ArgumentList.Add("--output");
             psi.ArgumentList.Add(UnityToolDataPath);
             if (open_selector)

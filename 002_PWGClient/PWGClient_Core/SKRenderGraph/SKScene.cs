@@ -61,8 +61,6 @@ namespace Tabula.SKRenderGraph
         //---------------------------------------------------------------------------------------
         public SKPoint ToScene(SKPoint native) => new SKPoint((native.X - CanvasOffset.X) / CanvasScale, (native.Y - CanvasOffset.Y) / CanvasScale);
 
-        public SKPoint ToNative(SKPoint p) => new SKPoint(p.X * CanvasScale + CanvasOffset.X, p.Y * CanvasScale + CanvasOffset.Y);
-
         public void Refresh()
         {
             IsDrawNeeded = true;

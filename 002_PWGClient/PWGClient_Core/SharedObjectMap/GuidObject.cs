@@ -29,7 +29,7 @@ namespace Tabula.SharedObjectMap
 
     public class ConnectionInfo
     {
-        // the game module's default port; tests may change it
+        // the game module's default port
         public static int DefaultRpcPort = 16100;
 
         public string server_address = "127.0.0.1";
