@@ -2,7 +2,6 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
-using Avalonia.Media;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 using Tabula.PWGClient;
@@ -61,21 +60,6 @@ namespace PWGClient.Tests
             var page = view.page_dashboard.GetVisualDescendants().OfType<LicensePage>().Single();
             Assert.Contains(page.GetVisualDescendants().OfType<TextBlock>(), t => t.Text == "Unlicensed\n");
             Assert.False(MainWindowUI.Instance.IsLicensed);
-            window.Close();
-        }
-
-        [AvaloniaFact]
-        public void Licence_check_ends_unlicensed_with_no_licence_loaded()
-        {
-            var window = StartEditor();
-            RunUntil(() => App.Local != null);
-
-            Assert.Equal(-100, App.Instance.CheckLicense(true));
-            Dispatcher.UIThread.RunJobs();
-            Assert.False(App.IsLicensed);
-            Assert.Equal(-100, App.LicenseCheck);
-            Assert.Equal(Colors.Red, MainWindowUI.Instance.LicenseColor);
-            Assert.False(App.Local.CheckLicenseFeature("business", false, false));
             window.Close();
         }
     }

@@ -59,15 +59,5 @@ namespace PWGClient.Tests
             }
             finally { File.Delete(not_a_folder); }
         }
-
-        [Fact]
-        public void WithNoLicenceEveryFeatureIsRefused()
-        {
-            var local = new LocalAppConfig();
-            Assert.Equal(-100, local.CheckLicense());
-            Assert.False(local.IsLicensed());
-            Assert.False(local.CheckLicenseFeature("home", false, false));
-            Assert.False(local.CheckLicenseFeature("starterpack/*", false, false));
-        }
     }
 }

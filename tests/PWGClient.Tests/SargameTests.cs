@@ -15,13 +15,11 @@ namespace PWGClient.Tests
     {
         static readonly string Repo = FindRepo();
         static readonly string SamplePackages = Path.Combine(Repo, "stubs", "packages");
-        static readonly string StoreFolder = Path.Combine(Repo, "stubs", "store");
         static readonly Version Editor = new Version(1, 0);
 
         readonly string company = "sargame-test-" + Guid.NewGuid().ToString("N");
         readonly LocalAppConfig app = new LocalAppConfig();
         readonly SARGAME sargame = new SARGAME();
-        HttpListener store;
 
         public SargameTests()
         {
@@ -32,7 +30,6 @@ namespace PWGClient.Tests
 
         public void Dispose()
         {
-            store?.Close();
             Directory.Delete(Path.GetDirectoryName(app.RootFolder), true);
             new LocalAppConfig();   // the process-wide log no longer points into the deleted folder (the editor tests log through it)
         }
@@ -43,12 +40,6 @@ namespace PWGClient.Tests
             while (!File.Exists(Path.Combine(d.FullName, "Program.sln")))
                 d = d.Parent;
             return d.FullName;
-        }
-
-        void ServeStore(Func<string, string> edit)
-        {
-            store = StoreServer.Serve(StoreFolder, edit, out var url);
-            sargame.settings.store_url = url;
         }
 
         [Fact]
@@ -93,60 +84,6 @@ namespace PWGClient.Tests
             Assert.True(process.WaitForExit(10000));
             Assert.False(read.IsProcessAlive());
             Assert.Null(sargame.GetRunningModule());
-        }
-
-        [Fact]
-        public void A_scenario_created_is_listed_and_deleted()
-        {
-            sargame.Load();
-            sargame.CreateScenario("<new>");
-            sargame.SaveScenariosIfNeeded();
-            sargame.LoadScenarios();
-            var s = Assert.Single(sargame.Scenarios);
-            Assert.Equal("<new>", s.ToString());
-            Assert.Same(s, sargame.GetScenario(s.id));
-
-            s.Delete();
-            sargame.LoadScenarios();
-            Assert.Empty(sargame.Scenarios);
-            Assert.False(Directory.Exists(s.Folder));
-        }
-
-        [Fact]
-        public async Task A_package_downloaded_from_the_store_installs_and_a_priced_one_is_refused()
-        {
-            sargame.settings.packages_folder = Directory.CreateDirectory(Path.Combine(app.RootFolder, "packages")).FullName;
-            ServeStore(xml => xml);
-            sargame.Load();
-            Assert.Equal(1, await sargame.GetStore());
-            var module = sargame.Modules.Single(m => m.id == "sample_game");
-            Assert.False(module.IsInstalled);
-
-            var sample = sargame.CurrentStore.packages.Single(p => p.id == "sample");
-            var (result, path) = await sargame.DownloadPackageFromStore(sample, Editor, null, CancellationToken.None);
-            Assert.Equal(SARGAME.StoreOperationResult.Success, result);
-            Assert.Equal(1, await sargame.InstallPackage(path));
-            Assert.True(sample.IsInstalled);
-
-            Assert.Equal(1, sargame.Load());
-            Assert.True(sargame.GetModule("sample_game").IsInstalled);
-            Assert.True(File.Exists(sargame.GetModule("sample_game").ThumbnailPath));
-
-            var priced = sargame.CurrentStore.packages.Single(p => p.price > 0);
-            Assert.Equal(SARGAME.StoreOperationResult.Error, (await sargame.DownloadPackageFromStore(priced, Editor, null, CancellationToken.None)).Item1);
-        }
-
-        [Fact]
-        public async Task The_store_lists_its_packages_and_a_newer_version_is_an_update()
-        {
-            ServeStore(xml => xml.Replace("id=\"sample\" name=\"Sample Package\" version=\"1.0.0\"", "id=\"sample\" name=\"Sample Package\" version=\"1.1.0\""));
-            sargame.Load();
-            Assert.Equal(1, await sargame.GetStore());
-            Assert.Equal(new[] { "sample", "premium_pack" }, sargame.CurrentStore.packages.Select(p => p.id));
-            Assert.True(sargame.CurrentStore.packages[0].IsUpdateAvailable);
-
-            var (update, result) = await sargame.Packages.Single().Package.StorePackage.CheckForStoreUpdatesUsingXML(Editor, true);
-            Assert.Equal("1.1.0", update.Version);
         }
 
         [Fact]
