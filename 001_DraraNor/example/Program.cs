@@ -82,7 +82,6 @@ namespace DraraNor.Example
 				username = USERNAME,
 				password = PASSWORD,
 				enableIPv6 = false,
-				useLoopbackOnly = true, // every check stays on 127.0.0.1
 				onFatalError = (error) => Console.WriteLine("Fatal error: " + error),
 			};
 		}

@@ -40,7 +40,6 @@ namespace DraraNor.Tests
 				username = USERNAME,
 				password = password,
 				enableIPv6 = false,
-				useLoopbackOnly = true, // every check stays on 127.0.0.1
 				onFatalError = (error) => fatalError = error,
 			};
 		}

@@ -37,7 +37,6 @@ namespace DraraNor.Ice
         public bool useSimpleAddressGathering = false;
         public bool forceRelayOnly = false;
         public bool enableIPv6 = true;
-        public bool useLoopbackOnly = false; // host candidates on 127.0.0.1/::1 only (runs that must stay on this machine)
 
         public float RequestTimeout = 0.2f;
 

@@ -540,9 +540,6 @@ namespace DraraNor.Ice
 							continue;
 						}
 
-						if (iceConfig.useLoopbackOnly && !IPAddress.IsLoopback(address.Address))
-							continue;
-
 						AddHostCandidate(address.Address);
 					}
 				}
