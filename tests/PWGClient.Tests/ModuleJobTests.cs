@@ -300,7 +300,7 @@ namespace PWGClient.Tests
             Draw((1400, 250), (1700, 250));
             SceneClick(level, new SKPoint(1550, 400), MouseButton.Right);
             Assert.True(ModuleHas(m => m.Structures.Count == 4 && m.Structures[3].vertices.Count == 3));
-            Assert.True(RunUntil(() => UI.SelectedItem == UI.View.Structures[3]));
+            Assert.True(RunUntil(() => UI.View.Structures.Count == 4 && UI.SelectedItem == UI.View.Structures[3]));
 
             // J38 the Delete key removes the selected structure
             window.KeyPress(Key.Delete, RawInputModifiers.None, PhysicalKey.Delete, null);
