@@ -176,6 +176,33 @@ namespace DraraNor.Tests
 		}
 
 		[Fact]
+		public async Task AlternateServerAnswerSendsTheRequestThere()
+		{
+			using UdpClient redirecting = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
+			using UdpClient alternate = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
+			IPEndPoint redirectingEndPoint = (IPEndPoint)redirecting.Client.LocalEndPoint;
+			Controller client = NewController(new ControllerConfig { stunServerEndPoint = redirectingEndPoint, suppressOutput = true });
+			client.AddRemoteCredentials(Ice("server:client", "pw"), redirectingEndPoint, client.localEndPoint);
+			client.SendBindRequest(t => { }, t => { }, new List<Attribute>(), redirectingEndPoint, client.localEndPoint);
+
+			UdpReceiveResult request = await redirecting.ReceiveAsync().WaitAsync(TimeSpan.FromSeconds(5));
+			MessageHeader header = new MessageHeader(new MessageType(MessageClass.ErrorResponse, MessageMethod.Bind), Parse(client, request.Buffer).TransactionID);
+			redirecting.Send(Serialize(new Message(header, new List<Attribute> {
+				new AttributeErrorCode(AttributeType.ErrorCode, 300, "Try Alternate"),
+				new AttributeMappedAddress(AttributeType.AlternateServer, (ushort)((IPEndPoint)alternate.Client.LocalEndPoint).Port, IPAddress.Loopback) })), request.RemoteEndPoint);
+
+			UdpReceiveResult resent = await alternate.ReceiveAsync().WaitAsync(TimeSpan.FromSeconds(5));
+			Assert.Equal(MessageMethod.Bind, Parse(client, resent.Buffer).MessageMethod);
+		}
+
+		[Fact]
+		public void GuidIsParsedFromItsText()
+		{
+			Guid guid = Guid.Parse("00112233-4455-6677-8899-aabbccddeeff");
+			Assert.Equal(guid, NetworkUtil.ParseGuid(guid.ToString()));
+		}
+
+		[Fact]
 		public async Task TransactionRetransmitsThenFails()
 		{
 			Controller client = NewController(new ControllerConfig {

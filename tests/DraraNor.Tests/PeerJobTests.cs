@@ -5,6 +5,8 @@ using DraraNor.Ice;
 using RelayServer;
 using Xunit;
 
+[assembly: CollectionBehavior(DisableTestParallelization = true)] // Logger.logger is process-wide, and one test reads it
+
 namespace DraraNor.Tests
 {
 	// Each job of DraraNor.Peer, driven as a caller does (Logger set, Peer.Update() pumped on the
@@ -180,10 +182,25 @@ namespace DraraNor.Tests
 			Socket hostApp = Bind();
 			IPEndPoint hostRelay = Host(NewPeer(Config()), hostApp);
 			Peer client = NewPeer(Config());
+			IPEndPoint clientBridge = Connect(client, hostRelay);
+			Bind().SendTo(new byte[0], clientBridge); // an empty datagram: nothing to forward, and the bridge goes on receiving
 
-			Exchange(Connect(client, hostRelay), hostApp);
+			Exchange(clientBridge, hostApp);
 
 			Assert.Equal(ConnectionType.DIRECT, client.latestConnectionType);
+		}
+
+		[Fact]
+		public void HostWithNoUsableAddressEndsGatheringWithoutACandidate()
+		{
+			List<string> log = new List<string>();
+			Logger.logger = (message) => { lock (log) log.Add(message); };
+			IceConfig config = Config();
+			config.iceServerAddress = "::1"; // a relay for IPv6 only, while IPv6 is off: no host candidate
+
+			NewPeer(config).InitializeHosting(((IPEndPoint)Bind().LocalEndPoint).Port);
+
+			Assert.True(Pump(() => { lock (log) return log.Any(m => m.Contains("No primary candidate")); }, 5000), "gathering did not end");
 		}
 
 		[Fact]

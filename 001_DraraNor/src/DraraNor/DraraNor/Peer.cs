@@ -186,6 +186,10 @@ namespace DraraNor
                         bridgeByPeer.Remove(oldPair.remoteCandidate.transportEndPointDualStack);
                     }
                     bridgeByPeer.Add(bridge.candidatePair.remoteCandidate.transportEndPoint, bridge);
+                    if (bridge.candidatePair.remoteCandidate.transportEndPointDualStack != null)
+                    {
+                        bridgeByPeer.Add(bridge.candidatePair.remoteCandidate.transportEndPointDualStack, bridge);
+                    }
                 }
             }
         }
@@ -346,18 +350,18 @@ namespace DraraNor
                 else
                 {
                     Logger.Log("Fatal socket exception: " + ex.SocketErrorCode + "\n" + ex.StackTrace, Logger.Level.Fatal);
+                    return;
                 }
             }
             catch (Exception ex)
             {
                 Logger.Log("Fatal socket exception: " + ex.Message + "\n" + ex.StackTrace, Logger.Level.Fatal);
-            }
-            if (len == 0)
-            {
                 return;
             }
-
-            SendOutgoing(bridge, len, buffer);
+            if (len > 0)
+            {
+                SendOutgoing(bridge, len, buffer);
+            }
 
             // keep receiving
             if (recejson.LocalEndPoint.AddressFamily == AddressFamily.InterNetwork)

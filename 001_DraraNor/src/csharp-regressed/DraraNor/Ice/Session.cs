@@ -87,6 +87,7 @@ namespace DraraNor.Ice
 				if(outboundCredentials == null || (outboundCredentials.GetType() != typeof(LongTermCredentials) && !outboundCredentials.GetType().IsSubclassOf(typeof(LongTermCredentials))))
 				{
 					Logger.Log("Failed to find credentials for: " + stun.localEndPoint + " => " + ext.TurnServerEndpoint, Logger.Level.Fatal);
+					onFail?.Invoke(null);
 					return;
 				}
 

@@ -1223,8 +1223,8 @@ namespace DraraNor.Ice
 			// Remove relay candidates that are not the chosen highest priority one
 			var allRelayCandidates = localCandidates.Where(c => c.candidateType == CandidateType.RELAYED);
 
-			uint maxRelayPriotity = allRelayCandidates.Max(c => c.priority);
-			Candidate maxPriorityRelay = allRelayCandidates.First(c => c.priority == maxRelayPriotity);
+			uint maxRelayPriotity = allRelayCandidates.Select(c => c.priority).DefaultIfEmpty().Max();
+			Candidate maxPriorityRelay = allRelayCandidates.FirstOrDefault(c => c.priority == maxRelayPriotity);
 			var allButMaxPriorityRelay = allRelayCandidates.Where(c => c != maxPriorityRelay);
 
 			redundantCandidates.AddRange(allButMaxPriorityRelay);

@@ -699,7 +699,7 @@ namespace DraraNor.Stun {
 			AttributeMappedAddress alternativeTurnServerAddress = response.GetAttribute<AttributeMappedAddress>(AttributeType.AlternateServer);
 			
 			IPAddress alternateServerIp = alternativeTurnServerAddress.IPAddress;
-			IPEndPoint alternateServer = new System.Net.IPEndPoint(alternateServerIp, config.stunServerEndPoint.Port);
+			IPEndPoint alternateServer = new System.Net.IPEndPoint(alternateServerIp, alternativeTurnServerAddress.port);
 			Credentials serverCredentials = GetRemoteCredentials(source, transaction.RequestSource);
 			if(serverCredentials == null) {
 				if(!suppressOutput) Logger.Log("Failed to find credentials for: " + transaction.RequestSource + " => " + source, Logger.Level.Fatal);
@@ -713,7 +713,7 @@ namespace DraraNor.Stun {
 			ReadOnlyCollection<Attribute> c = transaction.request.attributes;
 			MessageHeader h = new MessageHeader(transaction.request.MessageType);
 			Message req = new Message(h, c.ToList());
-			SendRequest(req, transaction.RequestDestination, transaction.RequestSource, transaction.associatedAllocation, transaction.onComplete, transaction.onFail);
+			SendRequest(req, alternateServer, transaction.RequestSource, transaction.associatedAllocation, transaction.onComplete, transaction.onFail);
 			
 			return false;
 		}
