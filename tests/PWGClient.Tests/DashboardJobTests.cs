@@ -226,7 +226,8 @@ namespace PWGClient.Tests
         {
             var packages = Directory.CreateDirectory(Path.Combine(home, "packages")).FullName;
             // the store offers packages for the running program's major version (here the test host's)
-            StartEditor(packages, x => x.Replace("version=\"1.0.0\"", $"version=\"{Editor.Major}.0.0\""));
+            StartEditor(packages, x => x.Replace("version=\"1.0.0\"", $"version=\"{Editor.Major}.0.0\"").Replace("</store>",
+                $"<package id=\"broken\" name=\"Broken\" version=\"{Editor.Major}.0.0\" protocol=\"10\" price=\"0\" file=\"store.xml\"><module id=\"broken_game\" name=\"Broken Game\"/></package></store>"));
             view.page_dashboard.tab_store.IsSelected = true;
             RunUntil(() => HasText(view.page_dashboard, "Premium Pack"));
             view.page_dashboard.tab_games.IsSelected = true;
@@ -234,7 +235,14 @@ namespace PWGClient.Tests
 
             Click(FindButton(view, b => ToolTip.GetTip(b) as string == "Install the module" && (b.DataContext as PackageModule).id == "premium_game"));
             Answer("Error in download", "OK");
-            Click(FindButton(view, b => ToolTip.GetTip(b) as string == "Install the module" && (b.DataContext as PackageModule).id == "sample_game"));
+            Button broken = null;   // a package that is no zip: reported, not installed
+            RunUntil(() => (broken = FindButton(view, b => ToolTip.GetTip(b) as string == "Install the module" && (b.DataContext as PackageModule).id == "broken_game")) != null);
+            Click(broken);
+            Answer("An error occurred installing the package", "Continue");
+            Assert.False(Directory.Exists(Path.Combine(packages, "broken")));
+            Button sample = null;
+            RunUntil(() => (sample = FindButton(view, b => ToolTip.GetTip(b) as string == "Install the module" && (b.DataContext as PackageModule).id == "sample_game")) != null);
+            Click(sample);
             RunUntil(() => FindButton(view, b => ToolTip.GetTip(b) as string == "Start the module") != null);
             Assert.True(File.Exists(Path.Combine(packages, "sample", "package.json")));
             Assert.True(view.page_dashboard.tab_games.IsSelected);

@@ -481,7 +481,13 @@ namespace PWGClient.Tests
         [AvaloniaFact]
         public void Pointer_test_page_lists_events_and_the_room_calibration_window_opens_from_the_toolbar()
         {
-            Connect();
+            Connect(() =>
+            {
+                App.SARGAME.CreateScenario("Room");
+                module.Model.ScenarioId = App.SARGAME.Scenarios.Last().id;
+                using var photo = new SKBitmap(640, 480);
+                File.WriteAllBytes(App.SARGAME.Scenarios.Last().CalibrationImagePath, photo.Encode(SKEncodedImageFormat.Jpeg, 80).ToArray());
+            });
             view.tab_dashboard.IsSelected = true;
             view.page_dashboard.FindControl<TabItem>("tab_pointer_test").IsSelected = true;
             var page = Find<PointerTestPage>(view, _ => true);
@@ -491,6 +497,9 @@ namespace PWGClient.Tests
 
             Click(view, "Room Calibration");
             Assert.True(RunUntil(() => window.OwnedWindows.OfType<RoomCalibrationWindow>().Any()));
+            // its points start on the screen's saved markers
+            Assert.True(RunUntil(() => ImageCalibrationEditor.Instance.GetCalibrationPoints().Count == 4));
+            Assert.Equal(UI.View.Screen.image_markers.Take(4).Select(m => new SKPoint(m.position.x, m.position.y)), ImageCalibrationEditor.Instance.GetCalibrationPoints());
             window.OwnedWindows.OfType<RoomCalibrationWindow>().Single().Close();
         }
     }

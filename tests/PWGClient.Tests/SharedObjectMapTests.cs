@@ -104,6 +104,18 @@ public class SharedObjectMapTests : IDisposable
     }
 
     [Fact]
+    public async Task A_dictionary_entry_added_where_the_dictionary_is_missing_creates_it()
+    {
+        var module_preset = _module.Model.FindEntityByName("#RulesSettings").presets.First(p => p.name == "Custom 2");
+        module_preset.fields = null;
+        await Connect();
+
+        await _client.Model.FindEntityByName("#RulesSettings").getView().GetPresetView("Custom 2").fields_AddAsync("lives", 5);
+
+        Assert.Equal(5L, Convert.ToInt64(module_preset.fields["lives"]));
+    }
+
+    [Fact]
     public async Task Removing_an_object_removes_its_view()
     {
         await Connect();

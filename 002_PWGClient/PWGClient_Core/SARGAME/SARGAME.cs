@@ -336,7 +336,7 @@ namespace Tabula.PWG.SARGAME
                 return (StoreOperationResult.NoUpdatesAvailable, null);
             try
             {
-                using var response = await Http.GetAsync(StoreUri(package.file), token);
+                using var response = await Http.GetAsync(StoreUri(package.file), HttpCompletionOption.ResponseHeadersRead, token);
                 if (!response.IsSuccessStatusCode)
                 {
                     // a package with a price the user has not paid is not served

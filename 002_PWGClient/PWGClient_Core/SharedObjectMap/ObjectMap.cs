@@ -136,6 +136,11 @@ namespace Tabula.SharedObjectMap
                 case "dict_add":
                     {
                         var dict = (IDictionary)f.GetValue(owner);
+                        if (dict == null)
+                        {
+                            dict = (IDictionary)Activator.CreateInstance(f.FieldType);
+                            f.SetValue(owner, dict);
+                        }
                         dict[m.key] = m.value?.ToObject(_element_type(f.FieldType, 1), Connection.Json);
                         break;
                     }

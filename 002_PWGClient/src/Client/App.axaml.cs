@@ -462,7 +462,6 @@ namespace Tabula.PWGClient
         {
             if (RuntimeInformation.IsOSPlatform(OSPlatform.Windows))
             {
-                url = url.Replace("&", "^&");
                 Process.Start(new ProcessStartInfo { FileName = url, UseShellExecute = true });
             }
             else if (RuntimeInformation.IsOSPlatform(OSPlatform.Linux))

@@ -58,7 +58,7 @@ namespace Tabula.PWGClient
                                                               MainWindowUI.Instance.SupportRequestEmail,
                                                               MainWindowUI.Instance.SupportRequestMessage,
                                                               MainWindowUI.Instance.Version);
-                }, cts.Token);
+                }, cts.Token).WaitAsync(cts.Token);
             }
             catch (OperationCanceledException)
             {
@@ -74,6 +74,12 @@ namespace Tabula.PWGClient
                 return;
             }
             msgbox.Close(null);
+
+            if (!request_ret)
+            {
+                await ProgressDialog.ShowMessageAsync("Error sending request", "OK", false, "dialog");
+                return;
+            }
 
             await ProgressDialog.ShowMessageAsync("Your request has been sent!", "OK", false, "dialog");
 

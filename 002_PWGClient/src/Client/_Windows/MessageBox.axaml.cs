@@ -4,6 +4,7 @@ using Avalonia.Controls;
 using Avalonia.Input;
 using Tabula.Client;
 using Avalonia.Markup.Xaml;
+using Avalonia.Interactivity;
 
 public partial class MessageBox : Window
 {
@@ -15,6 +16,11 @@ public partial class MessageBox : Window
 		private void InitializeComponent()
 		{
 		    AvaloniaXamlLoader.Load(this);
+		}
+
+		private void bt_ok(object sender, RoutedEventArgs args)
+		{
+				this.Close();
 		}
 
 }

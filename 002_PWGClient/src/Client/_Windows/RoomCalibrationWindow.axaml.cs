@@ -27,7 +27,7 @@ public partial class RoomCalibrationWindow : Window
 				if (pts.Count < 4) return;	// no calibration photo in this scenario
 
 				App.Client.View.Screen.CommitBegin();
-				for (int i = 0; i < 4; i++)
+				for (int i = 0; i < 4 && i < App.Client.View.Screen.image_markers.Count; i++)
 				{
 						App.Client.View.Screen.image_markers[i].position.x = pts[i].X;
 						App.Client.View.Screen.image_markers[i].position.y = pts[i].Y;

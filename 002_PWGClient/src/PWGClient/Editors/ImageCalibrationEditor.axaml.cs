@@ -77,7 +77,7 @@ namespace Tabula.PWGClient
 
                 var pos = new SKPoint(0, 0);
 
-                if (has_markers)
+                if (!has_markers)
                 {
                     switch (i)
                     {

@@ -57,7 +57,7 @@ namespace Tabula.PWGClient
         {
             CalibrationProcessing v = new CalibrationProcessing();
             v.DataContext = view;
-            result = new Result();
+            var result = CalibrationProcessing.result = new Result();
 
 
 
@@ -66,6 +66,7 @@ namespace Tabula.PWGClient
 
                   while (!view.StartCalibration)
                   {
+                      if (result.outcome == CalibrationOutcome.Cancel) return;
                       await Task.Delay(100);
                   }
 
@@ -88,6 +89,7 @@ namespace Tabula.PWGClient
                   int image_ttl = 120;
                   while ((DateTime.Now-time_check_start).TotalSeconds<120)
                   {
+                      if (result.outcome == CalibrationOutcome.Cancel) return;
                       var response = LicenseActivatorLib.Calibration(view.AuthCode, 1, null, image_ttl);
                       if (response != null)
                       {
@@ -128,6 +130,7 @@ namespace Tabula.PWGClient
                       }
                       await Task.Delay(1000);
                   }
+                  if (result.outcome == CalibrationOutcome.Cancel) return;
                   result.outcome = CalibrationOutcome.Timeout;
                   SARGAME.App.logError($"Calibration ERROR, timeout");
                   Avalonia.Threading.Dispatcher.UIThread.Invoke(() =>
@@ -135,7 +138,13 @@ namespace Tabula.PWGClient
                       DialogHost.Close("dialog");
                   });
                   return;
-              });
+              }).ContinueWith(t =>
+              {
+                  SARGAME.App.logException("Calibration STEP1", t.Exception);
+                  if (result.outcome == CalibrationOutcome.Cancel) return;
+                  result.outcome = CalibrationOutcome.ErrorInClientProcessing;
+                  Avalonia.Threading.Dispatcher.UIThread.Invoke(() => DialogHost.Close("dialog"));
+              }, TaskContinuationOptions.OnlyOnFaulted);
             await DialogHost.Show(v);
             return result;
         }
@@ -144,7 +153,7 @@ namespace Tabula.PWGClient
         {
             CalibrationProcessing v = new CalibrationProcessing();
             v.DataContext = view;
-            result = new Result();
+            var result = CalibrationProcessing.result = new Result();
 
             _ = Task.Run(async () =>
             {
@@ -202,6 +211,11 @@ namespace Tabula.PWGClient
 
                 int image_ttl = 120;
                 var response = LicenseActivatorLib.Calibration(view.AuthCode, 2, image_data, image_ttl);
+                if (result.outcome == CalibrationOutcome.Cancel)
+                {
+                    _ = Task.Run(() => LicenseActivatorLib.CalibrationArchive(view.AuthCode));
+                    return;
+                }
                 if (response == null || (response != null && response.result <= 0) )
                 {
                     _ = Task.Run(() => LicenseActivatorLib.CalibrationArchive(view.AuthCode));
@@ -226,6 +240,11 @@ namespace Tabula.PWGClient
 
                 result.image_data= response.image_data;
                 result.temp_image_path = await LicenseActivatorLib.CalibrationImageDownload(view.AuthCode, image_ttl);
+                if (result.outcome == CalibrationOutcome.Cancel)
+                {
+                    _ = Task.Run(() => LicenseActivatorLib.CalibrationArchive(view.AuthCode));
+                    return;
+                }
                 if (result.temp_image_path == null)
                 {
                     result.outcome = CalibrationOutcome.ErrorCannotDownloadImage;
@@ -254,7 +273,13 @@ namespace Tabula.PWGClient
                     DialogHost.Close("dialog");
                 });
                 return;
-            });
+            }).ContinueWith(t =>
+            {
+                SARGAME.App.logException("Calibration STEP2", t.Exception);
+                if (result.outcome == CalibrationOutcome.Cancel) return;
+                result.outcome = CalibrationOutcome.ErrorInClientProcessing;
+                Avalonia.Threading.Dispatcher.UIThread.Invoke(() => DialogHost.Close("dialog"));
+            }, TaskContinuationOptions.OnlyOnFaulted);
             await DialogHost.Show(v);
             return result;
         }

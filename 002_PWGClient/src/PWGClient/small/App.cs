@@ -531,7 +531,7 @@ namespace Tabula.PWGClient
 
         public static async void MessageBox(string title, string message = "")
         {
-            await new MessageBox().ShowDialog(MainWindow);
+            await new MessageBox() { Title = title, DataContext = message }.ShowDialog(MainWindow);
         }
 
 #pragma warning disable CS1998

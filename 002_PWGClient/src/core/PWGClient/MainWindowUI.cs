@@ -1076,6 +1076,7 @@ namespace Tabula.PWGClient
         public void ResetRecentObjects()
         {
             _recent_objects_dict.Clear();
+            RaisePropertyChanged("HasRecentObjects");
         }
         public void AddRecentCreatedEntityObject(Entity e)
         {
@@ -1088,6 +1089,7 @@ namespace Tabula.PWGClient
                 var eto = EntitiesToCreate.Where(ec => ec.type == type).FirstOrDefault();
                 if (eto != null) EntitiesToCreate_ObjectsRecent.Add(eto);
             }
+            RaisePropertyChanged("HasRecentObjects");
         }
 
         public ObservableCollection<EntityCreate> EntitiesToCreate_Objects

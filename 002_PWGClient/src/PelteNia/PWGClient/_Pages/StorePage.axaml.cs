@@ -57,7 +57,7 @@ namespace Tabula.PWGClient
                 else
                     SARGAME.SARGAME.App.logError($"ERROR: Ununstalled package {package.id} ret={ret}");
                 if (OperatingSystem.IsWindows())
-                    await ProgressDialog.ShowMessageAsync("Package uninstalled");
+                    await ProgressDialog.ShowMessageAsync(ret >= 0 ? "Package uninstalled" : "Error uninstalling package");
                 else if (OperatingSystem.IsMacOS())
                 {
                     await ProgressDialog.ShowMessageAsync("Please restart the Editor");
@@ -122,14 +122,18 @@ namespace Tabula.PWGClient
                 }
             }
 
-            int ret;
+            int ret = -1;
             try
             {
                 ret = await SARGAME.SARGAME.Instance.InstallPackage(result.Item2);
                 if (ret >= 0)
                     SARGAME.SARGAME.App.log($"Installed package {store_package.id} IsUpdate={store_package.IsUpdateAvailable} ret={ret}");
                 else
+                {
                     SARGAME.SARGAME.App.logError($"ERROR: Installed package {store_package.id}  IsUpdate={store_package.IsUpdateAvailable} ret={ret}");
+                    if (show_ui)
+                        await ProgressDialog.ShowMessageAsync("An error occurred installing the package", "Continue");
+                }
             }
             catch (Exception e)
             {
@@ -157,7 +161,7 @@ namespace Tabula.PWGClient
             SARGAME.SARGAME.App.log($"download_4");
             await SARGAME.SARGAME.Instance.GetStore();
             SARGAME.SARGAME.App.log($"download_5");
-            if (show_ui)
+            if (show_ui && ret >= 0)
             {
                 if (OperatingSystem.IsWindows())
                     await ProgressDialog.ShowMessageAsync("Package installed successfully!");
@@ -167,7 +171,7 @@ namespace Tabula.PWGClient
                 }
             }
             SARGAME.SARGAME.App.log($"download_6");
-            return SARGAME.SARGAME.StoreOperationResult.Success;
+            return ret >= 0 ? SARGAME.SARGAME.StoreOperationResult.Success : SARGAME.SARGAME.StoreOperationResult.Error;
         }
     }
 }
