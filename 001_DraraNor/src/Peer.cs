@@ -313,22 +313,22 @@ namespace DraraNor
             BridgeState state = (BridgeState)result.AsyncState;
             PaddedBuffer buffer = state.buffer;
             Bridge bridge = state.bridge;
-            Socket recejson = state.socket;
+            Socket socket = state.socket;
 
             var len = 0;
 
             try
             {
-                if (recejson.LocalEndPoint.AddressFamily == AddressFamily.InterNetwork)
+                if (socket.LocalEndPoint.AddressFamily == AddressFamily.InterNetwork)
                 {
                     // must use reference to receivedFrom here, hence temp object
-                    len = recejson.EndReceiveFrom(result, ref receivedFrom);
+                    len = socket.EndReceiveFrom(result, ref receivedFrom);
                     applicationEndPoint = (IPEndPoint)receivedFrom;
                 }
                 else if (iceController.iceConfig.enableIPv6)
                 {
                     // must use reference to receivedFrom here, hence temp object
-                    len = recejson.EndReceiveFrom(result, ref receivedFromIPv6);
+                    len = socket.EndReceiveFrom(result, ref receivedFromIPv6);
                     applicationEndPointIPv6 = (IPEndPoint)receivedFromIPv6;
                 }
             }
@@ -364,13 +364,13 @@ namespace DraraNor
             }
 
             // keep receiving
-            if (recejson.LocalEndPoint.AddressFamily == AddressFamily.InterNetwork)
+            if (socket.LocalEndPoint.AddressFamily == AddressFamily.InterNetwork)
             {
-                recejson.BeginReceiveFrom(buffer.Array, buffer.Offset, buffer.Count, SocketFlags.None, ref receivedFrom, HandleOutgoingData, new BridgeState(bridge, buffer, recejson));
+                socket.BeginReceiveFrom(buffer.Array, buffer.Offset, buffer.Count, SocketFlags.None, ref receivedFrom, HandleOutgoingData, new BridgeState(bridge, buffer, socket));
             }
             else
             {
-                recejson.BeginReceiveFrom(buffer.Array, buffer.Offset, buffer.Count, SocketFlags.None, ref receivedFromIPv6, HandleOutgoingData, new BridgeState(bridge, buffer, recejson));
+                socket.BeginReceiveFrom(buffer.Array, buffer.Offset, buffer.Count, SocketFlags.None, ref receivedFromIPv6, HandleOutgoingData, new BridgeState(bridge, buffer, socket));
             }
         }
 

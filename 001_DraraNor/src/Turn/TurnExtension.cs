@@ -136,13 +136,13 @@ namespace DraraNor.Turn
 				return false;
 
 			Tuple<int, IPEndPoint, IPEndPoint> channelIDTuple = new Tuple<int, IPEndPoint, IPEndPoint>( channel, remoteEndPoint, receivedAt ); // Tuple used to encapsulate information for the dictionary.
-			bool peerFet = false;
+			bool peerFound = false;
 			IPEndPoint peer = null;
 			lock ( peerByChannelLock )
 			{
-				peerFet = peerByChannel.TryGetValue( channelIDTuple, out peer );
+				peerFound = peerByChannel.TryGetValue( channelIDTuple, out peer );
 			}
-			if( !peerFet )
+			if( !peerFound )
 				return false;
 
 			// Deal with dual stack addressing:
