@@ -347,16 +347,16 @@ namespace DraraNor.Ice
 			UInt16 localPrecedence = IPPrecedenceTable.GetPrecedence(localCandidate.TransportAddress);
 			UInt32 priority = Candidate.CalculatePriority(CandidateType.PEER_REFLEXIVE, localPrecedence);
 
-			var priorityAttribute = new AttributeInt((Stun.AttributeType)AttributeType.Priority, (int)priority);
+			var priorityAttribute = new AttributeInt(AttributeType.Priority, (int)priority);
 			Stun.Attribute roleAttribute;
 
 			if(this.isControlling)
 			{
 				// If there was already an ice-controlled in the connectivity check, Session.OnReceivedIncomingConnectivityCheck already switched to controlled role.
-				roleAttribute = new AttributeLong((Stun.AttributeType)AttributeType.IceControlling, (long)this.tieBreaker);
+				roleAttribute = new AttributeLong(AttributeType.IceControlling, (long)this.tieBreaker);
 			}
 			else
-				roleAttribute = new AttributeLong((Stun.AttributeType)AttributeType.IceControlled, (long)this.tieBreaker);
+				roleAttribute = new AttributeLong(AttributeType.IceControlled, (long)this.tieBreaker);
 
 			attributes.Add(priorityAttribute);
 			attributes.Add(roleAttribute);
@@ -650,7 +650,7 @@ namespace DraraNor.Ice
 				Candidate localCandidate;
 
 				var badRespAttrs = new List<Stun.Attribute>();
-				badRespAttrs.Add(new Stun.Attribute((Stun.AttributeType)AttributeType.UseCandidate));
+				badRespAttrs.Add(new Stun.Attribute(AttributeType.UseCandidate));
 				
 				remoteCandidate = selected.remoteCandidate;
 				localCandidate = selected.localCandidate.baseCandidate;

@@ -22,9 +22,9 @@ namespace DraraNor.Stun
 			// Get values
 			byte controlByte = 0;
 			if (changeIP)
-				controlByte = (byte)(controlByte | (byte)0x4);
+				controlByte = (byte)(controlByte | 0x4);
 			if (changePort)
-				controlByte = (byte)(controlByte | (byte)0x2);
+				controlByte = (byte)(controlByte | 0x2);
 
 			// Serialize in bytes
 			byte[] v = new byte[] {

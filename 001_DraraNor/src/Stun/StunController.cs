@@ -298,7 +298,7 @@ namespace DraraNor.Stun {
                     if (multiplexedDataHandler != null)
                     {
 
-                        AttributeData data = new AttributeData((AttributeType)Turn.AttributeType.Data, new ArraySegment<byte>(buffer, index, count));
+                        AttributeData data = new AttributeData(Turn.AttributeType.Data, new ArraySegment<byte>(buffer, index, count));
                         multiplexedDataHandler(data, source, fromRelay);
                     }
                     else

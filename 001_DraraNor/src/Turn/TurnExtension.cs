@@ -953,7 +953,7 @@ namespace DraraNor.Turn
 			AttributeXORMappedAddress peerEndPointAttribute = message.GetAttribute<AttributeXORMappedAddress>( AttributeType.XORPeerAddress );
 
 			// Convert the XOR mapped address to a normal IP end point.
-			IPEndPoint peer = new IPEndPoint( peerEndPointAttribute.IPAddress, (int)peerEndPointAttribute.port );
+			IPEndPoint peer = new IPEndPoint( peerEndPointAttribute.IPAddress, peerEndPointAttribute.port );
 			
 			byte[] data = dataAttribute.AsArray();
 
