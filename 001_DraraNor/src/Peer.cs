@@ -250,7 +250,7 @@ namespace DraraNor
                     }
                     timer.Dispose();
                     timer = null;
-                }, null, 20, -1);
+                }, null, 20, System.Threading.Timeout.Infinite);
             }
         }
 

@@ -159,7 +159,7 @@ namespace DraraNor.Turn
 			{
 				// There is no allocation for the peer's address family.
 				if( allocationEndPoint != null || allocationEndPointDualStack != null )
-					throw new SocketException( 10047 );
+					throw new SocketException( (int)SocketError.AddressFamilyNotSupported );
 				return true;
 			}
 			// Handle the remainder of the data recursively. Don't copy data.
@@ -969,7 +969,7 @@ namespace DraraNor.Turn
 			else
 			{
 				// There is no allocation for the peer's address family.
-				throw new SocketException( 10047 );
+				throw new SocketException( (int)SocketError.AddressFamilyNotSupported );
 			}
 			// Handle the remainder of the data recursively. Don't copy data.
 			stunController.ReceiveBytes( data, 0, data.Length, peer, receivedAtDualStack, true );
@@ -983,7 +983,7 @@ namespace DraraNor.Turn
 				case 300: // Alternate Server: Action has requested a change in which TURN server to make the request to.
 					{
 						if( transaction.request.MessageClass == MessageClass.Request
-						&& (ushort)transaction.request.MessageMethod == 3 )
+						&& transaction.request.MessageMethod == MessageMethod.Allocate )
 						{
 							isComplete = false;
 							return HandleErrorAlternateServer( transaction, message, source );
@@ -995,7 +995,7 @@ namespace DraraNor.Turn
 					}
 				case 437:
 					{
-						if( transaction.request.MessageClass == MessageClass.Request && (ushort)transaction.request.MessageMethod == 3 )
+						if( transaction.request.MessageClass == MessageClass.Request && transaction.request.MessageMethod == MessageMethod.Allocate )
 						{
 							isComplete = false;
 							transaction.Complete( message, source, stunController.localEndPoint, false );
