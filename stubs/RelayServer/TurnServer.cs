@@ -122,7 +122,7 @@ namespace RelayServer
 				OnChannelData(buffer, count, source);
 				return;
 			}
-			if (count < 20 || (buffer[0] & 0xC0) != 0) return;
+			if (count < MessageHeader.SIZE || (buffer[0] & 0xC0) != 0) return;
 
 			int integrityOffset;
 			Message message = Parse(buffer, count, out integrityOffset);
@@ -157,7 +157,7 @@ namespace RelayServer
 
 			List<Attribute> attributes = new List<Attribute>();
 			integrityOffset = -1;
-			while (index + 4 <= MessageHeader.SIZE + header.messageLength)
+			while (index + Attribute.HEADER_SIZE <= MessageHeader.SIZE + header.messageLength)
 			{
 				if (buffer[index] == 0 && buffer[index + 1] == 0x08) integrityOffset = index;
 				Attribute a = TurnAttributeType.CreateAttribute(buffer, index, header.transactionID)
@@ -196,11 +196,11 @@ namespace RelayServer
 		{
 			byte[] covered = new byte[integrityOffset];
 			Array.Copy(buffer, covered, integrityOffset);
-			int length = integrityOffset - 20 + 24; // the length field counts up to the end of MESSAGE-INTEGRITY
+			int length = integrityOffset - MessageHeader.SIZE + 24; // the length field counts up to the end of MESSAGE-INTEGRITY
 			covered[2] = (byte)(length >> 8);
 			covered[3] = (byte)length;
 			byte[] hmac = HMACSHA1.HashData(key, covered);
-			return hmac.AsSpan().SequenceEqual(buffer.AsSpan(integrityOffset + 4, 20));
+			return hmac.AsSpan().SequenceEqual(buffer.AsSpan(integrityOffset + Attribute.HEADER_SIZE, 20));
 		}
 
 		void OnAllocate(Message request, IPEndPoint source)
