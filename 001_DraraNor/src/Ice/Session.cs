@@ -272,14 +272,14 @@ namespace DraraNor.Ice
 
 		private CandidatePair SelectNextCandidatePairForConnectionTest()
 		{
-			IEnumerable<CandidatePair> objects1 = from x in this.candidatePairs where x.state == CandidatePair.State.WAITING select x;
+			IEnumerable<CandidatePair> waitingPairs = from x in this.candidatePairs where x.state == CandidatePair.State.WAITING select x;
 
-			if(objects1.Count() > 0)
+			if(waitingPairs.Count() > 0)
 			{
 				CandidatePair selected = null;
 				UInt64 selectedPriority = UInt64.MinValue;
 
-				foreach(CandidatePair candidatePair in objects1)
+				foreach(CandidatePair candidatePair in waitingPairs)
 				{
 					if(candidatePair.Priority > selectedPriority)
 					{
@@ -291,14 +291,14 @@ namespace DraraNor.Ice
 				return selected;
 			}
 
-			IEnumerable<CandidatePair> objects2 = from x in this.candidatePairs where x.state == CandidatePair.State.FROZEN select x;
+			IEnumerable<CandidatePair> frozenPairs = from x in this.candidatePairs where x.state == CandidatePair.State.FROZEN select x;
 
-			if(objects2.Count() > 0)
+			if(frozenPairs.Count() > 0)
 			{
 				CandidatePair selected = null;
 				UInt64 selectedPriority = UInt64.MinValue;
 
-				foreach(CandidatePair candidatePair in objects2)
+				foreach(CandidatePair candidatePair in frozenPairs)
 				{
 					if(candidatePair.Priority > selectedPriority)
 					{
@@ -475,8 +475,8 @@ namespace DraraNor.Ice
 			{
 				lock(iceController.localCandidatesLock)
 				{
-					IEnumerable<Candidate> objects1 = from c in this.iceController.localCandidates where c.HasEndPoint(reflexiveAddress) select c;
-					if(objects1.Count() != 0) localCandidate = objects1.First();
+					IEnumerable<Candidate> matchingCandidates = from c in this.iceController.localCandidates where c.HasEndPoint(reflexiveAddress) select c;
+					if(matchingCandidates.Count() != 0) localCandidate = matchingCandidates.First();
 					
 					if(localCandidate == null)
 					{
@@ -649,8 +649,8 @@ namespace DraraNor.Ice
 				Candidate remoteCandidate;
 				Candidate localCandidate;
 
-				var badRespAttrs = new List<Stun.Attribute>();
-				badRespAttrs.Add(new Stun.Attribute(AttributeType.UseCandidate));
+				var nominationAttributes = new List<Stun.Attribute>();
+				nominationAttributes.Add(new Stun.Attribute(AttributeType.UseCandidate));
 				
 				remoteCandidate = selected.remoteCandidate;
 				localCandidate = selected.localCandidate.baseCandidate;
@@ -659,7 +659,7 @@ namespace DraraNor.Ice
 				remote = remoteCandidate.GetTransportEndPoint(local.AddressFamily, false);
 
 				// We should only bind on the selected candidate for regular nomination  - other bindings should have already completed
-				selected.localCandidate.stunController.SendBindRequest(t => OnCandidatePairSelected(selected), this.iceController.OnFailedToSelectCandidate, badRespAttrs, remote, local, 5);
+				selected.localCandidate.stunController.SendBindRequest(t => OnCandidatePairSelected(selected), this.iceController.OnFailedToSelectCandidate, nominationAttributes, remote, local, 5);
 			}
 		}
 
