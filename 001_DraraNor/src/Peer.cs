@@ -197,14 +197,14 @@ namespace DraraNor
         // This method is used to keep track of the state of the connection
         private void OnCandidatePairSelectedOnClient(CandidatePair cp, Action<IPEndPoint, IPEndPoint> onReadyToConnect)
         {
-            CandidateType localL = cp.localCandidate.candidateType;
-            CandidateType localR = cp.remoteCandidate.candidateType;
+            CandidateType selectedL = cp.localCandidate.candidateType;
+            CandidateType selectedR = cp.remoteCandidate.candidateType;
 
-            if (localL == CandidateType.RELAYED || localR == CandidateType.RELAYED)
+            if (selectedL == CandidateType.RELAYED || selectedR == CandidateType.RELAYED)
             {
                 latestConnectionType = ConnectionType.RELAY;
             }
-            else if (localL == CandidateType.HOST || localR == CandidateType.HOST)
+            else if (selectedL == CandidateType.HOST || selectedR == CandidateType.HOST)
             {
                 latestConnectionType = ConnectionType.DIRECT;
             }

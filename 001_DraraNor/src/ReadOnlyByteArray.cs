@@ -16,8 +16,8 @@ namespace DraraNor
         {
             if (obj.GetType() == typeof(ReadOnlyByteArray))
             {
-                ReadOnlyByteArray IdRef = (ReadOnlyByteArray)obj;
-                return this.SequenceEqual(IdRef);
+                ReadOnlyByteArray other = (ReadOnlyByteArray)obj;
+                return this.SequenceEqual(other);
             }
 
             return base.Equals(obj);

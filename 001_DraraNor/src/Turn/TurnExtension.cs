@@ -175,8 +175,8 @@ namespace DraraNor.Turn
 			attributes.Add( requestedTransport );
 			AttributeInt lifetimeAttribute = new AttributeInt( AttributeType.Lifetime, lifetime );
 			attributes.Add( lifetimeAttribute );
-			AttributeAddressFamily g = new AttributeAddressFamily( AttributeType.AdditionalAddressFamily, AddressFamily.InterNetworkV6 );
-			attributes.Add( g );
+			AttributeAddressFamily additionalAddressFamily = new AttributeAddressFamily( AttributeType.AdditionalAddressFamily, AddressFamily.InterNetworkV6 );
+			attributes.Add( additionalAddressFamily );
 			if( sessionGUID != null )
 			{
 				AttributeRaw sessionGUIDAttribute = new AttributeRaw( AttributeType.SessionGUID, sessionGUID );
