@@ -148,8 +148,6 @@ namespace DraraNor
 
         private void OnConnectionReEstablished(CandidatePair oldPair, CandidatePair newPair)
         {
-            var oldL = oldPair.localCandidate.candidateType;
-            var oldR = oldPair.remoteCandidate.candidateType;
             var newL = newPair.localCandidate.candidateType;
             var newR = newPair.remoteCandidate.candidateType;
 
@@ -256,7 +254,6 @@ namespace DraraNor
 
         public void ConfigureStunController(Stun.Controller stunController)
         {
-            TurnExtension turn = stunController.GetExtension<TurnExtension>();
             stunController.multiplexedDataHandler = HandleIncomingData;
         }
 
@@ -414,7 +411,6 @@ namespace DraraNor
 
             try
             {
-                EndPoint ep = bridge.socket.LocalEndPoint;
                 PaddedBuffer buffer = bridge.outgoingBufferIPv4;
                 BridgeState state = new BridgeState(bridge, buffer, bridge.socket);
                 bridge.socket.BeginReceiveFrom(buffer.Array, buffer.Offset, buffer.Count, SocketFlags.None, ref receivedFrom, HandleOutgoingData, state);
@@ -429,7 +425,6 @@ namespace DraraNor
             {
                 try
                 {
-                    EndPoint epV6 = bridge.socketIPv6.LocalEndPoint;
                     PaddedBuffer bufferV6 = bridge.outgoingBufferIPv6;
                     BridgeState state = new BridgeState(bridge, bufferV6, bridge.socketIPv6);
                     bridge.socketIPv6.BeginReceiveFrom(bufferV6.Array, bufferV6.Offset, bufferV6.Count, SocketFlags.None, ref receivedFromIPv6, HandleOutgoingData, state);
