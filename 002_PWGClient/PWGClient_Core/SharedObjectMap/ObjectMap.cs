@@ -37,7 +37,7 @@ namespace Tabula.SharedObjectMap
             Objects[o.__guid] = o;
             added?.Add(o);
             foreach (var child in Children(o))
-                Register(child.Item2, added);
+                Register(child.Object, added);
         }
 
         public void Unregister(GuidObject o, List<GuidObject> removed = null)
@@ -46,11 +46,11 @@ namespace Tabula.SharedObjectMap
             Objects.TryRemove(o.__guid, out _);
             removed?.Add(o);
             foreach (var child in Children(o))
-                Unregister(child.Item2, removed);
+                Unregister(child.Object, removed);
         }
 
         // the shared objects directly below o: (field name, object)
-        public static IEnumerable<(string, GuidObject)> Children(GuidObject o)
+        public static IEnumerable<(string Field, GuidObject Object)> Children(GuidObject o)
         {
             foreach (var f in o.GetType().GetFields(BindingFlags.Public | BindingFlags.Instance))
             {

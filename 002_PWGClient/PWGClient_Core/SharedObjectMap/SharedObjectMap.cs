@@ -44,8 +44,8 @@ namespace Tabula.SharedObjectMap
             foreach (var v in Views.Values)
             {
                 foreach (var c in ObjectMap.Children(v.GetModel()))
-                    if (!Views.ContainsKey(c.Item2.__guid))
-                        CreateView(c.Item2, v, c.Item1);
+                    if (!Views.ContainsKey(c.Object.__guid))
+                        CreateView(c.Object, v, c.Field);
                 v.RaisePropertyChanged(string.Empty);
             }
         }
@@ -82,7 +82,7 @@ namespace Tabula.SharedObjectMap
             v._bind(o, parent, name);
             Views[o.__guid] = v;
             foreach (var c in ObjectMap.Children(o))
-                CreateView(c.Item2, v, c.Item1);
+                CreateView(c.Object, v, c.Field);
             return v;
         }
 
