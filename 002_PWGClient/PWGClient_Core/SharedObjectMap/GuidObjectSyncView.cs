@@ -130,7 +130,7 @@ namespace Tabula.SharedObjectMap
             if (list != null)
                 foreach (GuidObject o in list)
                 {
-                    var v = (object)SharedObjectMap.GetView(o) ?? SharedObjectMap.CreateView(o, this, name);
+                    var v = SharedObjectMap.GetView(o) ?? SharedObjectMap.CreateView(o, this, name);
                     if (v != null) wanted.Add(v);
                 }
             for (int i = coll.Count - 1; i >= 0; i--)
