@@ -294,8 +294,8 @@ namespace Tabula.GameModule
                     {
                         case "ResetSurfaceWarp":
                             _apply(new Message() { op = "list_clear", guid = s.__guid, name = "vertices" }, null);
-                            foreach (var c in new[] { (0, 0), (1, 0), (1, 1), (0, 1) })
-                                _apply(new Message() { op = "list_add", guid = s.__guid, name = "vertices", value = JToken.FromObject(new Vector2f(c.Item1, c.Item2), Json) }, null);
+                            foreach (var (x, y) in new[] { (0, 0), (1, 0), (1, 1), (0, 1) })
+                                _apply(new Message() { op = "list_add", guid = s.__guid, name = "vertices", value = JToken.FromObject(new Vector2f(x, y), Json) }, null);
                             return true;
                         case "ResetOffsetTiling":
                             foreach (var (v, value) in new[] { (s.offset, 0f), (s.tiling, 1f) })
@@ -304,8 +304,8 @@ namespace Tabula.GameModule
                                 _apply(new Message() { op = "set", guid = v.__guid, name = "y", value = value }, null);
                             }
                             // and the region (the part of the screen the output shows) is the whole screen again
-                            foreach (var (name_, value) in new[] { ("x", 0f), ("y", 0f), ("width", 1f), ("height", 1f) })
-                                _apply(new Message() { op = "set", guid = s.__guid, name = name_, value = value }, null);
+                            foreach (var (field, value) in new[] { ("x", 0f), ("y", 0f), ("width", 1f), ("height", 1f) })
+                                _apply(new Message() { op = "set", guid = s.__guid, name = field, value = value }, null);
                             return true;
                     }
                     break;
