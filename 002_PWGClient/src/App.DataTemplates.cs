@@ -18,8 +18,8 @@ namespace Tabula.PWGClient
         void RegisterDataTemplates()
         {
             var root = new RootProvider(this);
-            DataTemplates.Add(new FuncDataTemplate<StructureView>((_, _) => (Control)XamlClosure_103.Build(root)));
-            DataTemplates.Add(new FuncDataTemplate<StructureEffectView>((_, _) => (Control)XamlClosure_105.Build(root)));
+            DataTemplates.Add(new FuncDataTemplate<StructureView>((_, _) => (Control)StructureTemplate.Build(root)));
+            DataTemplates.Add(new FuncDataTemplate<StructureEffectView>((_, _) => (Control)StructureEffectTemplate.Build(root)));
             DataTemplates.Add(new FuncDataTemplate<EntityView>((_, _) => BuildEntityView()));
             DataTemplates.Add(new FuncDataTemplate<CursorView>((_, _) => (Control)CursorTemplate.Build(root)));
             DataTemplates.Add(new FuncDataTemplate<OutputSurfaceView>((_, _) => (Control)ProjectionSurfaceTemplate.Build(root)));
@@ -34,7 +34,7 @@ namespace Tabula.PWGClient
             DataTemplates.Add(new FuncDataTemplate<FileFieldView>((_, _) => BuildFileFieldRow()));
         }
 
-        // what the XAML closures read the root object (this App) from
+        // what the template builders read the root object (this App) from
         class RootProvider : IServiceProvider, IRootObjectProvider
         {
             public RootProvider(App app) { RootObject = app; }
@@ -44,7 +44,7 @@ namespace Tabula.PWGClient
         }
 
         // one row of the structure's effects list: a header that expands it, a delete button, and the effect's fields
-        private class XamlClosure_105
+        private class StructureEffectTemplate
         {
             public static object Build(IServiceProvider serviceProvider)
             {

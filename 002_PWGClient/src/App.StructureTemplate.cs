@@ -18,7 +18,7 @@ namespace Tabula.PWGClient
 {
     public partial class App : Application
     {
-        private partial class XamlClosure_103
+        private partial class StructureTemplate
         {
             public static object Build(IServiceProvider serviceProvider)
             {
@@ -164,7 +164,7 @@ namespace Tabula.PWGClient
                 };
                 Grid.SetRow(effectsList, 2);
                 effectsList.Bind(ItemsControl.ItemsSourceProperty, new Binding("effects"));
-                effectsList.ItemTemplate = new FuncDataTemplate<object>((item, nameScope) => (Control)XamlClosure_105.Build(serviceProvider));
+                effectsList.ItemTemplate = new FuncDataTemplate<object>((item, nameScope) => (Control)StructureEffectTemplate.Build(serviceProvider));
                 effectsGrid.Children.Add(effectsList);
 
                 return layoutRoot;
