@@ -11,7 +11,6 @@ using Microsoft.Extensions.DependencyInjection;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
-using Tabula.PWGClient.Services;
 using NetSparkleUpdater.SignatureVerifiers;
 using NetSparkleUpdater;
 using Avalonia.Threading;

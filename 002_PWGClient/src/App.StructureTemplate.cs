@@ -12,7 +12,6 @@ using Avalonia.Styling;
 using Material.Icons;
 using Material.Icons.Avalonia;
 using System;
-using System.Runtime.InteropServices.JavaScript;
 
 namespace Tabula.PWGClient
 {

@@ -15,7 +15,6 @@ using Tabula;
 using Tabula.Licensing;
 using Tabula.Licensing.LicenseActivator;
 using Tabula.PMCore;
-using Tabula.Profiling;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;

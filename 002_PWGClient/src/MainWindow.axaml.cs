@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Concurrent;
 using System.Linq.Expressions;
-using System.Runtime.InteropServices.JavaScript;
 
 using Avalonia;
 using Avalonia.Threading;
@@ -21,11 +20,8 @@ using Newtonsoft.Json;
 
 using SkiaSharp;
 
-using Tabula.API;
-using Tabula.Client;
 using Tabula.PMCore;
 using Tabula.SharedObjectMap;
-using Tabula.Stochastic.Conveyor;
 using Tabula.PWGClient;
 
 namespace Tabula.PWGClient

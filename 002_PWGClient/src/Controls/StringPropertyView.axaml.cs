@@ -1,7 +1,6 @@
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Xaml.Interactivity;
-using Tabula.PWGClient.Behaviors;
 
 namespace Tabula.PWGClient.Controls
 {

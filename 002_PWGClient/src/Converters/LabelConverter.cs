@@ -10,7 +10,6 @@ namespace Tabula.PWGClient
 
 	using Tabula.PMCore;
 	using Tabula.SharedObjectMap;
-	using Tabula.Stochastic.Conveyor;
 
 	public class LabelConverter: IValueConverter
 	{

@@ -8,11 +8,9 @@ using DialogHostAvalonia;
 using System;
 using Tabula;
 using Tabula.PMCore;
-using static Tabula.PWGClient.CoreServiceSupport;
 using System.Threading.Tasks;
 using Avalonia.Interactivity;
 using Avalonia.Controls.Primitives;
-using Tabula.PMCore.REST.WasabiBackend;
 
 namespace Tabula.PWGClient
 {

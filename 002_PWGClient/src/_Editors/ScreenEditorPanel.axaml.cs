@@ -12,7 +12,6 @@ using SkiaSharp;
 
 using Material.Icons;
 
-using PWGClient_Core;
 using Tabula.PMCore;
 using Tabula.SKRenderGraph;
 

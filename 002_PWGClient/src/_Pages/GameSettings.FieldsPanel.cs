@@ -8,9 +8,6 @@ using Avalonia.Markup.Xaml.Styling;
 using Avalonia.Media;
 using Avalonia.Media.Immutable;
 using Material.Icons.Avalonia;
-using PWGClient;
-using PWGClient._Helpers;
-using PWGClient_Core.Pf2E.Statblock;
 
 namespace Tabula.PWGClient
 {

@@ -8,11 +8,6 @@ using Avalonia.Media;
 using Avalonia.Xaml.Interactivity;
 using Material.Icons;
 using Material.Icons.Avalonia;
-using PWGClient_Core.Content.Class;
-using PWGClient_Core.Content.Enemy;
-using PWGClient_Core.Content.Event;
-using PWGClient_Core.Content.Item;
-using PWGClient_Core.Content.Rule;
 
 namespace Tabula.PWGClient;
 

@@ -3,7 +3,6 @@ using Avalonia.Controls;
 using Avalonia.Interactivity;
 using System;
 using System.Threading.Tasks;
-using PWGClient_Core;
 using Tabula.PMCore;
 using Tabula.SharedObjectMap;
 using System.Linq;

@@ -2,8 +2,6 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Input;
 using Material.Icons;
-using PWGClient.Core;
-using PWGClient.Core.Surfaces;
 using System;
 
 namespace Tabula.PWGClient

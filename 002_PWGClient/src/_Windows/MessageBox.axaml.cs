@@ -2,7 +2,6 @@ namespace Tabula.PWGClient;
 
 using Avalonia.Controls;
 using Avalonia.Input;
-using Tabula.Client;
 using Avalonia.Markup.Xaml;
 using Avalonia.Interactivity;
 

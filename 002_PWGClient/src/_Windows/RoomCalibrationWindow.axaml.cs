@@ -3,7 +3,6 @@ namespace Tabula.PWGClient;
 using Avalonia.Controls;
 using Avalonia.Input;
 using SkiaSharp;
-using Tabula.Client;
 using Tabula.PMCore;
 using Avalonia.Markup.Xaml;
 using Avalonia.Interactivity;
