@@ -143,24 +143,24 @@ namespace PWGClient.Tests
             Connect();
             Assert.True(view.tab_game_settings.IsVisible && view.tab_projection.IsVisible);
 
-            // J08 reset
+            // the game reset
             Click(view, "Reset game");
             Answer("Yes");
             Assert.True(RunUntil(() => module.ResetCount == 1));
 
-            // J10 the hierarchy's entity, picked on the Projection tab, is selected on Design and goes to the inspector
+            // the hierarchy's entity, picked on the Projection tab, is selected on Design and goes to the inspector
             view.tab_projection.IsSelected = true;
             var ball = UI.View.Entities.First(e => e.name == "Ball 1");
             view.hierarchy.SelectedItem = ball;
             RunUntil(() => false, 1);
             Assert.True(view.tab_level_design.IsSelected && UI.SelectedItemForInspector == ball && ball.GetVisuals()[0].IsSelected);
 
-            // J09 a move, then save: the module writes it into its file
+            // a move, then save: the module writes it into its file
             ball.position.x = 111;
             Click(view, "Save Project");
             Assert.True(RunUntil(() => File.ReadAllText(model_path).Contains("\"x\": 111.0")));
 
-            // J12 Ctrl+Up zooms the visible scene
+            // Ctrl+Up zooms the visible scene
             var scene = LevelEditor.Instance.Scene;
             Pump(LevelEditor.Instance);
             var scale = scene.CanvasScale;
@@ -168,7 +168,7 @@ namespace PWGClient.Tests
             Pump(LevelEditor.Instance);
             Assert.True(scene.CanvasScale > scale);
 
-            // J11 the module settings tab
+            // the module settings tab
             view.tab_game_settings.IsSelected = true;
             Assert.True(RunUntil(() => view.page_game_settings.IsEffectivelyVisible));
             Assert.False(UI.IsInspectorVisible);
@@ -182,7 +182,7 @@ namespace PWGClient.Tests
             var editor = ScreenEditor.Instance;
             Assert.True(ModuleHas(m => module.CalibratorConfig.SequenceEqual(new[] { false, true, false, true, false })));
 
-            // J31 the warp's top-left corner dragged to 10% of the screen
+            // the warp's top-left corner dragged to 10% of the screen
             SceneDrag(editor, new SKPoint(0, 0), new SKPoint(192, 108));
             Assert.True(ModuleHas(m => Math.Abs(m.OutputSurfaces[0].vertices[0].x - 0.1f) < 0.01f && Math.Abs(m.OutputSurfaces[0].vertices[0].y - 0.1f) < 0.01f));
             Click(view, "Reset projection warp");
@@ -190,7 +190,7 @@ namespace PWGClient.Tests
             Assert.True(ModuleHas(m => m.OutputSurfaces[0].vertices[0].x == 0 && m.OutputSurfaces[0].vertices[0].y == 0));
             Assert.True(RunUntil(() => UI.View.OutputSurfaces[0].vertices[0].x == 0));
 
-            // J32 the region's bottom-right corner dragged in: the region shrinks, the reset gives it back
+            // the region's bottom-right corner dragged in: the region shrinks, the reset gives it back
             Click(view, "Region");
             Assert.True(ModuleHas(m => module.CalibratorConfig.SequenceEqual(new[] { true, false, false, false, false })));
             SceneDrag(editor, new SKPoint(1920, 1080), new SKPoint(960, 540));
@@ -200,7 +200,7 @@ namespace PWGClient.Tests
             Answer("Yes");
             Assert.True(ModuleHas(m => m.OutputSurfaces[0].width == 1 && m.OutputSurfaces[0].height == 1));
 
-            // J35 zoom in, fit
+            // zoom in, fit
             var scale = editor.Scene.CanvasScale;
             Click(view, "Zoom in");
             Pump(editor);
@@ -221,7 +221,7 @@ namespace PWGClient.Tests
             });
             view.tab_projection.IsSelected = true;
 
-            // J33 the markers step, then the licence gate
+            // the markers step, then the licence gate
             Click(view, "Calibration");
             Answer("Continue");
             Assert.True(ModuleHas(m => module.CalibratorConfig.SequenceEqual(new[] { false, false, true, false, true })));
@@ -230,7 +230,7 @@ namespace PWGClient.Tests
             Assert.Equal("Not licensed!", Answer("OK").View.Message);
             Assert.True(RunUntil(() => UI.ProjectionSetupMode == MainWindowUI.ProjectionSetupModes.Warp));
 
-            // J34 a marker clicked while reviewing goes to the inspector, whose "Disable" disables it on the module
+            // a marker clicked while reviewing goes to the inspector, whose "Disable" disables it on the module
             UI.ProjectionSetupMode = MainWindowUI.ProjectionSetupModes.CalibrateImageMarkers;
             ScreenEditor.Instance.Scene.SelectObject(PMViewExt.GetPMViewsOfType<PMImageMarkerView>()[0].Visual);
             Click(view.inspector, "Disable");
@@ -263,7 +263,7 @@ namespace PWGClient.Tests
             var level = LevelEditor.Instance;
             int entities = module.Model.Entities.Count;
 
-            // J36 a visual entity placed by a click, a non-visual one at once, a licensed one refused
+            // a visual entity placed by a click, a non-visual one at once, a licensed one refused
             Click(view, "Create Object or Effect");
             ChooseToCreate("ball");
             SceneClick(level, new SKPoint(500, 300));
@@ -277,7 +277,7 @@ namespace PWGClient.Tests
             Assert.Equal("Your license does not support this feature", Answer("OK").View.Message);
             Assert.DoesNotContain(module.Model.Entities, e => e.type == "fireworks");
 
-            // J37 a 4-point polygon closed on its first point becomes a structure; a crossing one is refused
+            // a 4-point polygon closed on its first point becomes a structure; a crossing one is refused
             void Draw(params (float x, float y)[] points)
             {
                 Click(view, "Draw Structure");
@@ -302,19 +302,19 @@ namespace PWGClient.Tests
             Assert.True(ModuleHas(m => m.Structures.Count == 4 && m.Structures[3].vertices.Count == 3));
             Assert.True(RunUntil(() => UI.View.Structures.Count == 4 && UI.SelectedItem == UI.View.Structures[3]));
 
-            // J38 the Delete key removes the selected structure
+            // the Delete key removes the selected structure
             window.KeyPress(Key.Delete, RawInputModifiers.None, PhysicalKey.Delete, null);
             Answer("Yes");
             Assert.True(ModuleHas(m => m.Structures.Count == 3));
 
-            // J39/J40 locked structures do not move, unlocked ones are dragged
+            // locked structures do not move, unlocked ones are dragged
             Click(view, "Lock/Unlock Structures");
             SceneDrag(level, new SKPoint(600, 500), new SKPoint(650, 500));
             Click(view, "Lock/Unlock Structures");
             SceneDrag(level, new SKPoint(600, 520), new SKPoint(600, 560));
             Assert.True(ModuleHas(m => m.Structures[0].position.x == 600 && Math.Abs(m.Structures[0].position.y - 540) < 0.5f));
 
-            // J40 a right click on an entity opens its menu; its item runs the action on the module
+            // a right click on an entity opens its menu; its item runs the action on the module
             SceneClick(level, new SKPoint(960, 540), MouseButton.Right);
             MenuItem item = null;
             Assert.True(RunUntil(() => (item = LevelDesignPage.Instance.canvas.Children.Count > 0 ? UI.View.Entities.First(e => e.name == "Ball 1").MenuItems.FirstOrDefault() : null) != null));
@@ -350,7 +350,7 @@ namespace PWGClient.Tests
             view.hierarchy.SelectedItem = ball;
             Assert.True(RunUntil(() => UI.SelectedItemForInspector == ball));
 
-            // J41 an int field: text that is not a number changes nothing, a number reaches the module
+            // an int field: text that is not a number changes nothing, a number reaches the module
             var score = Find<TextBox>(view.inspector, t => (t.DataContext as FieldView)?.name == "score");
             score.Text = "abc";
             score.RaiseEvent(new RoutedEventArgs(InputElement.LostFocusEvent));
@@ -367,7 +367,7 @@ namespace PWGClient.Tests
             // bool cards
             Click(view.inspector, "Still");
             Assert.True(ModuleHas(m => FieldOnModule(m, "Ball 1", "bouncy") is false));
-            // colour, choice, file (the picker closed without a file clears it); J44 the "Look" group folds
+            // colour, choice, file (the picker closed without a file clears it); the "Look" group folds
             Find<ColorPicker>(view.inspector, _ => true).Color = Avalonia.Media.Colors.Lime;
             Assert.True(ModuleHas(m => FieldOnModule(m, "Ball 1", "tint") as string == "#00FF00FF"));
             var trail = Find<ComboBox>(view.inspector, c => (c.DataContext as FieldView)?.name == "trail");
@@ -378,7 +378,7 @@ namespace PWGClient.Tests
             Press(Find<TextBlock>(view.inspector, t => t.Text == "Look"));
             Assert.True(RunUntil(() => !trail.IsEffectivelyVisible));
 
-            // J42 the action button runs on the module; J43 the header's lock
+            // the action button runs on the module; the header's lock
             Click(view.inspector, "Reset position");
             Assert.True(RunUntil(() => module.ActionsRun.Contains("Ball 1.ResetPosition")));
             Press(Find<Viewbox>(view.inspector, v => v.Tag as string == "lock"));
@@ -391,7 +391,7 @@ namespace PWGClient.Tests
             cursor_x.RaiseEvent(new RoutedEventArgs(InputElement.LostFocusEvent));
             Assert.True(ModuleHas(m => m.Cursor.position.x == 100));
 
-            // J45 a structure's flag
+            // a structure's flag
             var wall = UI.View.Structures[0];
             view.hierarchy.SelectedItem = wall;
             Assert.True(RunUntil(() => UI.SelectedItemForInspector == wall));
@@ -399,7 +399,7 @@ namespace PWGClient.Tests
             mask.IsChecked = true;
             Assert.True(ModuleHas(m => m.Structures[0].is_mask));
 
-            // J46/J47 an effect added from the dialog, expanded, removed: the module's structure is as before
+            // an effect added from the dialog, expanded, removed: the module's structure is as before
             string before = Newtonsoft.Json.JsonConvert.SerializeObject(module.Model.Structures[0]);
             Press(Find<Border>(view.inspector, b => b.Child is Material.Icons.Avalonia.MaterialIcon { Kind: (Material.Icons.MaterialIconKind)5238 }));
             Click(Find<Button>(window, b => (b.DataContext as EntityCreate)?.type == "glow"));
@@ -412,7 +412,7 @@ namespace PWGClient.Tests
             Assert.True(ModuleHas(m => m.Structures[0].effects.Count == 0));
             Assert.Equal(before, Newtonsoft.Json.JsonConvert.SerializeObject(module.Model.Structures[0]));
 
-            // J48 the Structures group's menu clears them all
+            // the Structures group's menu clears them all
             var group = Find<TextBlock>(view.hierarchy, t => t.Text == "Structures");
             group.ContextMenu.Open(group);
             Click(group.ContextMenu.Items.OfType<MenuItem>().Single(i => i.Header as string == "Remove All"));
@@ -429,7 +429,7 @@ namespace PWGClient.Tests
             var page = view.page_game_settings;
             Entity Rules(Model m) => m.Entities.First(e => e.name == "#RulesSettings");
 
-            // J49 the module's guide; J50 a general setting; J51 a visual setting
+            // the module's guide; a general setting; a visual setting
             Assert.True(RunUntil(() => page.FindControl<HtmlPanel>("html_panel").Text?.Contains("A sample module") == true));
             page.FindControl<TabItem>("tab_settings").IsSelected = true;
             Find<CheckBox>(page, c => (c.DataContext as FieldView)?.name == "detect_input_focus").IsChecked = false;
@@ -443,19 +443,19 @@ namespace PWGClient.Tests
             brightness.RaiseEvent(new RoutedEventArgs(InputElement.LostFocusEvent));
             Assert.True(ModuleHas(m => Convert.ToDouble(FieldOnModule(m, "#VisualSettings", "brightness")) == 1.5));
 
-            // J52 picking a preset loads its values into the rules, locally
+            // picking a preset loads its values into the rules, locally
             page.FindControl<TabItem>("tab_rules").IsSelected = true;
             Find<ComboBox>(page, c => c.Items.Contains("Custom 1")).SelectedItem = "Custom 1";
             Assert.True(RunUntil(() => Convert.ToInt64(UI.RulesSettingsEntity.fields.First(f => f.name == "lives").value) == 5));
             RunUntil(() => false, 1);
             Assert.Equal(3L, Convert.ToInt64(FieldOnModule(module.Model, "#RulesSettings", "lives")));
 
-            // J53 applying it sends the rules to the module
+            // applying it sends the rules to the module
             Click(page, "Apply");
             Assert.True(ModuleHas(m => Rules(m).preset == "Custom 1" && Convert.ToInt64(FieldOnModule(m, "#RulesSettings", "lives")) == 5
                 && Convert.ToDouble(FieldOnModule(m, "#RulesSettings", "speed")) == 1.5));
 
-            // J54 copied into the second custom preset
+            // copied into the second custom preset
             Click(page, "Copy");
             var popup = page.FindControl<Avalonia.Controls.Primitives.Popup>("preset_copy_popup");
             Assert.True(RunUntil(() => popup.IsOpen));
