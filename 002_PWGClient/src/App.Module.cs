@@ -266,12 +266,10 @@ namespace Tabula.PWGClient
 
             public static FilePickerFileType CustomFiles(string title, string[] file_types)
             {
-                var custom_files_model = new FilePickerFileType(title)
+                return new FilePickerFileType(title)
                 {
                     Patterns = file_types,                    
                 };
-
-                return custom_files_model;
             }
 
             private async void bt_entity_file_field_button(object sender, RoutedEventArgs args)

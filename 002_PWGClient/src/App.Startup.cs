@@ -66,7 +66,6 @@ public partial class App : Application
 
         Dispatcher.UIThread.Invoke(async () =>
         {
-            var f = App.MainWindow as MainWindow;
             await MainView.Instance.AskLicenseActivation(true);
         });
     }
@@ -97,8 +96,7 @@ public partial class App : Application
 
             case Structure structure:
                 var structureView = new PMStructureView(LevelEditor.Instance?.Scene, structure, $"Structure_{o.__guid}");
-                var p = MainWindowUI.Instance;
-                p?.RefreshHierarchy();
+                MainWindowUI.Instance?.RefreshHierarchy();
                 break;
 
             case OutputSurface outputSurface:
@@ -118,8 +116,7 @@ public partial class App : Application
                     {
                         var ret = new PMEntityView((PMCore.Level)LevelEditor.Instance?.Scene, entity, $"Entity_{o.__guid}");
                     }
-                    var ret_p = MainWindowUI.Instance;
-                    ret_p?.RefreshHierarchy();
+                    MainWindowUI.Instance?.RefreshHierarchy();
                 }
                 else
                     MainWindowUI.Instance?.RefreshHierarchy();

@@ -259,8 +259,7 @@ namespace Tabula.PWGClient
 
         internal Version GetVersion()
         {
-            var version = System.Reflection.Assembly.GetEntryAssembly().GetName().Version;
-            return version;
+            return System.Reflection.Assembly.GetEntryAssembly().GetName().Version;
         }
 
         internal string GetVersionDescriptive()

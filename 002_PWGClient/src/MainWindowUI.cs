@@ -807,9 +807,7 @@ namespace Tabula.PWGClient
         {
             if (App.Client.IsConnected == false) return new List<string>();
 
-            var ret = await App.Client.Client.GetScenes();
-
-            return ret;
+            return await App.Client.Client.GetScenes();
         }
 
         public Task<List<string>> SceneNames
@@ -902,7 +900,7 @@ namespace Tabula.PWGClient
 
         public object SelectedItemForInspector
         {
-            get { var s = SelectedItem; return SelectedItem; }
+            get { return SelectedItem; }
         }
 
         private ObservableCollection<object> _hierarchy;

@@ -15,8 +15,7 @@ namespace Tabula.PWGClient
 		public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
 		{
             var list = value as IList;
-			bool flag = list != null && list.Count > 0;
-			return flag;
+			return list != null && list.Count > 0;
 		}
 
 		public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)

@@ -56,9 +56,7 @@ namespace Tabula.PWGClient
 
         public static async Task<EntityCreate?> Show()
         {
-            var returncreate = await DialogHost.Show(new EntityCreateDialog()) as EntityCreate;
-
-            return returncreate;
+            return await DialogHost.Show(new EntityCreateDialog()) as EntityCreate;
         }
 
         async void bt_closedialog_click(object sender, RoutedEventArgs args)
