@@ -151,7 +151,7 @@ namespace Tabula.PWGClient
             var region_view = PMViewExt.GetPMViewsOfType<PMOutputSurfaceRegionView>().FirstOrDefault();
             
             if (region_view != null) {
-                ((PMView<OutputSurface,OutputSurfaceView>)region_view).Visual.IsEnabled = false;
+                region_view.Visual.IsEnabled = false;
             }
         }
 
@@ -385,7 +385,7 @@ namespace Tabula.PWGClient
         internal static async Task ShowNotification()
         {            
             MainWindowUI.NotificationOpacity = 0;
-            for(double f=0;f<(double)1;f+=0.05)
+            for(double f=0;f<1;f+=0.05)
             {
                 MainWindowUI.NotificationOpacity = f;
                 await Task.Delay(10);
@@ -394,7 +394,7 @@ namespace Tabula.PWGClient
 
             await Task.Delay(6000);
 
-            for(double f=1;f>=(double)0;f-=0.05)
+            for(double f=1;f>=0;f-=0.05)
             {
                 MainWindowUI.NotificationOpacity = f;
                 await Task.Delay(20);

@@ -91,7 +91,7 @@ public partial class App : Application
                 break;
 
             case Polygon polygon:
-                var polyView = new PMPolygonView(LevelEditor.Instance?.Scene, (Polygon)o, $"Polygon");
+                var polyView = new PMPolygonView(LevelEditor.Instance?.Scene, polygon, $"Polygon");
                 break;
 
             case Structure structure:
