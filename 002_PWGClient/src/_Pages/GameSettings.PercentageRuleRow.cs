@@ -44,7 +44,7 @@ namespace Tabula.PWGClient
 
             var tooltipIcon = new MaterialIcon
             {
-                Kind = (MaterialIconKind)3946,
+                Kind = SettingTooltipIconKind,
                 Margin = new Thickness(0, 5, 5, 5)
             };
             labelPanel.Children.Add(tooltipIcon);
