@@ -314,11 +314,16 @@ namespace PWGClient.Tests
             SceneDrag(level, new SKPoint(600, 520), new SKPoint(600, 560));
             Assert.True(ModuleHas(m => m.Structures[0].position.x == 600 && Math.Abs(m.Structures[0].position.y - 540) < 0.5f));
 
-            // a right click on an entity opens its menu; its item runs the action on the module
-            SceneClick(level, new SKPoint(960, 540), MouseButton.Right);
-            MenuItem item = null;
-            Assert.True(RunUntil(() => (item = LevelDesignPage.Instance.canvas.Children.Count > 0 ? UI.View.Entities.First(e => e.name == "Ball 1").MenuItems.FirstOrDefault() : null) != null));
-            Click(item);
+            // a right click on an entity opens its menu, closed and opened again; the item of the menu that opened runs the action on the module
+            ContextMenu opened = null;
+            using (MenuBase.OpenedEvent.AddClassHandler<ContextMenu>((m, e) => opened = m))
+                for (int i = 0; i < 2; i++)
+                {
+                    opened?.Close();
+                    SceneClick(level, new SKPoint(960, 540), MouseButton.Right);
+                    Assert.True(RunUntil(() => opened?.IsOpen == true));
+                }
+            Click(opened.Items.OfType<MenuItem>().First());
             Assert.True(RunUntil(() => module.ActionsRun.Contains("Ball 1.ResetPosition")));
         }
 

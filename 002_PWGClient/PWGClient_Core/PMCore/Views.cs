@@ -191,22 +191,19 @@ namespace Tabula.PMCore
         List<FieldGroup> _groups;
         public List<FieldGroup> Groups => _groups ??= fields.GroupBy(f => f.Model.group ?? "").Select(g => new FieldGroup() { Name = g.Key, Fields = g.ToList(), IsExpanded = true }).ToList();
 
-        ObservableCollection<MenuItem> _menu_items;
+        // new items on each get: a MenuItem can sit in one menu only
         public ObservableCollection<MenuItem> MenuItems
         {
             get
             {
-                if (_menu_items == null)
+                var menu_items = new ObservableCollection<MenuItem>();
+                foreach (var b in fields.OfType<ButtonFieldView>())
                 {
-                    _menu_items = new ObservableCollection<MenuItem>();
-                    foreach (var b in fields.OfType<ButtonFieldView>())
-                    {
-                        var item = new MenuItem() { Header = b.Label };
-                        item.Click += (s, a) => { _ = CallMethod(string.IsNullOrEmpty(b.action) ? b.name : b.action); };
-                        _menu_items.Add(item);
-                    }
+                    var item = new MenuItem() { Header = b.Label };
+                    item.Click += (s, a) => { _ = CallMethod(string.IsNullOrEmpty(b.action) ? b.name : b.action); };
+                    menu_items.Add(item);
                 }
-                return _menu_items;
+                return menu_items;
             }
         }
         public bool HasMenuItems => fields.OfType<ButtonFieldView>().Any();
@@ -262,7 +259,7 @@ namespace Tabula.PMCore
             switch (name)
             {
                 case "is_locked": RaisePropertyChanged(nameof(IsLocked)); break;
-                case "fields": _groups = null; _menu_items = null; RaisePropertyChanged(string.Empty); break;
+                case "fields": _groups = null; RaisePropertyChanged(string.Empty); break;
                 case "presets": RaisePropertyChanged(nameof(Presets)); RaisePropertyChanged(nameof(CustomPresets)); RaisePropertyChanged(nameof(HasPresets)); break;
             }
         }
