@@ -88,7 +88,9 @@ namespace DraraNor.Tests
 			return bridge;
 		}
 
-		// Datagrams both ways through the bridge endpoints.
+		// Datagrams both ways through the bridge endpoints. The host's side of ICE may select its pair
+		// a check later than the client's, and drops what arrives before ("No bridge found for peer"),
+		// so the first datagram is sent again, as a game resends, until one arrives.
 		void Exchange(IPEndPoint clientBridge, Socket hostApp)
 		{
 			Socket clientApp = Bind();
@@ -96,8 +98,10 @@ namespace DraraNor.Tests
 			byte[] buffer = new byte[1500];
 			for (int i = 0; i < 3; i++)
 			{
-				clientApp.SendTo(Encoding.UTF8.GetBytes("to host " + i), clientBridge);
-				Assert.True(Pump(() => hostApp.Available > 0, 3000), "nothing reached the host");
+				int tries = i == 0 ? 3 : 1;
+				do clientApp.SendTo(Encoding.UTF8.GetBytes("to host " + i), clientBridge);
+				while (!Pump(() => hostApp.Available > 0, 1000) && --tries > 0);
+				Assert.True(hostApp.Available > 0, "nothing reached the host");
 				Assert.Equal("to host " + i, Encoding.UTF8.GetString(buffer, 0, hostApp.ReceiveFrom(buffer, ref from)));
 
 				hostApp.SendTo(Encoding.UTF8.GetBytes("to client " + i), from);
