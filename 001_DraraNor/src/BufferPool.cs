@@ -90,8 +90,7 @@ namespace DraraNor
 		{
 			lock (bufferLock)
 			{		
-				usedBufferLock.WaitOne(1000);
-				if (usedBufferCount == this.buffers.Count)
+				if (!usedBufferLock.WaitOne(1000))
 					throw new Exception("Gave up waiting for a free buffer. Something is wrong.");
 
 				PoolBuffer buffer = null;

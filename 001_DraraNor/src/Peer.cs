@@ -468,6 +468,8 @@ namespace DraraNor
                     bridge.candidatePair.localCandidate.baseCandidate.transportEndPoint);
 
                 bridgeByPeer.Remove(bridge.candidatePair.remoteCandidate.transportEndPoint);
+                if (bridge.candidatePair.remoteCandidate.transportEndPointDualStack != null)
+                    bridgeByPeer.Remove(bridge.candidatePair.remoteCandidate.transportEndPointDualStack);
 
                 if (bridge.socket != null)
                 {
@@ -478,9 +480,9 @@ namespace DraraNor
                 if (bridge.socketIPv6 != null && iceController.iceConfig.enableIPv6)
                 {
                     bridgeByClientEndPoint.Remove((IPEndPoint)bridge.socketIPv6.LocalEndPoint);
-                    bridge.socketIPv6.Close();
-                    bridge.socketIPv6 = null;
                 }
+                bridge.socketIPv6?.Close();
+                bridge.socketIPv6 = null;
             }
         }
 

@@ -14,7 +14,7 @@ namespace DraraNor
 
         public override bool Equals(object obj)
         {
-            if (obj.GetType() == typeof(ReadOnlyByteArray))
+            if (obj?.GetType() == typeof(ReadOnlyByteArray))
             {
                 ReadOnlyByteArray other = (ReadOnlyByteArray)obj;
                 return this.SequenceEqual(other);

@@ -84,7 +84,7 @@ namespace DraraNor
             };
             Controller pingStunner = new Controller(controllerConfig, null, null);
             pingStunner.AddExtension(new TurnExtension(null));
-            pingStunners.Add(pingStunner);
+            lock (lockOb) pingStunners.Add(pingStunner);
 
             // Send an allocate request, the expected 401 response is used to measure the round trip time
             var request = pingStunner.GetExtension<TurnExtension>().ConstructAllocateRequest(null, 60, null);

@@ -101,6 +101,8 @@ namespace DraraNor.Tests
 			Assert.True(StunExtension.IsStunMessage(Request, 0, Request.Length));
 			Assert.True(right.ValidateMessage(vector, Request));
 			Assert.False(wrong.ValidateMessage(vector, Request));
+			Assert.Equal(Request.TakeLast(8), Serialize(vector).TakeLast(8)); // FINGERPRINT keeps its bytes
+			Assert.False(vector.TransactionID.Equals(null));
 
 			// rebuild it: same bytes up to the USERNAME padding, then our own integrity and fingerprint
 			List<Attribute> attributes = vector.attributes.ToList();
@@ -156,6 +158,18 @@ namespace DraraNor.Tests
 			MessageHeader h = new MessageHeader(v6.MessageType, v6.TransactionID);
 			byte[] own = Serialize(new Message(h, new List<Attribute> { new AttributeXORMappedAddress(AttributeType.XORMappedAddress, 32853, expected.Address) }));
 			Assert.Equal(ResponseV6.Skip(36).Take(24), own.Skip(20));
+		}
+
+		[Fact]
+		public void CandidatePairPriorityKeepsEveryTerm()
+		{
+			// 2^32*MIN(G,D) + 2*MAX(G,D) + (G>D?1:0) with the priorities a host and a reflexive candidate get
+			Candidate host = Candidate.CreateHostCandidate(NewController());
+			Candidate reflexive = Candidate.CreateServerReflexiveCandidate(host, new IPEndPoint(IPAddress.Parse("203.0.113.7"), 6000));
+			Session controlling = new Session(null, true);
+			CandidatePair first = new CandidatePair(host, reflexive, controlling);
+			Assert.Equal(((ulong)reflexive.priority << 32) + 2UL * host.priority + 1, first.Priority);
+			Assert.Equal(first.Priority - 1, new CandidatePair(reflexive, host, controlling).Priority);
 		}
 
 		[Fact]

@@ -33,8 +33,8 @@ namespace DraraNor.Ice
                     d = localCandidate.priority;
                 }
 
-                return (ulong)(Math.Pow(2, 32) * Math.Min(g, d)
-                               + 2 * Math.Max(g, d) + (g > d ? 1 : 0));
+                return ((ulong)Math.Min(g, d) << 32)
+                               + 2 * (ulong)Math.Max(g, d) + (g > d ? 1UL : 0UL);
             }
         }
 

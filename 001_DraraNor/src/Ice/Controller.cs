@@ -181,8 +181,9 @@ namespace DraraNor.Ice
 					relayServerEndPointV4 = endpoints.Item1;
 					relayServerEndPointV6 = endpoints.Item2;
 				}
-				catch
+				catch (Exception e)
 				{
+					Logger.Log("Could not resolve the relay server " + iceConfig.iceServerAddress + ": " + e.Message, Logger.Level.Error);
 				}
 
 				Action done = null;
@@ -460,7 +461,7 @@ namespace DraraNor.Ice
 
 					if (ip.AddressFamily == AddressFamily.InterNetworkV6)
 					{
-						if (relayServerEndPointV6 == null)
+						if (relayServerEndPointV6 == null || !iceConfig.enableIPv6)
 							continue;
 					}
 
@@ -619,6 +620,7 @@ namespace DraraNor.Ice
 					else
 					{
 						Logger.Log("Fatal socket error: " + e.SocketErrorCode.ToString() + "\n" + e.StackTrace, Logger.Level.Fatal);
+						socket.Close();
 						return;
 					}
 				}
@@ -629,6 +631,7 @@ namespace DraraNor.Ice
 			if (!didBind)
 			{
 				Logger.Log("Failed to bind socket", Logger.Level.Fatal);
+				socket.Close();
 			}
 			else
 			{

@@ -184,7 +184,7 @@ namespace DraraNor.Ice
 
 					// Remove pairs that have the same transport addresses.
 					if(outer.localCandidate.transportEndPoint.Equals(inner.localCandidate.transportEndPoint) && outer.remoteCandidate.transportEndPoint.Equals(inner.remoteCandidate.transportEndPoint))
-						remove.Add(outer);
+						remove.Add(inner);
 				}
 			}
 

@@ -64,10 +64,10 @@ namespace DraraNor.Stun
 				case REALM:
 				case NONCE:
 				case SOFTWARE:
-				case FINGERPRINT:
 				case ORIGIN:
 					return new AttributeString(type, buffer, ref bufferIndex);
 				case MESSAGE_INTEGRITY:
+				case FINGERPRINT:
 					return new AttributeRaw(type, buffer, ref bufferIndex);
 				case XOR_MAPPED_ADDRESS:
 					return new AttributeXORMappedAddress(type, buffer, ref bufferIndex, transactionID);

@@ -194,6 +194,7 @@ namespace DraraNor.Stun {
                 success = false;
 			} catch (Exception z){
 				if(!suppressOutput) Logger.Log("Some unknown exception: " + z.Message + "\n" + z.StackTrace, Logger.Level.Error);
+                success = false;
             }
 
             sendBuffer.Free();
@@ -390,7 +391,7 @@ namespace DraraNor.Stun {
                                                     Action<Transaction<Message>> onFail,     
                                                 	IPEndPoint target, IPEndPoint source, 
 													IPEndPoint associatedAllocation = null,
-													int overrideRetransmissionCount = -1, int overrideTimeout = 1) {
+													int overrideRetransmissionCount = -1, int overrideTimeout = -1) {
 
 			if(message.MessageClass != MessageClass.Request) {
 				throw new Exception("Can not add Transaction for message types other than REQUEST");
@@ -622,7 +623,7 @@ namespace DraraNor.Stun {
 		}
 		
 		public void SendBindErrorResponse(IPEndPoint target, IPEndPoint receivedAt, Message request) {
-			SendErrorResponse(MessageMethod.Bind, 400, "Unauthorized", target, receivedAt, request);
+			SendErrorResponse(MessageMethod.Bind, 401, "Unauthorized", target, receivedAt, request);
 		}
 
 		public Message ConstructErrorResponse(MessageMethod method, ushort errorCode, string errorMessage, ReadOnlyByteArray transactionID) {

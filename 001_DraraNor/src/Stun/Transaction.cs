@@ -34,7 +34,7 @@ namespace DraraNor.Stun {
 		int retransmissions = 0;
 
 		readonly Stopwatch stopwatch = new Stopwatch();
-		readonly object stateLock = new object();
+		internal readonly object stateLock = new object();
 		Timer timer;
 		bool isComplete = false;
 		internal TransactionList<T> list;
@@ -188,8 +188,11 @@ namespace DraraNor.Stun {
 		}
 
 		void Cancel(Transaction<T> t, bool invokeOnFail) {
-			bool wasOpen = !t.IsComplete;
-			t.Dispose();
+			bool wasOpen;
+			lock(t.stateLock) {
+				wasOpen = !t.IsComplete;
+				t.Dispose();
+			}
 			if(invokeOnFail && wasOpen) t.onFail?.Invoke(t);
 		}
 

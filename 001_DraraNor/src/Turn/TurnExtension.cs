@@ -401,7 +401,7 @@ namespace DraraNor.Turn
 				}
 			}
 
-			callback?.Invoke( transaction?.Response );
+			callback?.Invoke( response );
 		}
 
 		/// <summary>
@@ -516,6 +516,7 @@ namespace DraraNor.Turn
             else
             {
                 Logger.Log("No credentials found for: " + turnServerEndPoint?.ToString() + " on stun controller " + stunController.localEndPoint?.ToString(), Logger.Level.Error);
+                if( !dontRefresh ) ForgetChannel( channelTuple, channelByIDTuple );
                 return null;
             }
 
@@ -532,8 +533,22 @@ namespace DraraNor.Turn
 				}, 
 				( Transaction<Message> t ) =>
 				{
+					if( !dontRefresh ) ForgetChannel( channelTuple, channelByIDTuple );
 					onFail?.Invoke( t.Response );
 				});
+		}
+
+		// A channel that was never bound: data to the peer goes in Send indications again.
+		void ForgetChannel( Tuple<IPEndPoint, IPEndPoint, IPEndPoint> channelTuple, Tuple<int, IPEndPoint, IPEndPoint> channelByIDTuple )
+		{
+			lock( channelByPeerLock )
+			{
+				channelByPeer.Remove( channelTuple );
+			}
+			lock( peerByChannelLock )
+			{
+				peerByChannel.Remove( channelByIDTuple );
+			}
 		}
 
 		public void QueueChannelBindRefresh( Tuple<IPEndPoint, IPEndPoint, IPEndPoint> channelTuple, Tuple<int, IPEndPoint, IPEndPoint> channelIDTuple )
@@ -574,7 +589,7 @@ namespace DraraNor.Turn
 						var t = SendChannelBindRequest( channelTuple,
 							( Message r ) => OnChannelBindRefreshSuccess( channelTuple, channelIDTuple ),
 							( Message r ) => OnChannelBindRefreshFailure( r, channelTuple, channelIDTuple ), true);
-						channelRefreshTransactions[channelTuple] = t;
+						if( t != null ) channelRefreshTransactions[channelTuple] = t;
 					}
 				}
 			}
