@@ -76,6 +76,7 @@ public partial class App : Avalonia.Application
             VerticalAlignment = VerticalAlignment.Center,
             HorizontalAlignment = HorizontalAlignment.Right
         };
+        Grid.SetColumn(tools, 1);
         header.Children.Add(tools);
 
         var lockTool = new Viewbox { Tag = "lock" };

@@ -362,7 +362,7 @@ namespace Tabula.PWGClient
             }, "dialog");
 
 
-            return true;
+            return process_module.HasExited;
         }
 
         internal static void ApplyLicense(int license_check_ret)
@@ -435,7 +435,7 @@ namespace Tabula.PWGClient
 
         public async Task CheckProtocolVersion()
         {
-            await SharedObjectMap.Dispatcher.DispatchAsync(new Action(async () =>
+            await SharedObjectMap.Dispatcher.DispatchAsync(async () =>
             {
                 if (MainWindowUI.Instance.View.Version != 10)
                 {
@@ -451,9 +451,9 @@ namespace Tabula.PWGClient
                     }
 
                     await ProgressDialog.ShowMessageAsync(message,"OK",false,"dialog");
-                    Instance.DisconnectFromServer();
+                    await Instance.DisconnectFromServer();
                 }
-            }));
+            });
         }
 
         public static void OpenURL(string url)

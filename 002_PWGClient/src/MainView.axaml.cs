@@ -372,10 +372,13 @@ namespace Tabula.PWGClient
                 if (!string.IsNullOrEmpty(file))
                 {
                     FileSystem.WriteAllText(file, json);
+                    _last_folder = new System.IO.FileInfo(file).DirectoryName;
                 }
-                _last_folder = new System.IO.FileInfo(file).DirectoryName;
             }
-            catch { }
+            catch (Exception e)
+            {
+                await ProgressDialog.ShowMessageAsync("Cannot export the project.\n" + e.Message, "OK");
+            }
         }
 
         private async void hierarchy_SelectionChanged(object sender, SelectionChangedEventArgs args)

@@ -386,8 +386,12 @@ namespace PWGClient.Tests
             // the action button runs on the module; the header's lock
             Click(view.inspector, "Reset position");
             Assert.True(RunUntil(() => module.ActionsRun.Contains("Ball 1.ResetPosition")));
-            Press(Find<Viewbox>(view.inspector, v => v.Tag as string == "lock"));
+            var lock_tool = Find<Viewbox>(view.inspector, v => v.Tag as string == "lock");
+            Press(lock_tool);
             Assert.True(ModuleHas(m => m.Entities.First(e => e.name == "Ball 1").is_locked));
+            // the header's tools have their own column, right of the name
+            var tools = (Control)lock_tool.GetVisualParent();
+            Assert.True(tools.Bounds.X >= ((Grid)tools.GetVisualParent()).Children[0].Bounds.Right);
 
             // the cursor, from the hierarchy: its X reaches the module
             view.hierarchy.SelectedItem = UI.Hierarchy.OfType<CursorView>().Single();

@@ -56,7 +56,10 @@ namespace Tabula.PWG.SARGAME
             try
             {
                 var p = Process.GetProcessById(process_id);
-                return p.HasExited ? null : p;
+                if (!p.HasExited)
+                    return p;
+                p.Dispose();
+                return null;
             }
             catch
             {
@@ -66,7 +69,8 @@ namespace Tabula.PWG.SARGAME
 
         public bool IsProcessAlive()
         {
-            return GetProcess() != null;
+            using var p = GetProcess();
+            return p != null;
         }
     }
 }

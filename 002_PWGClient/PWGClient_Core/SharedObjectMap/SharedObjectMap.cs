@@ -128,5 +128,12 @@ namespace Tabula.SharedObjectMap
             }
             return _ui.InvokeAsync(a).GetTask();
         }
+
+        public static Task DispatchAsync(Func<Task> f)
+        {
+            if (_ui == null || Thread.CurrentThread.ManagedThreadId == _ui_thread_id)
+                return f();
+            return _ui.InvokeAsync(f);
+        }
     }
 }

@@ -173,6 +173,9 @@ namespace Tabula.SharedObjectMap
         {
             var m = new Message() { op = op, guid = guid, name = name, index = index, key = key, value = value == null ? null : JToken.FromObject(value, Connection.Json) };
             _apply(m);
+            if (_batch.Count > 0)   // the sets batched before it go first
+                _send(new Message() { op = "batch", value = new JArray(_batch.Select(b => JToken.FromObject(b, Connection.Json))) });
+            _batch.Clear();
             _send(m);
         }
 

@@ -15,7 +15,7 @@ namespace Tabula.PWGClient
 			float val = (float)value;
 			if (val != 0)
 			{
-				return val.ToString("#.####", CultureInfo.InvariantCulture);
+				return val.ToString("0.0000", CultureInfo.InvariantCulture);
 			}
 			return "0.0000";
 		}

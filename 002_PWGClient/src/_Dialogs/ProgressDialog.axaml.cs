@@ -112,7 +112,7 @@ public partial class ProgressDialog : UserControl
         dialog.DataContext = view;
         IsOpen = true;
         var result = await DialogHost.Show(dialog, identifier);
-        IsOpen = false;
+        IsOpen = DialogHost.IsDialogOpen(identifier);
         return result;
     }
 

@@ -70,12 +70,11 @@ public partial class SKSceneUserControl : UserControl
 
       Scene.KeyboardPanPressed = KeyboardPanPressed || MainWindowUI.Instance.PanToggle;
 
-      Scene.DeltaScale          = DeltaScale;
+      Scene.DeltaScale          = System.Threading.Interlocked.Exchange(ref DeltaScale, 1.0f);
       if (Scene.DeltaScale != 1f && !Scene.IsMouseInScene)
       { Scene.NativeMousePosition.X = Scene.CanvasSize.Width / 2;
         Scene.NativeMousePosition.Y = Scene.CanvasSize.Height / 2;
       }
-      DeltaScale                = 1.0f;
     };
 
     Avalonia.Threading.Dispatcher.UIThread.InvokeAsync(async () =>
@@ -153,9 +152,12 @@ public partial class SKSceneUserControl : UserControl
         { App.Local.logException("SKSceneUserControl.Render() during scene Update() and Draw()", ex);
           exception_in_render = true;
         }
-        canvas.DrawSurface(scene.Surface, new SKPoint(0, 0), new SKPaint { IsAntialias = true, FilterQuality = SKFilterQuality.Low });
+        using var surface_paint = new SKPaint { IsAntialias = true, FilterQuality = SKFilterQuality.Low };
+        canvas.DrawSurface(scene.Surface, new SKPoint(0, 0), surface_paint);
         if (exception_in_render)
-          canvas.DrawText("ERROR: In rendered objects", 20, 20, new SKPaint() { TextSize = 12, Color = SKColors.Red });
+        { using var error_paint = new SKPaint() { TextSize = 12, Color = SKColors.Red };
+          canvas.DrawText("ERROR: In rendered objects", 20, 20, error_paint);
+        }
       }
       catch (Exception ex)
       { App.Local.logException("SKSceneUserControl.Render() problem", ex);

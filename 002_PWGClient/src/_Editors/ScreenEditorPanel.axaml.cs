@@ -499,7 +499,7 @@ namespace Tabula.PWGClient
                         await MainWindowUI.Instance.View.AddStructuresFromCalibration(calib_processing_result.image_data, true);
 
                     }, cts.Token);
-                    await done;
+                    try { await done; } catch (OperationCanceledException) { }
 
                     progress_dialog.Close(null);
 

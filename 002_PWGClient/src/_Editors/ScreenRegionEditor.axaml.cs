@@ -36,7 +36,7 @@ public partial class ScreenRegionEditor : SKSceneUserControl
     return Task.CompletedTask;
   }
   public void DrawScreenBoundsAndSize()
-  { SKPaint blackPaint = new SKPaint
+  { using SKPaint blackPaint = new SKPaint
     { Color = new SKColor(255, 255, 255),
       IsStroke = true,
       StrokeWidth = 2,

@@ -208,7 +208,8 @@ public partial class DashboardPage : UserControl
         MainWindowUI.Instance.AreStructuresLocked = false;
 
         using var cts = new System.Threading.CancellationTokenSource(TimeSpan.FromSeconds(15));
-        var msgbox2 = ProgressDialog.ShowMessage("Connecting...", "Cancel", default, cts.Cancel);
+        bool user_cancelled = false;
+        var msgbox2 = ProgressDialog.ShowMessage("Connecting...", "Cancel", default, () => { user_cancelled = true; cts.Cancel(); });
         var result = await App.Instance.ConnectToServer(cts.Token);
         if (result <= 0)
         {
@@ -218,7 +219,7 @@ public partial class DashboardPage : UserControl
                 str_error = "Protocol mismatch. Please update or use a compatible Editor version";
 
             App.Local.log("Cannot connect to server: " + str_error);
-            if (!cts.IsCancellationRequested)
+            if (!user_cancelled)
                 await ProgressDialog.ShowMessageAsync("Cannot connect to server.\n" + str_error + "\nPlease retry.", "OK");
             MainView.Instance.ToggleSceneControlsRendering(true);
             await App.Instance.DisconnectFromServer();

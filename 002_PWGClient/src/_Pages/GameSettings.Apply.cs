@@ -29,6 +29,7 @@ namespace Tabula.PWGClient
 
                 await p.fields_ClearAsync(5000);
 
+                bool all_added = true;
                 foreach (dynamic f in r.fields)
                 {
                     try
@@ -37,10 +38,10 @@ namespace Tabula.PWGClient
                     }
                     catch
                     {
-                        
+                        all_added = false;
                     }
                 }   
-                return true;
+                return all_added;
             }
             catch
             {

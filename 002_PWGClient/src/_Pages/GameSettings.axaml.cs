@@ -81,8 +81,8 @@ namespace Tabula.PWGClient {
 
         async void bt_preset_copy_Click(object sender, RoutedEventArgs args) {
             EntityView rules = MainWindowUI.Instance.RulesSettingsEntity;
-            await this.CopyPreset(rules.SelectedPreset, rules.CustomPresetToOverwrite);
-            rules.SelectedPreset = rules.CustomPresetToOverwrite;
+            if (await this.CopyPreset(rules.SelectedPreset, rules.CustomPresetToOverwrite))
+                rules.SelectedPreset = rules.CustomPresetToOverwrite;
             preset_copy_popup.IsOpen = false;
         }
 
@@ -123,6 +123,7 @@ namespace Tabula.PWGClient {
         }
 
         async Task<bool> SavePreset(string preset_name=null) {
+            bool all_added = true;
             try {
                 EntityView rules = MainWindowUI.Instance.RulesSettingsEntity;
                 if (preset_name == null) {
@@ -148,17 +149,18 @@ namespace Tabula.PWGClient {
                     try {
                         await preset_view.fields_AddAsync(fv.__Name, fv.value, 5000);
                     }
-                    catch { }
+                    catch { all_added = false; }
                 }
             }
             catch {
                 return false;
             }
 
-            return true;
+            return all_added;
         }
 
         async Task<bool> CopyPreset(string copy_from, string copy_to) {
+            bool all_added = true;
             try {
 
                 EntityView rules = MainWindowUI.Instance.RulesSettingsEntity;
@@ -184,7 +186,7 @@ namespace Tabula.PWGClient {
                         object val = kvp.Value.__Value;
                         await copy_to_view.fields_AddAsync(key, val, 5000);
                     }
-                    catch { }
+                    catch { all_added = false; }
                 }
 
 
@@ -193,7 +195,7 @@ namespace Tabula.PWGClient {
                 return false;
             }
 
-            return true;
+            return all_added;
         }
 
         async Task<bool> SaveAndApplyPreset(string preset_name = null) {

@@ -72,9 +72,9 @@ namespace Tabula.PWGClient
                         break;
                 }
             }
-            catch
+            catch (Exception e)
             {
-
+                await ProgressDialog.ShowMessageAsync("Cannot reset.\n" + e.Message, "OK");
             }
         }
 #endregion
