@@ -34,7 +34,7 @@ public partial class App : Avalonia.Application
         Grid.SetRow(header, 0);
         root.Children.Add(header);
 
-        var title = new StackPanel { Orientation = Orientation.Horizontal };
+        var title = new StackPanel { Orientation = Orientation.Horizontal, ClipToBounds = true };
         header.Children.Add(title);
 
         var iconBox = new Viewbox
