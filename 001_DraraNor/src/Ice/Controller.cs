@@ -168,6 +168,8 @@ namespace DraraNor.Ice
 
 				ipv4Pinger = new StunPinger(serverList4, OnDonePingingIPv4, 0);
 				ipv6Pinger = new StunPinger(serverList6, OnDonePingingIPv6, 33);
+				if (ipv4Pinger.isDonePinging && ipv6Pinger.isDonePinging) // the IPv4 pings may have ended before ipv6Pinger was set
+					actionQueue.Enqueue(AllPingsDone);
 			}
 			else
 			{
@@ -245,6 +247,9 @@ namespace DraraNor.Ice
 
         void AllPingsDone()
         {
+			if (ipv4Pinger == null) // done already
+				return;
+
 			if (ipv4Pinger != null)
 				ipv4Pinger.Dispose();
 
