@@ -162,6 +162,11 @@ namespace Tabula.SharedObjectMap
         void ISyncClient.CommitEnd()
         {
             if (_commit_level == 0 || --_commit_level > 0) return;
+            _send_batch();
+        }
+
+        void _send_batch()
+        {
             var batch = new JArray(_batch.Select(m => JToken.FromObject(m, Connection.Json)));
             _batch.Clear();
             if (batch.Count > 0)
@@ -173,9 +178,7 @@ namespace Tabula.SharedObjectMap
         {
             var m = new Message() { op = op, guid = guid, name = name, index = index, key = key, value = value == null ? null : JToken.FromObject(value, Connection.Json) };
             _apply(m);
-            if (_batch.Count > 0)   // the sets batched before it go first
-                _send(new Message() { op = "batch", value = new JArray(_batch.Select(b => JToken.FromObject(b, Connection.Json))) });
-            _batch.Clear();
+            _send_batch();   // the sets batched before it go first
             _send(m);
         }
 
